@@ -1,0 +1,18 @@
+/*
+ * Turns an entitlement record into a Game, copying its product title, ids, sku, icon URL and
+ * developer flag.
+ */
+using Amazon.MCP.Common.Contracts;
+
+namespace Amazon.MCP.Plugin.Library
+{
+    public class GameMapper
+    {
+        public Game Convert(GameProductInfo gpi)
+        {
+            var g = new Game(gpi.ProductTitle, gpi.ProductId, gpi.ProductSku, gpi.Id, gpi.ProductDetails.ProductIconUrl, gpi.IsDeveloper);
+            return g;
+        }
+
+    }
+}

@@ -1,0 +1,137 @@
+/*
+ * Keeps a queue of log file paths and uploads them one at a time through PmetUploader from a timer
+ * callback. On construction, and whenever EnqueuePrevious is called, it lists the files in the
+ * base directory that match the pattern, keeps the five that sort last by path, deletes the others
+ * and queues the five. The timer fires once, one second after construction. Each Flush uploads one
+ * queued file and re-arms the timer for another second only after a successful upload call.
+ * HardcodedDomainProvider gives the uploader fixed domain, marketplace and region values.
+ */
+using Amazon.Diagnostics.Spectator;
+using log4net;
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using log4net.Util;
+using log4net.Layout.Pattern;
+using Amazon.Diagnostics;
+
+namespace FuelPump.Logging
+{
+    public class HardcodedDomainProvider : IDomainProvider
+    {
+        public string GetDomain()
+        {
+            return "domain";
+        }
+
+        public string GetMarketplaceId()
+        {
+            return "twitch";
+        }
+
+        public string GetAmazonOfficalRegion()
+        {
+            return "usa";
+        }
+    }
+
+    public class AsyncSpectatorUploader
+    {
+        private static readonly Type declaredType = typeof(AsyncSpectatorUploader);
+        private readonly string _basedir;
+        private PmetUploader _uploader;
+        private HttpClient _client;
+        private Timer _timer;
+        private string _filePattern;
+        private ConcurrentQueue<string> _uploads = new ConcurrentQueue<string>();
+
+        public AsyncSpectatorUploader(IAppInfo appInfo, string basedir, string filePattern)
+        {
+            _basedir = basedir;
+            _filePattern = filePattern;
+            _client = new HttpClient();
+            _uploader = new PmetUploader(_client,
+                appInfo,
+                new HardcodedDomainProvider());
+            EnqueuePrevious();
+            // A period of -1 makes the timer one-shot, so repeated uploads depend on Flush calling
+            // Change.
+            _timer = new Timer(_ => Flush(), null, 1000, -1);
+            
+        }
+
+        public void EnqueuePrevious()
+        {
+            if (!Directory.Exists(_basedir))
+            {
+                return;
+            }
+            // Files are sorted by path text in descending order, so "newest" means last in string
+            // order, not by file timestamp.
+            var existingLogFiles = Directory.GetFiles(_basedir, _filePattern).OrderByDescending(s => s);
+
+            var upload = existingLogFiles.Take(5);
+
+            // Cleanup excess logs, anything that exists, but didn't make the cut for upload
+            foreach (var extra in existingLogFiles.Where(l => !upload.Contains(l)))
+            {
+                try
+                {
+                    File.Delete(extra);
+                }
+                catch (Exception e)
+                {
+                    LogLog.Error(declaredType, $"Failed to delete file {extra}", e);
+                }
+            }
+
+            foreach (var f in upload)
+            {
+                // The queue does not remove duplicates, so a file still among the top five is
+                // queued again on every call.
+                Add(f);
+            }
+
+        }
+
+        private void Flush()
+        {
+            string complete = null;
+            if (!_uploads.TryDequeue(out complete))
+            {
+                return;
+            }
+            try
+            {
+                // The call blocks the timer thread until the upload task finishes.
+                var res = _uploader.UploadLogToDet(complete, true).Result;
+                if (Program.Metrics != null)
+                {
+                    // Metrics are optional; the result is counted only when Program.Metrics
+                    // exists.
+                    Program.Metrics.AddCounter(res ? "LogUploadSucceeded" : "LogUploadFailed");
+                }
+
+                // Re-arming happens only on this path, after the upload returned without throwing.
+                _timer.Change(1000, -1);
+            }
+            catch (Exception e)
+            {
+                // Errors go to log4net's internal LogLog rather than through the normal loggers.
+                LogLog.Error(declaredType, "Failed to upload", e);
+                if (Program.Metrics != null)
+                {
+                    Program.Metrics.AddCounter("LogUploadFailed");
+                }
+            }
+        }
+
+        public void Add(string completedLog)
+        {
+            _uploads.Enqueue(completedLog);
+        }
+    }
+}
