@@ -10,12 +10,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Amazon.MCP.Common.Contracts;
-using Lucene.Net.Analysis;
+using Lucene.Net.Analysis.Core;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
 using Lucene.Net.ObjectMapping;
 using Lucene.Net.Search;
 using Lucene.Net.Store;
+using Lucene.Net.Util;
 using Serilog;
 using Path = System.IO.Path;
 
@@ -169,8 +170,12 @@ namespace Amazon.MCP.Plugin.Persistence
         {
             Log.Information("BaseDatabaseInstance.Writer()");
 
-            bool create = !IndexReader.IndexExists(_luceneDirectory); //If there is no index, create a new one! Otherwise do not override existing indexes!
-            using (IndexWriter writer = new IndexWriter(_luceneDirectory, new KeywordAnalyzer(), create, IndexWriter.MaxFieldLength.UNLIMITED))
+            bool create = !DirectoryReader.IndexExists(_luceneDirectory); //If there is no index, create a new one! Otherwise do not override existing indexes!
+            var config = new IndexWriterConfig(LuceneVersion.LUCENE_48, new KeywordAnalyzer())
+            {
+                OpenMode = create ? OpenMode.CREATE : OpenMode.CREATE_OR_APPEND
+            };
+            using (IndexWriter writer = new IndexWriter(_luceneDirectory, config))
             {
                 func(writer);
                 // The commit makes the change visible to the next searcher, which each read opens
@@ -179,7 +184,7 @@ namespace Amazon.MCP.Plugin.Persistence
             }
         }
 
-        private IndexSearcher Searcher()
+        private DisposableSearcher Searcher()
         {
             try
             {
@@ -192,13 +197,31 @@ namespace Amazon.MCP.Plugin.Persistence
                 }
                 // Only missing-directory failures become null below; any other exception reaches
                 // the caller.
-                var indexSearcher = new IndexSearcher(_luceneDirectory);
+                var indexSearcher = new DisposableSearcher(DirectoryReader.Open(_luceneDirectory));
                 return indexSearcher;
             }
-            catch (Exception ex) when (ex is NoSuchDirectoryException || ex is System.IO.DirectoryNotFoundException)
+            catch (System.IO.DirectoryNotFoundException ex)
             {
                 Log.Information($"BaseDatabaseInstance.Searcher() [no harm] Couldn't' create database: {ex.GetType()}");
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// An IndexSearcher that closes its reader when disposed, as the searchers of Lucene 3 did.
+        /// </summary>
+        private sealed class DisposableSearcher : IndexSearcher, IDisposable
+        {
+            private readonly IndexReader _reader;
+
+            public DisposableSearcher(IndexReader reader) : base(reader)
+            {
+                _reader = reader;
+            }
+
+            public void Dispose()
+            {
+                _reader.Dispose();
             }
         }
 

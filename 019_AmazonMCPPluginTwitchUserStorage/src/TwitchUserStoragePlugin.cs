@@ -48,11 +48,11 @@ namespace Amazon.MCP.Plugin.TwitchUserStorage
         public const string STORAGE_CONTEXT = "MCP.Plugin.TwitchLogin";
 
         /// <summary>
-        /// Seven fraction digits and an hours-only offset. SetTwitchCredentialSet writes Created in
+        /// Seven fraction digits and the full hours-and-minutes offset. SetTwitchCredentialSet writes Created in
         /// local time with this pattern, and GetTwitchCredentialSet parses it back with ParseExact,
         /// so both sides must keep exactly this pattern.
         /// </summary>
-        public const string FORMAT= "yyyy/MM/dd HH:mm:ss.fffffffzz";
+        public const string FORMAT= "yyyy/MM/dd HH:mm:ss.fffffffzzz";
 
 
         public TwitchUserStoragePlugin(ISecureStoragePlugin secureStoragePlugin)

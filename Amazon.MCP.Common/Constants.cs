@@ -1,0 +1,22 @@
+using System;
+using System.IO;
+
+namespace Amazon.MCP.Common
+{
+    public static class Constants
+    {
+        private const string COMPANY = "Twitch";
+
+        /// <summary>Per-user data: databases, crash logs.</summary>
+        public static readonly string AppDataPathFull = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), COMPANY, "Fuel");
+
+        /// <summary>Machine-wide data shared by every user.</summary>
+        public static readonly string SystemDataPathFull = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), COMPANY, "Fuel");
+
+        /// <summary>The folder the client's Dratavo logs are written to.</summary>
+        public static readonly string DratavoLogDirectory = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), COMPANY, "Logs");
+    }
+}

@@ -1,0 +1,14 @@
+using Serilog.Events;
+
+namespace Amazon.MCP.Common.Contracts
+{
+    public interface IAppConfigPlugin
+    {
+        string GetUserDataDirectory();
+        string GetUserDataDirectory(string v);
+        string GetSystemDataDirectory();
+        LogEventLevel GetMinLogLevel();
+        void WipeData();
+        string SdkLocation { get; }
+    }
+}

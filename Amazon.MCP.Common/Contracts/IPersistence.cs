@@ -1,0 +1,8 @@
+namespace Amazon.MCP.Common.Contracts
+{
+    public interface IPersistence
+    {
+        string DataRoot();
+        void ClearData();
+    }
+}

@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+
+namespace Dratavo.Logging
+{
+    /// <summary>
+    /// The process-wide log file that every LogCategory writes to once Init has named it.
+    /// Lines written before Init are dropped.
+    /// </summary>
+    public static class Logger
+    {
+        private static readonly object Sync = new object();
+        private static StreamWriter _writer;
+
+        public static void Init(LoggerConfig config)
+        {
+            lock (Sync)
+            {
+                Directory.CreateDirectory(config.Directory);
+                _writer?.Dispose();
+                var stream = new FileStream(Path.Combine(config.Directory, config.Name + ".log"),
+                    FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
+                _writer = new StreamWriter(stream) { AutoFlush = true };
+            }
+        }
+
+        public static void Flush()
+        {
+            lock (Sync)
+                _writer?.Flush();
+        }
+
+        internal static void Write(string level, string category, string message, Exception ex)
+        {
+            lock (Sync)
+            {
+                if (_writer == null)
+                    return;
+                _writer.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {category}: {message}");
+                if (ex != null)
+                    _writer.WriteLine(ex);
+            }
+        }
+    }
+}

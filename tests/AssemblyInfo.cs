@@ -1,0 +1,4 @@
+using Xunit;
+
+// The jobs share the registry, the data folders and the stand-in server.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
