@@ -1,0 +1,9 @@
+using System;
+
+namespace Amazon.MCP.Common.Contracts
+{
+    public interface IClock
+    {
+        DateTime Now();
+    }
+}
