@@ -18,5 +18,14 @@ namespace Amazon.MCP.Common
         /// <summary>The folder the client's Dratavo logs are written to.</summary>
         public static readonly string DratavoLogDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), COMPANY, "Logs");
+
+        /// <summary>
+        /// The data remover placed in the library that holds the game: library\_uninstaller\TwitchGameRemover.exe.
+        /// </summary>
+        public static string GetUninstallerExePathFromGamePath(string gamePath)
+        {
+            var libraryRoot = Path.GetDirectoryName(gamePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+            return Path.Combine(libraryRoot, "_uninstaller", "TwitchGameRemover.exe");
+        }
     }
 }

@@ -20,9 +20,9 @@ namespace Amazon.MCP.Plugin.SecureStorage
         /// the class already leaves the key in place.
         /// </summary>
         public readonly RegistryKey ROOT_KEY = Registry.CurrentUser
-            .CreateSubKey("SOFTWARE").CreateSubKey("Corvalen");
+            .CreateSubKey("SOFTWARE").CreateSubKey("Twitch");
         private const string KEY_SOFTWARE = "SOFTWARE";
-        private const string KEY_COMPANY = "Corvalen";
+        private const string KEY_COMPANY = "Twitch";
 
         /// <summary>
         /// Opens or creates the context subkey, so even a Get for an unknown context leaves an

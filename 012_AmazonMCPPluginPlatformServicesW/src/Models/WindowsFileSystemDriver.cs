@@ -65,8 +65,8 @@ namespace Amazon.MCP.Plugin.PlatformServices_Windows.Models
         }
 
         public string AppPath => Directory.GetParent(Assembly.GetEntryAssembly().Location).FullName;
-        public string AppLocation => Path.Combine(AppPath, "FabrikamGameInstaller.exe");
-        public string AppRemoverLocation => Path.Combine(AppPath, "FabrikamGameRemover.exe");
+        public string AppLocation => Path.Combine(AppPath, "TwitchGameInstaller.exe");
+        public string AppRemoverLocation => Path.Combine(AppPath, "TwitchGameRemover.exe");
         public string UserDesktopPath => Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         public string CommonDesktopPath => Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);
         public string CommonStartMenuPath => getSpecialPath(CSIDL_COMMON_STARTMENU);

@@ -60,7 +60,7 @@ namespace Amazon.MCP.Plugin.PlatformServices_Windows.Models
 
                         var originalAppDataRemoverArgs = new AppDataRemoverArgs
                         {
-                            Mode = AppDataRemoverArgs.Modes.ClearData,
+                            Mode = AppDataRemoverArgs.Modes.Game,
                             ProductId = productId.Id,
                         };
 

@@ -1,0 +1,6 @@
+namespace Amazon.MCP.Common.Contracts
+{
+    public interface IPlatformServicesPlugin
+    {
+    }
+}

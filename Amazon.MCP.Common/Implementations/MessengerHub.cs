@@ -1,0 +1,9 @@
+using Amazon.MCP.Common.Contracts;
+using TinyMessenger;
+
+namespace Amazon.MCP.Common.Implementations
+{
+    public class MessengerHub : TinyMessengerHub, IMessengerHub
+    {
+    }
+}
