@@ -69,10 +69,10 @@ namespace Amazon.MCP.Plugin.Entitlement.Services
 
             foreach (dynamic product in jarray)
             {
-                var type = (string)product.product.type;
+                var type = (string)product.product?.type;
                 // The type check ignores case, so "entitlement" also passes.
                 var isEntitlementDeal = "Entitlement".Equals(type, StringComparison.InvariantCultureIgnoreCase);
-                var channelId = product.channel.id;
+                var channelId = product.channel?.id;
                 // A missing channel id becomes null here and leaves the flag false.
                 var isDeveloper = String.Equals(DEV_CHANNEL, channelId?.ToString());
 

@@ -22,5 +22,12 @@ namespace Amazon.MCP.Common.Contracts
     public interface IEntitlementsDatabase
     {
         GameProductInfo Get(ProductId productId);
+
+        List<GameProductInfo> ActiveEntitlements(int maxResults);
+
+        /// <summary>Syncs the owned games from the service; true when they changed.</summary>
+        Task<bool> SyncGoods(IRetryPolicy retryPolicy);
+
+        void RemoveAll();
     }
 }

@@ -43,7 +43,7 @@ namespace StandIn
 
         protected void Route(string method, string path, Action<HttpListenerContext> handler)
         {
-            _routes[method + " " + path.TrimEnd('/')] = handler;
+            _routes[method + " /" + path.Trim('/')] = handler;
         }
 
         public Server Start()
@@ -79,7 +79,7 @@ namespace StandIn
                 Requests.Add(key);
             try
             {
-                if (_routes.TryGetValue(key, out var handler))
+                if (_routes.TryGetValue(key, out var handler) || TryPrefixRoute(key, out handler))
                     handler(context);
                 else
                     Reply(context, 404, new JObject { ["message"] = "no such service: " + key });
@@ -92,6 +92,21 @@ namespace StandIn
             {
                 try { context.Response.Close(); } catch (Exception) { }
             }
+        }
+
+        /// <summary>A route whose path ends in "/*" serves everything under it.</summary>
+        private bool TryPrefixRoute(string key, out Action<HttpListenerContext> handler)
+        {
+            foreach (var route in _routes)
+            {
+                if (route.Key.EndsWith("/*") && key.StartsWith(route.Key.Substring(0, route.Key.Length - 1), StringComparison.OrdinalIgnoreCase))
+                {
+                    handler = route.Value;
+                    return true;
+                }
+            }
+            handler = null;
+            return false;
         }
 
         protected static string Body(HttpListenerContext context)

@@ -19,6 +19,9 @@ namespace Tests.Platform
         public Dictionary<string, string> CurrentVersions { get; } = new Dictionary<string, string>();
 
         public GameProductInfo Get(ProductId productId) => Owned.TryGetValue(productId, out var p) ? p : null;
+        public List<GameProductInfo> ActiveEntitlements(int maxResults) => new List<GameProductInfo>(Owned.Values);
+        public Task<bool> SyncGoods(IRetryPolicy retryPolicy) => Task.FromResult(false);
+        public void RemoveAll() => Owned.Clear();
 
         public Task<string> CurrentVersionForGameAsync(string entitlementId) =>
             Task.FromResult(CurrentVersions.TryGetValue(entitlementId, out var v) ? v : null);
