@@ -18,6 +18,7 @@ using Amazon.MCP.Common.Resources;
 using Amazon.MCP.Common.Utilities;
 using Amazon.MCP.Plugin.Download.Messages;
 using Amazon.MCP.Plugin.Download.Models;
+using Amazon.MCP.Plugin.Download.Models.Enums;
 using Serilog;
 using Manifest = MCP.Common.Contracts.Manifest.Manifest;
 

@@ -18,9 +18,8 @@ using Amazon.MCP.Plugin.Download.Messages;
 using Serilog;
 
 using Amazon.MCP.Common.Utilities;
-using Amazon.MCP.Common.JsonContracts;
+using Amazon.MCP.Plugin.Download.Models.Enums;
 using System.IO;
-using Amazon.MCP.Common.JsonContracts.CreateOperation;
 using System.Diagnostics;
 using System.Collections.Generic;
 using MCP.Common.Contracts.Manifest;

@@ -4,7 +4,7 @@
  */
 using Amazon.MCP.Common.Contracts;
 using Amazon.MCP.Common.Exceptions;
-using Amazon.MCP.Common.Games;
+using Amazon.MCP.Plugin.Download.Models.Enums;
 using System.Net;
 
 namespace Amazon.MCP.Plugin.Download.Models

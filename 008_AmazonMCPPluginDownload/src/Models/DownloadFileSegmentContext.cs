@@ -3,7 +3,6 @@
  * counts the bytes written into it during the current attempt.
  */
 using Amazon.MCP.Common.Contracts;
-using Amazon.MCP.Common.JsonContracts;
 using System.IO;
 
 namespace Amazon.MCP.Plugin.Download.Models

@@ -19,6 +19,7 @@ using Amazon.MCP.Common.Contracts;
 using Amazon.MCP.Common.Resources;
 using Amazon.MCP.Common.Utilities;
 using Amazon.MCP.Plugin.Download.Messages;
+using Amazon.MCP.Plugin.Download.Models.Enums;
 using MCP.Common.Contracts.Manifest;
 using Serilog;
 

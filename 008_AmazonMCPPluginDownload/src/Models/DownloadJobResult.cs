@@ -9,6 +9,7 @@ using System.Text;
 using Amazon.MCP.Common.Contracts;
 using Amazon.MCP.Common.Resources;
 using Amazon.MCP.Common.Utilities;
+using Amazon.MCP.Plugin.Download.Models.Enums;
 
 namespace Amazon.MCP.Plugin.Download.Models
 {
