@@ -19,6 +19,7 @@ using Amazon.MCP.Common.Utilities;
 using Amazon.MCP.Plugin.Download.Messages;
 using Amazon.MCP.Plugin.Download.Models;
 using Amazon.MCP.Plugin.Download.Models.Enums;
+using Amazon.MCP.Plugin.Entitlement.Models;
 using Serilog;
 using Manifest = MCP.Common.Contracts.Manifest.Manifest;
 
@@ -179,7 +180,7 @@ namespace Amazon.MCP.Plugin.Download
                 Log.Error($"[DWN] DownloadJobWithRetryAsync() cancelled");
                 session.LastResult = EDownloadJobResult.Cancelled;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is NotEntitledSdsException))
             {
                 
                 Log.Error(ex, $"[DWN] DownloadJobWithRetryAsync() failed, Exception: {ex}");

@@ -3,7 +3,8 @@
  * services and prepares the library root folder. It also runs product downloads: create a job,
  * hand it to the manager's retry loop, then report the outcome. Every download call adds a start
  * counter and, through reportMetric, exactly one outcome counter keyed by product id, including
- * early cancellation and caught exceptions.
+ * early cancellation and caught exceptions. A refused entitlement's NotEntitledSdsException is not
+ * caught: it reaches the caller, which reports the product as not entitled.
  */
 #pragma warning disable 1570
 
@@ -16,6 +17,7 @@ using Amazon.MCP.Common;
 using Amazon.MCP.Common.Contracts;
 using Amazon.MCP.Common.Resources;
 using Amazon.MCP.Plugin.Download.Models;
+using Amazon.MCP.Plugin.Entitlement.Models;
 using Serilog;
 using Manifest = MCP.Common.Contracts.Manifest.Manifest;
 
@@ -84,11 +86,12 @@ namespace Amazon.MCP.Plugin.Download
             var job = await _jobManager.CreateDownloadJob(entitlementId, productId, folder, previousManifest, cancellationToken);
             try
             {
-                // Any exception escaping the retry loop becomes Failed; the job's manifest is
-                // still copied below, holding whatever the job last fetched.
+                // Any exception but NotEntitledSdsException escaping the retry loop becomes
+                // Failed; the job's manifest is still copied below, holding whatever the job last
+                // fetched.
                 ret.Result = await _jobManager.DownloadJobWithRetryAsync(job, retryWaitSec);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is NotEntitledSdsException))
             {
                 Log.Error(ex, $"Error downloading job '{job}' '{ex.Message}'");
                 ret.Result = EDownloadJobResult.Failed;

@@ -20,6 +20,7 @@ using Amazon.MCP.Common.Resources;
 using Amazon.MCP.Common.Utilities;
 using Amazon.MCP.Plugin.Download.Messages;
 using Amazon.MCP.Plugin.Download.Models.Enums;
+using Amazon.MCP.Plugin.Entitlement.Models;
 using MCP.Common.Contracts.Manifest;
 using Serilog;
 
@@ -124,7 +125,8 @@ namespace Amazon.MCP.Plugin.Download.Models
 
 		/// <summary>
 		/// Returns false if the manifest download throws or yields null, or if directory creation
-		/// or the scan fails. It returns true even when nothing is left to download.
+		/// or the scan fails; a refused entitlement's NotEntitledSdsException passes to the caller,
+		/// so it is not retried. It returns true even when nothing is left to download.
 		/// </summary>
 		public async Task<bool> TryRefreshManifest()
 		{
@@ -132,7 +134,7 @@ namespace Amazon.MCP.Plugin.Download.Models
 			{
 				ManifestWithVersion = await DownloadManifestWithVersionByEntitlementId(EntitlementId);
 			}
-			catch (Exception ex)
+			catch (Exception ex) when (!(ex is NotEntitledSdsException))
 			{
 				Log.Error(ex, $"Error downloading manifest {ex.Message}");
 				return false;
@@ -272,7 +274,7 @@ namespace Amazon.MCP.Plugin.Download.Models
 
 		/// <summary>
 		/// Runs once per finished transfer, and the lock serializes it with other completions.
-		/// Successful files are tallied later, from the verifier thread's callback and outside this
+		/// Successful files are tallied later, from the verifier thread's callback, under the same
 		/// lock.
 		/// </summary>
 		private void handleFileDownloadComplete(DownloadJobResult jobResult, DownloadFile file, DownloadFileResult fileResult)
@@ -307,24 +309,28 @@ namespace Amazon.MCP.Plugin.Download.Models
 					tallyFile(jobResult, fileResult);
 					return;
 				}
-
-				// If CancelJob drops this task before it finishes, the callback never runs and the
-				// file is never tallied.
-				Singleton<FileHashVerifier>.Instance.QueueFile(this, file, false, FileVerificationSHACache, (DownloadFile QueuedFile, bool hashMatch)=>
-				{
-					if (!hashMatch)
-					{
-						fileResult.Result = EDownloadResult.FailureHashMismatch;
-					}
-
-					if (fileResult.IsSuccess)
-					{
-						JobManager.Msg.Publish(new MessageDownloadFileFinished(this, Folder, file.Dest, file.Url));
-					}
-
-					tallyFile(jobResult, fileResult);
-				});
 			}
+
+			// If CancelJob drops this task before it finishes, the callback never runs and the
+			// file is never tallied. Queued outside the lock, because the verifier runs the
+			// callback under its own lock and the callback then takes this one.
+			Singleton<FileHashVerifier>.Instance.QueueFile(this, file, false, FileVerificationSHACache, (DownloadFile QueuedFile, bool hashMatch)=>
+			{
+				if (!hashMatch)
+				{
+					fileResult.Result = EDownloadResult.FailureHashMismatch;
+				}
+
+				if (fileResult.IsSuccess)
+				{
+					JobManager.Msg.Publish(new MessageDownloadFileFinished(this, Folder, file.Dest, file.Url));
+				}
+
+				lock (jobResult)
+				{
+					tallyFile(jobResult, fileResult);
+				}
+			});
 		}
 
 		/// <summary>
