@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 
 namespace FuelGauge.ViewModels
 {
-    internal class AppViewModel
+    internal class AppViewModel : INotifyPropertyChanged
     {
         public static AppViewModel Instance => _instance;
         public event PropertyChangedEventHandler PropertyChanged;
