@@ -72,11 +72,11 @@ namespace FuelPump.Handlers
                 syncGoodsRequest.client.clientId = "Fuel";
                 var receivedSyncPoint = message.SyncPoint;
 
-                // The start point stays empty unless the caller sent a non-empty sync token. The
-                // timestamp is copied only together with that token, so a timestamp without a
-                // token is dropped.
+                // The start point stays empty unless the caller sent a sync point with a non-empty
+                // sync token. The timestamp is copied only together with that token, so a
+                // timestamp without a token is dropped.
                 syncGoodsRequest.startSync = new Services.ADG.Entitlement.Model.SyncPointData();
-                if (receivedSyncPoint.SyncToken != null && receivedSyncPoint.SyncToken.Length > 0)
+                if (receivedSyncPoint?.SyncToken != null && receivedSyncPoint.SyncToken.Length > 0)
                 {
                     syncGoodsRequest.startSync.syncToken = receivedSyncPoint.SyncToken;
                     syncGoodsRequest.startSync.syncPoint = receivedSyncPoint.Timestamp;

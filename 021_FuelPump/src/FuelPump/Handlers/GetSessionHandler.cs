@@ -12,7 +12,7 @@ using Clients.Kraken;
 using FlatBuffers;
 using Fuel.Messaging;
 using log4net;
-using MCP.Plugin.TwitchUserStorage;
+using Amazon.MCP.Plugin.TwitchUserStorage;
 using System;
 using System.Diagnostics;
 using System.Management;
@@ -130,8 +130,9 @@ namespace FuelPump.Handlers
                 TokenResponse tokenResponse;
                 try
                 {
-                    // Passing this gives the identity client the OAuthToken and AuthFailed members
-                    // while it exchanges for a game token with the stored scopes.
+                    // Passing this gives the identity client the GetAccessToken and
+                    // HandleAccessTokenFailure members while it exchanges for a game token with the
+                    // stored scopes.
                     tokenResponse = await _twitchIdentityClient.FetchGameToken(message.ClientId, this, twitchCreds.Scopes);
                 }
                 catch (Exception e)
@@ -220,14 +221,14 @@ namespace FuelPump.Handlers
         }
 
         // ITwitchTokenProvider 
-        public String OAuthToken()
+        public String GetAccessToken()
         {
             // Gives the identity client the signed-in user's access token, read from storage on
             // each call.
             return _twitchUserStorage.User.AccessToken;
         }
 
-        public void AuthFailed()
+        public void HandleAccessTokenFailure(bool setExtendedKrakenData = true)
         {
         }
     }

@@ -407,7 +407,7 @@ namespace FuelPump.Handlers
             var headerBuilder = new FlatBufferBuilder(1);
             var requestId = context.RequestId;
 
-            var headerFlatbuffer = MessageHeader.CreateMessageHeader(headerBuilder, headerBuilder.CreateString(requestId), 0, showOverlay ? Message.ShowOverlay : Message.HideOverlay);
+            var headerFlatbuffer = MessageHeader.CreateMessageHeader(headerBuilder, headerBuilder.CreateString(requestId), 0, showOverlay ? Fuel.Messaging.Message.ShowOverlay : Fuel.Messaging.Message.HideOverlay);
             headerBuilder.Finish(headerFlatbuffer.Value);
 
             var messageBuilder = new FlatBufferBuilder(1);
@@ -415,13 +415,13 @@ namespace FuelPump.Handlers
             {
                 Rectangle rect = instance.GetRect();
                 Offset<ShowOverlay> showOverlayFlatbuffer = ShowOverlay.CreateShowOverlay(messageBuilder, instance.GetInstanceId(), rect.X, rect.Y, rect.Width, rect.Height);
-                Offset<MessageRoot> rootFlatbuffer = MessageRoot.CreateMessageRoot(messageBuilder, FuelResponseType.Success, Message.ShowOverlay, showOverlayFlatbuffer.Value);
+                Offset<MessageRoot> rootFlatbuffer = MessageRoot.CreateMessageRoot(messageBuilder, FuelResponseType.Success, Fuel.Messaging.Message.ShowOverlay, showOverlayFlatbuffer.Value);
                 messageBuilder.Finish(rootFlatbuffer.Value);
             }
             else
             {
                 Offset<HideOverlay> hideOverlayFlatbuffer = HideOverlay.CreateHideOverlay(messageBuilder, instance.GetInstanceId());
-                Offset<MessageRoot> rootFlatbuffer = MessageRoot.CreateMessageRoot(messageBuilder, FuelResponseType.Success, Message.HideOverlay, hideOverlayFlatbuffer.Value);
+                Offset<MessageRoot> rootFlatbuffer = MessageRoot.CreateMessageRoot(messageBuilder, FuelResponseType.Success, Fuel.Messaging.Message.HideOverlay, hideOverlayFlatbuffer.Value);
                 messageBuilder.Finish(rootFlatbuffer.Value);
             }
 
@@ -435,7 +435,7 @@ namespace FuelPump.Handlers
         /// Passes CancellationToken.None, so nothing here can cancel the update. Exceptions reach
         /// Purchase, which logs them.
         /// </summary>
-        private async Task<Receipt> MarkReceiptDelivered(MetricEventFactory.MetricEventScope metrics, string receiptId, BearerCredentials identifyingCredentials)
+        private async Task<Services.ADG.Order.Model.Receipt> MarkReceiptDelivered(MetricEventFactory.MetricEventScope metrics, string receiptId, BearerCredentials identifyingCredentials)
         {
             var update = new ReceiptUpdate()
             {

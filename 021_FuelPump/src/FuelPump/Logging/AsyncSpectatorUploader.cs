@@ -3,7 +3,7 @@
  * callback. On construction, and whenever EnqueuePrevious is called, it lists the files in the
  * base directory that match the pattern, keeps the five that sort last by path, deletes the others
  * and queues the five. The timer fires once, one second after construction. Each Flush uploads one
- * queued file and re-arms the timer for another second only after a successful upload call.
+ * queued file, if any, and re-arms the timer for another second, whether the upload worked or not.
  * HardcodedDomainProvider gives the uploader fixed domain, marketplace and region values.
  */
 using Amazon.Diagnostics.Spectator;
@@ -52,7 +52,7 @@ namespace FuelPump.Logging
         {
             _basedir = basedir;
             _filePattern = filePattern;
-            _client = new HttpClient();
+            _client = new HttpClient(new StandIn.ServiceHostsHandler());
             _uploader = new PmetUploader(_client,
                 appInfo,
                 new HardcodedDomainProvider());
@@ -102,6 +102,7 @@ namespace FuelPump.Logging
             string complete = null;
             if (!_uploads.TryDequeue(out complete))
             {
+                _timer.Change(1000, -1);
                 return;
             }
             try
@@ -114,9 +115,6 @@ namespace FuelPump.Logging
                     // exists.
                     Program.Metrics.AddCounter(res ? "LogUploadSucceeded" : "LogUploadFailed");
                 }
-
-                // Re-arming happens only on this path, after the upload returned without throwing.
-                _timer.Change(1000, -1);
             }
             catch (Exception e)
             {
@@ -126,6 +124,10 @@ namespace FuelPump.Logging
                 {
                     Program.Metrics.AddCounter("LogUploadFailed");
                 }
+            }
+            finally
+            {
+                _timer.Change(1000, -1);
             }
         }
 

@@ -23,6 +23,7 @@ namespace FuelPump.Providers.Credentials
     {
 
         private static readonly ILog LOG = LogManager.GetLogger(typeof(RegistryCredentialsProvider));
+        private static readonly object DATASTORE_KEY_LOCK = new object();
         /// <summary>
         /// Source of the metric scope that each GetCredentials call creates for its lookup timer
         /// and miss counter.
@@ -74,7 +75,7 @@ namespace FuelPump.Providers.Credentials
                         CredStoreContents contents;
                         // The key assignment and the load are done together, because the load
                         // reads from whatever slot the static key names at that moment.
-                        lock (RegisteryTokenProvider.RefreshTokenDatastoreKey)
+                        lock (DATASTORE_KEY_LOCK)
                         {
                             RegisteryTokenProvider.RefreshTokenDatastoreKey =
                                 GetStorageLocationForIdentifyingCredentials(identifyingCredentials);
@@ -127,7 +128,7 @@ namespace FuelPump.Providers.Credentials
                 // There's a case that we may be looking up multiple identities at the same time
                 // there's some risk for a file-based lookup to grab the wrong creds, so
                 // prevent that here
-                lock (RegisteryTokenProvider.RefreshTokenDatastoreKey)
+                lock (DATASTORE_KEY_LOCK)
                 {
                     RegisteryTokenProvider.RefreshTokenDatastoreKey =
                                 GetStorageLocationForIdentifyingCredentials(identifyingCredentials);
@@ -167,7 +168,7 @@ namespace FuelPump.Providers.Credentials
                 // There's a case that we may be looking up multiple identities at the same time
                 // there's some risk for a file-based lookup to grab the wrong creds, so
                 // prevent that here
-                lock (RegisteryTokenProvider.RefreshTokenDatastoreKey)
+                lock (DATASTORE_KEY_LOCK)
                 {
                     RegisteryTokenProvider.RefreshTokenDatastoreKey =
                                 GetStorageLocationForIdentifyingCredentials(identifyingCredentials);
