@@ -17,7 +17,7 @@ namespace StandIn
 {
     public partial class Server
     {
-        private readonly List<JObject> _goods = new List<JObject>();
+        private readonly List<JObject> _ownedGames = new List<JObject>();
 
         /// <summary>Access tokens the services refuse, as if expired.</summary>
         public HashSet<string> RefusedTokens { get; } = new HashSet<string>();
@@ -28,9 +28,9 @@ namespace StandIn
         /// <summary>Makes the user own a game. Only tests call this: by default nothing is owned.</summary>
         public void Own(string entitlementId, string productId, string title, string channelId = null)
         {
-            lock (_goods)
+            lock (_ownedGames)
             {
-                _goods.Add(new JObject
+                _ownedGames.Add(new JObject
                 {
                     ["id"] = entitlementId,
                     ["state"] = "LIVE",
@@ -53,8 +53,8 @@ namespace StandIn
         {
             Route("POST", "coral/EntitlementService/SyncGoods", c => Authorized(c, () =>
             {
-                lock (_goods)
-                    Reply(c, 200, new JObject { ["goods"] = new JArray(_goods) });
+                lock (_ownedGames)
+                    Reply(c, 200, new JObject { ["goods"] = new JArray(_ownedGames) });
             }));
             Route("POST", "coral/SoftwareDistributionService/GetDownloadManifest", c => Authorized(c, () =>
             {
@@ -90,8 +90,8 @@ namespace StandIn
         {
             var entitlementId = (string)JsonBody(context)["entitlementId"];
             bool owned;
-            lock (_goods)
-                owned = _goods.Any(g => (string)g["id"] == entitlementId);
+            lock (_ownedGames)
+                owned = _ownedGames.Any(g => (string)g["id"] == entitlementId);
             var product = new DirectoryInfo(Path.Combine(DataFolder, "products", entitlementId ?? "-"));
             var version = owned && product.Exists ? product.GetDirectories().OrderBy(d => d.Name, StringComparer.Ordinal).LastOrDefault() : null;
             if (version == null)
