@@ -1,8 +1,11 @@
 /*
- * Stand-in for a game's side of the FuelPump pipes: writes framed requests (a MessageHeader and a
- * MessageRoot) and reads FuelPump's messages back.
+ * Stand-in for a game's side of the FuelPump pipes: starts FuelPump.exe the way a game does, with
+ * the handles of two pipes, writes framed requests (a MessageHeader and a MessageRoot) and reads
+ * FuelPump's messages back. Mono does not let a child inherit pipe handles, so the two pipes are
+ * the child's standard input and output, whose handle strings are "0" and "1".
  */
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using FlatBuffers;
@@ -22,10 +25,27 @@ namespace GameStandIn
             _fromPump = fromPump;
         }
 
-        /// <summary>Sends a message whose body build returns; the answer is its request id.</summary>
-        public string Send(Message type, Func<FlatBufferBuilder, int> build)
+        /// <summary>Starts the FuelPump.exe that lies beside this program.</summary>
+        public static Game Start(out Process pump)
         {
-            var requestId = Interlocked.Increment(ref _lastRequest).ToString();
+            pump = Process.Start(new ProcessStartInfo
+            {
+                FileName = Process.GetCurrentProcess().MainModule.FileName,
+                Arguments = "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FuelPump.exe") + "\" 0 1",
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            });
+            return new Game(pump.StandardInput.BaseStream, pump.StandardOutput.BaseStream);
+        }
+
+        /// <summary>
+        /// Sends a message whose body build returns, under the next request id unless one is given;
+        /// the answer is its request id.
+        /// </summary>
+        public string Send(Message type, Func<FlatBufferBuilder, int> build, string requestId = null)
+        {
+            requestId = requestId ?? Interlocked.Increment(ref _lastRequest).ToString();
             var header = new FlatBufferBuilder(1);
             header.Finish(MessageHeader.CreateMessageHeader(header, header.CreateString(requestId), 0, type).Value);
             var body = new FlatBufferBuilder(1);
@@ -36,10 +56,23 @@ namespace GameStandIn
             return requestId;
         }
 
-        /// <summary>The next message from FuelPump; EndOfStreamException once it has closed its pipe.</summary>
+        /// <summary>
+        /// The next message from FuelPump; EndOfStreamException once it has closed its pipe, and
+        /// TimeoutException when it sends nothing for a minute.
+        /// </summary>
         public FuelPump.Message Read()
         {
-            return FuelPump.Message.ReadFrom(_fromPump, CancellationToken.None).Result;
+            var read = FuelPump.Message.ReadFrom(_fromPump, CancellationToken.None);
+            try
+            {
+                if (!read.Wait(TimeSpan.FromMinutes(1)))
+                    throw new TimeoutException("FuelPump sent nothing");
+            }
+            catch (AggregateException e)
+            {
+                throw e.InnerException;
+            }
+            return read.Result;
         }
 
         /// <summary>Reads until a message of type arrives, handing every message read to seen.</summary>

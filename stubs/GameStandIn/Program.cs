@@ -1,8 +1,6 @@
 /*
- * Stand-in for a game that uses FuelPump: starts FuelPump.exe the way a game does, with the handles
- * of two pipes, sends it one request of each kind and prints every message FuelPump sends back.
- * Mono does not let a child inherit pipe handles, so the two pipes are the child's standard input
- * and output, whose handle strings are "0" and "1". Usage: GameStandIn.exe [clientId]
+ * Stand-in for a game that uses FuelPump: starts FuelPump.exe as a game does, sends it one request
+ * of each kind and prints every message FuelPump sends back. Usage: GameStandIn.exe [clientId]
  */
 using System;
 using System.Diagnostics;
@@ -20,17 +18,9 @@ namespace GameStandIn
         public static int Main(string[] args)
         {
             var clientId = args.Length > 0 ? args[0] : "standin-game";
-            var here = AppDomain.CurrentDomain.BaseDirectory;
-            var pump = Process.Start(new ProcessStartInfo
-            {
-                FileName = Process.GetCurrentProcess().MainModule.FileName,
-                Arguments = "\"" + Path.Combine(here, "FuelPump.exe") + "\" 0 1",
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            });
+            Process pump;
+            var game = Game.Start(out pump);
             Console.WriteLine($"Game {Process.GetCurrentProcess().Id} started FuelPump {pump.Id}");
-            var game = new Game(pump.StandardInput.BaseStream, pump.StandardOutput.BaseStream);
 
             game.Send(Message.SetWindowSize, b => SetWindowSize.CreateSetWindowSize(b, 1280, 720).Value);
             game.Send(Message.InitializeRequest, b => InitializeRequest.CreateInitializeRequest(b,
@@ -76,7 +66,7 @@ namespace GameStandIn
                 while (true)
                     Show(game.Read());
             }
-            catch (AggregateException e) when (e.InnerException is EndOfStreamException)
+            catch (EndOfStreamException)
             {
             }
             pump.WaitForExit();

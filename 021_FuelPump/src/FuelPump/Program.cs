@@ -39,9 +39,6 @@ namespace FuelPump
 
         public static void Main(string[] args)
         {
-            ConfigureLogging();
-            LOG.Info("FuelPump started");
-
             using (var kernel = new StandardKernel(new DependencyModule(), new TransportModule(args[0], args[1])))
             {
                 var monitoring = kernel.Get<IMonitoringProvider>();
@@ -49,7 +46,10 @@ namespace FuelPump
                 {
                     using (var scope = kernel.Get<MetricEventFactory>().Create())
                     {
+                        // Set before logging starts, so the log uploader's first uploads are counted.
                         Metrics = scope.MetricEvent;
+                        ConfigureLogging();
+                        LOG.Info("FuelPump started");
                         Run(kernel, monitoring).Wait();
                         Metrics = null;
                     }
