@@ -31,7 +31,7 @@ namespace GameStandIn
             pump = Process.Start(new ProcessStartInfo
             {
                 FileName = Process.GetCurrentProcess().MainModule.FileName,
-                Arguments = "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FuelPump.exe") + "\" 0 1",
+                Arguments = "\"" + Path.Combine(Path.GetDirectoryName(typeof(Game).Assembly.Location), "FuelPump.exe") + "\" 0 1",
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true

@@ -81,7 +81,7 @@ namespace Tests.Pump
                 AccessToken = "old-game-token", Pid = pid, Created = created, Entitlement = "entitled", Scopes = new[] { "scope" }
             });
             // Mono's registry reaches the disk, where FuelPump reads it, only when flushed.
-            using (var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Corvalen\" + TwitchUserStoragePlugin.STORAGE_CONTEXT))
+            using (var key = new RegistryStorage().ROOT_KEY.OpenSubKey(TwitchUserStoragePlugin.STORAGE_CONTEXT))
                 key.Flush();
             return storage;
         }
