@@ -197,9 +197,9 @@ namespace Amazon.MCP.Plugin.Library
             {
                 // Path.Combine returns Command itself when Command is rooted, and ".." segments
                 // survive the combine, which is why the containment check below is needed.
-                var fileToRun = Path.Combine(installInfo.InstallDirectory, postInstall.Command);
+                var fileToRun = Path.Combine(installInfo.InstallDirectory, postInstall.Command ?? string.Empty);
                 // Used only in log lines.
-                var cmd = $"'{fileToRun} {String.Join(",", postInstall.Args)}'";
+                var cmd = $"'{fileToRun} {String.Join(",", postInstall.Args ?? new string[0])}'";
                 Log.Information($"[LIB] Running '{cmd}'");
                 // Entries with an empty command are skipped completely, including the cancellation
                 // check.
@@ -235,7 +235,7 @@ namespace Amazon.MCP.Plugin.Library
                             // continues and this step runs again next time.
                             case LaunchResult.EStatus.BadReturn:
                                 {
-                                    Log.Error($"[LIB] Result exit code was '{postInstallResult.ExitCode}', expecting one of '{String.Join(",", validReturns)}'");
+                                    Log.Error($"[LIB] Result exit code was '{postInstallResult.ExitCode}', expecting one of '{String.Join(",", validReturns ?? new int[0])}'");
                                     // Keep going, this is probably fine! Some installers return nonzero on success and looping through big DLLs over and over again is slow.
                                     break;
                                 }
@@ -362,12 +362,12 @@ namespace Amazon.MCP.Plugin.Library
                         // Installed.
                         if (refreshType == ELibraryRefreshType.GamesList && !await _installedGames.IsUpToDate(game.ProductId))
                         {
-                            gameInstallState = EGameInstallState.CanUpdate;
+                            gameInstallState = EGameInstallState.InstalledAndNeedsUpdate;
                         }
                     }
                    
                     GameStateInfo currentGameInfo = null;
-                    // Only install state is compared: a game going from Installed to CanUpdate
+                    // Only install state is compared: a game going from Installed to InstalledAndNeedsUpdate
                     // sets the flag, but one that merely starts or stops running does not.
                     if (!_pidToGameStates.TryGetValue(game.ProductId, out currentGameInfo) ||
                         currentGameInfo?.InstallState != gameInstallState)

@@ -191,7 +191,7 @@ namespace Tests.Pump
             using (new Server(data).Start())
             {
                 Process pump;
-                var game = Game.Start(out pump);
+                var game = GameStandIn.Game.Start(out pump);
                 Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(data, "logs", rolled)), 30000));
                 game.Send(Message.ShutdownRequest, b => { ShutdownRequest.StartShutdownRequest(b); return ShutdownRequest.EndShutdownRequest(b).Value; });
                 Assert.True(pump.WaitForExit(20000));

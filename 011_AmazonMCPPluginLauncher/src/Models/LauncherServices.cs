@@ -35,7 +35,8 @@ namespace Amazon.MCP.Plugin.Launcher.Models
         /// <summary>
         /// Shared guard for both long-running operations: set after the busy check in
         /// InstallOrUpdateProduct and LaunchProduct, and cleared by the completion helpers unless
-        /// they are told not to. The check and the set are two separate steps, not one atomic step.
+        /// they are told not to, or when a step throws. The check and the set are two separate
+        /// steps, not one atomic step.
         /// </summary>
         public bool IsBusy { get; set; }
 
@@ -500,97 +501,105 @@ namespace Amazon.MCP.Plugin.Launcher.Models
                     return completeInstallUpdateProduct(productId, EInstallUpdateProductResult.Busy, false);
                 }
                 IsBusy = true;
-
-                // --- Stage 1: Validate entitlement
-                var entitlement = ValidateEntitlement(productId);
-                if (entitlement == null)
+                try
                 {
-                    return completeInstallUpdateProduct(productId, EInstallUpdateProductResult.InvalidEntitlement);
-                }
-                else if (cancelHandler.IsCanceled)
-                {
-                    return completeInstallUpdateProduct(productId, EInstallUpdateProductResult.Canceled);
-                }
-                else
-                {
-                    // --- Stage 2: Setup Install ---
-                    var installInfo = _library.GetGameInstallInfo(productId);
-                    // A product with no stored install info starts from a blank record. In both
-                    // cases the target directory is then replaced by the caller's
-                    // installDirectory.
-                    installInfo = installInfo ?? new GameInstallInfo();
-
-                    installInfo.InstallDirectory = installDirectory;
-
-                    // ensure the root directory has proper ACLs for Authenticated Users
-                    if (!_downloadPlugin.TryEnsureRootLibraryPathConfigured(installLibraryDirectory))
+                    // --- Stage 1: Validate entitlement
+                    var entitlement = ValidateEntitlement(productId);
+                    if (entitlement == null)
                     {
-                        // A failed root setup is fatal only when the library root does not exist.
-                        // For example, an update into an existing root records SOURCE_UpdateGame
-                        // and RootPermUpdateRecoverableFailure and goes on, while an install into
-                        // a missing root records RootPermUpdateFailure and returns
-                        // InstallDirCreateFailed.
-                        var directoryAlreadyExists = Directory.Exists(installLibraryDirectory);
-                        _metrics.AddCounter(
-                            isUpdate
-                                ? MetricStrings.SOURCE_UpdateGame
-                                : MetricStrings.SOURCE_InstallGame,
-                            directoryAlreadyExists
-                                ? MetricStrings.METRIC_RootPermUpdateRecoverableFailure
-                                : MetricStrings.METRIC_RootPermUpdateFailure);
-                        if (!directoryAlreadyExists)
-                        {
-                            return completeInstallUpdateProduct(productId, EInstallUpdateProductResult.InstallDirCreateFailed);
-                        }
-                        // if we don't have rights but the root of the library exists then we continue...
+                        return completeInstallUpdateProduct(productId, EInstallUpdateProductResult.InvalidEntitlement);
                     }
-
-                    // A failure here only records a metric; the install goes on without the
-                    // uninstaller.
-                    if (!_uninstall.TryEnsureUninstallerExeInLibraryDir(installLibraryDirectory))
-                    {
-                        _metrics.AddCounter(
-                            isUpdate
-                                ? MetricStrings.SOURCE_UpdateGame
-                                : MetricStrings.SOURCE_InstallGame,
-                            MetricStrings.METRIC_UninstallCreateFailure);
-                        // we continue without uninstall support if this fails...
-                    }
-
-                    // Check that our directory exists and can be accessed.
-                    try
-                    {
-                        // Any exception from the existence check or the directory creation stops
-                        // the run with InstallDirCreateFailed, before any download starts.
-                        if (!Directory.Exists(installInfo.InstallDirectory))
-                        {
-                            Directory.CreateDirectory(installInfo.InstallDirectory);
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.Error(ex, $"[LCH] Failure creating install directory '{installInfo.InstallDirectory}', can't install");
-                        return completeInstallUpdateProduct(productId, EInstallUpdateProductResult.InstallDirCreateFailed);
-                    }
-
-                    // The handler's own token is passed down, so a matching cancel message stops
-                    // the download and install steps.
-                    var result = await tryInstallOrUpdateGame(productId, installInfo, cancelHandler.TokenSource.Token);
-                    // A cancel seen here wins over whatever result came back, including Success;
-                    // otherwise the result from tryInstallOrUpdateGame is passed through as it is.
-                    if (cancelHandler.IsCanceled)
+                    else if (cancelHandler.IsCanceled)
                     {
                         return completeInstallUpdateProduct(productId, EInstallUpdateProductResult.Canceled);
                     }
-                    else if (result != EInstallUpdateProductResult.Success)
-                    {
-                        return completeInstallUpdateProduct(productId, result);
-                    }
-                    // Full Success
                     else
                     {
-                        return completeInstallUpdateProduct(productId, EInstallUpdateProductResult.Success);
+                        // --- Stage 2: Setup Install ---
+                        var installInfo = _library.GetGameInstallInfo(productId);
+                        // A product with no stored install info starts from a blank record. In both
+                        // cases the target directory is then replaced by the caller's
+                        // installDirectory.
+                        installInfo = installInfo ?? new GameInstallInfo();
+
+                        installInfo.InstallDirectory = installDirectory;
+
+                        // ensure the root directory has proper ACLs for Authenticated Users
+                        if (!_downloadPlugin.TryEnsureRootLibraryPathConfigured(installLibraryDirectory))
+                        {
+                            // A failed root setup is fatal only when the library root does not exist.
+                            // For example, an update into an existing root records SOURCE_UpdateGame
+                            // and RootPermUpdateRecoverableFailure and goes on, while an install into
+                            // a missing root records RootPermUpdateFailure and returns
+                            // InstallDirCreateFailed.
+                            var directoryAlreadyExists = Directory.Exists(installLibraryDirectory);
+                            _metrics.AddCounter(
+                                isUpdate
+                                    ? MetricStrings.SOURCE_UpdateGame
+                                    : MetricStrings.SOURCE_InstallGame,
+                                directoryAlreadyExists
+                                    ? MetricStrings.METRIC_RootPermUpdateRecoverableFailure
+                                    : MetricStrings.METRIC_RootPermUpdateFailure);
+                            if (!directoryAlreadyExists)
+                            {
+                                return completeInstallUpdateProduct(productId, EInstallUpdateProductResult.InstallDirCreateFailed);
+                            }
+                            // if we don't have rights but the root of the library exists then we continue...
+                        }
+
+                        // A failure here only records a metric; the install goes on without the
+                        // uninstaller.
+                        if (!_uninstall.TryEnsureUninstallerExeInLibraryDir(installLibraryDirectory))
+                        {
+                            _metrics.AddCounter(
+                                isUpdate
+                                    ? MetricStrings.SOURCE_UpdateGame
+                                    : MetricStrings.SOURCE_InstallGame,
+                                MetricStrings.METRIC_UninstallCreateFailure);
+                            // we continue without uninstall support if this fails...
+                        }
+
+                        // Check that our directory exists and can be accessed.
+                        try
+                        {
+                            // Any exception from the existence check or the directory creation stops
+                            // the run with InstallDirCreateFailed, before any download starts.
+                            if (!Directory.Exists(installInfo.InstallDirectory))
+                            {
+                                Directory.CreateDirectory(installInfo.InstallDirectory);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Error(ex, $"[LCH] Failure creating install directory '{installInfo.InstallDirectory}', can't install");
+                            return completeInstallUpdateProduct(productId, EInstallUpdateProductResult.InstallDirCreateFailed);
+                        }
+
+                        // The handler's own token is passed down, so a matching cancel message stops
+                        // the download and install steps.
+                        var result = await tryInstallOrUpdateGame(productId, installInfo, cancelHandler.TokenSource.Token);
+                        // A cancel seen here wins over whatever result came back, including Success;
+                        // otherwise the result from tryInstallOrUpdateGame is passed through as it is.
+                        if (cancelHandler.IsCanceled)
+                        {
+                            return completeInstallUpdateProduct(productId, EInstallUpdateProductResult.Canceled);
+                        }
+                        else if (result != EInstallUpdateProductResult.Success)
+                        {
+                            return completeInstallUpdateProduct(productId, result);
+                        }
+                        // Full Success
+                        else
+                        {
+                            return completeInstallUpdateProduct(productId, EInstallUpdateProductResult.Success);
+                        }
                     }
+                }
+                catch
+                {
+                    // A step that throws frees the launcher for the next request.
+                    IsBusy = false;
+                    throw;
                 }
             }
         }
@@ -615,138 +624,146 @@ namespace Amazon.MCP.Plugin.Launcher.Models
                     return completeLaunchProduct(productId, ELaunchProductResult.Busy, false);
                 }
                 IsBusy = true;
-
-                // --- Stage 1: Validate entitlement
-                var entitlement = ValidateEntitlement(productId);
-                if (entitlement == null)
+                try
                 {
-                    return completeLaunchProduct(productId, ELaunchProductResult.GameNotEntitled);
-                }
-
-                // ignore developer entitlements
-                if (!entitlement.IsDeveloper)
-                {
-                    // A developer directory is honoured only for developer entitlements; for
-                    // others it is dropped, and the normal install and update checks apply.
-                    developerDir = null;
-                }
-
-                if (cancelHandler.IsCanceled)
-                {
-                    return completeLaunchProduct(productId, ELaunchProductResult.Canceled);
-                }
-
-                // --- Stage 2: Launch Game ---
-                var installInfo = _library.GetGameInstallInfo(productId);
-
-                // With a developer directory, the installed check and the update check are both
-                // skipped, and the launch uses that directory directly.
-                if (developerDir == null)
-                {
-                    // Make sure the game was installed
-                    if (installInfo == null || !installInfo.Installed)
+                    // --- Stage 1: Validate entitlement
+                    var entitlement = ValidateEntitlement(productId);
+                    if (entitlement == null)
                     {
-                        return completeLaunchProduct(productId, ELaunchProductResult.GameNotInstalled);
+                        return completeLaunchProduct(productId, ELaunchProductResult.GameNotEntitled);
                     }
 
-                    // Check for Updates
-                    if (checkForUpdates)
+                    // ignore developer entitlements
+                    if (!entitlement.IsDeveloper)
                     {
-                        // A version the server cannot supply gives CheckUpdateFailed. Any
-                        // difference from the installed version, compared by ordinary string
-                        // inequality, gives NeedsUpdate and stops the launch.
-                        var version = await downloadCurrentGameVersion(productId);
-                        if (version == null)
+                        // A developer directory is honoured only for developer entitlements; for
+                        // others it is dropped, and the normal install and update checks apply.
+                        developerDir = null;
+                    }
+
+                    if (cancelHandler.IsCanceled)
+                    {
+                        return completeLaunchProduct(productId, ELaunchProductResult.Canceled);
+                    }
+
+                    // --- Stage 2: Launch Game ---
+                    var installInfo = _library.GetGameInstallInfo(productId);
+
+                    // With a developer directory, the installed check and the update check are both
+                    // skipped, and the launch uses that directory directly.
+                    if (developerDir == null)
+                    {
+                        // Make sure the game was installed
+                        if (installInfo == null || !installInfo.Installed)
                         {
-                            return completeLaunchProduct(productId, ELaunchProductResult.CheckUpdateFailed);
+                            return completeLaunchProduct(productId, ELaunchProductResult.GameNotInstalled);
                         }
-                        else if (installInfo.InstallVersion != version)
+
+                        // Check for Updates
+                        if (checkForUpdates)
                         {
-                            return completeLaunchProduct(productId, ELaunchProductResult.NeedsUpdate);
+                            // A version the server cannot supply gives CheckUpdateFailed. Any
+                            // difference from the installed version, compared by ordinary string
+                            // inequality, gives NeedsUpdate and stops the launch.
+                            var version = await downloadCurrentGameVersion(productId);
+                            if (version == null)
+                            {
+                                return completeLaunchProduct(productId, ELaunchProductResult.CheckUpdateFailed);
+                            }
+                            else if (installInfo.InstallVersion != version)
+                            {
+                                return completeLaunchProduct(productId, ELaunchProductResult.NeedsUpdate);
+                            }
                         }
                     }
-                }
 
-                if (cancelHandler.IsCanceled)
-                {
-                    return completeLaunchProduct(productId, ELaunchProductResult.Canceled);
-                }
+                    if (cancelHandler.IsCanceled)
+                    {
+                        return completeLaunchProduct(productId, ELaunchProductResult.Canceled);
+                    }
 
-                // Get LaunchConfig
-                var installDirectory = developerDir ?? installInfo.InstallDirectory;
-                // The launch config file in the chosen directory must exist and have a Main entry;
-                // each missing part gives its own launch result.
-                var launchConfig = _launchConfig.GetLaunchConfig(installDirectory, "fuel.json");
-                if (launchConfig == null)
-                {
-                    return completeLaunchProduct(productId, ELaunchProductResult.GameLaunchConfigNotFound);
-                }
-                if (launchConfig.Main == null)
-                {
-                    return completeLaunchProduct(productId, ELaunchProductResult.MainExecutableNotFound);
-                }
+                    // Get LaunchConfig
+                    var installDirectory = developerDir ?? installInfo.InstallDirectory;
+                    // The launch config file in the chosen directory must exist and have a Main entry;
+                    // each missing part gives its own launch result.
+                    var launchConfig = _launchConfig.GetLaunchConfig(installDirectory, "fuel.json");
+                    if (launchConfig == null)
+                    {
+                        return completeLaunchProduct(productId, ELaunchProductResult.GameLaunchConfigNotFound);
+                    }
+                    if (launchConfig.Main == null)
+                    {
+                        return completeLaunchProduct(productId, ELaunchProductResult.MainExecutableNotFound);
+                    }
                 
-                // twitch
-                string twitchGameToken = null;
-                // The game token is fetched before the launch so it can be stored with the new
-                // process id afterwards. Without a client id the launch goes ahead with no token.
-                if (string.IsNullOrEmpty(launchConfig.Main.ClientId))
-                {
-                    Log.Warning($"[LCH] No client id for {productId}");
-                }
-                else
-                {
-                    twitchGameToken = _twitchPlugin.GetGameToken(launchConfig.Main.ClientId, launchConfig.Main.AuthScopes);
-                }
-                    
-                // Launch                
-                var result = _processLauncher.LaunchGame(_appConfig.SdkLocation, installDirectory, launchConfig, productArgs, productArgsIgnoreAppCfg);
-                // NoMonetization maps to LaunchRestrictedGeoRegion, and a null result or any other
-                // failed status maps to GameLaunchFailed. ExitCodeNonZero only records a metric
-                // and then carries on down the success path.
-                if (result == null || result.Status != LaunchResult.EStatus.Success)
-                {
-                    if (result != null && result.Status == LaunchResult.EStatus.NoMonetization)
+                    // twitch
+                    string twitchGameToken = null;
+                    // The game token is fetched before the launch so it can be stored with the new
+                    // process id afterwards. Without a client id the launch goes ahead with no token.
+                    if (string.IsNullOrEmpty(launchConfig.Main.ClientId))
                     {
-                        return completeLaunchProduct(productId, ELaunchProductResult.LaunchRestrictedGeoRegion);
-                    }
-                    if (result != null && result.Status == LaunchResult.EStatus.ExitCodeNonZero)                    
-                    {  
-                        _metrics.AddValue(MetricStrings.SOURCE_LaunchGame, MetricStrings.METRIC_LaunchExitCodeNonZero, 1, MetricStrings.PIVOT_ProductId, productId.Id);                        
+                        Log.Warning($"[LCH] No client id for {productId}");
                     }
                     else
                     {
-                        return completeLaunchProduct(productId, ELaunchProductResult.GameLaunchFailed);
+                        twitchGameToken = _twitchPlugin.GetGameToken(launchConfig.Main.ClientId, launchConfig.Main.AuthScopes);
                     }
-                }
-
-                // pid
-                int pid = 0;
-                // Only a non-null result reaches this point. The pid stays 0 when the launcher
-                // returns no process object, and that 0 is what gets stored in the credential set.
-                if (result.Process != null)
-                {
-                    pid = result.Process.Id;
-                }
-
-                // record twitch credentials
-                if (!string.IsNullOrEmpty(launchConfig.Main.ClientId) && !string.IsNullOrEmpty(twitchGameToken))
-                {
-                    // Credentials are stored under the client id, only when both the client id and
-                    // the token are non-empty. They carry the token, pid, creation time from the
-                    // injected clock, entitlement id and scopes.
-                    _twitchUserStoragePlugin.SetTwitchCredentialSet(launchConfig.Main.ClientId, new TwitchCredentialSet()
+                    
+                    // Launch                
+                    var result = _processLauncher.LaunchGame(_appConfig.SdkLocation, installDirectory, launchConfig, productArgs, productArgsIgnoreAppCfg);
+                    // NoMonetization maps to LaunchRestrictedGeoRegion, and a null result or any other
+                    // failed status maps to GameLaunchFailed. ExitCodeNonZero only records a metric
+                    // and then carries on down the success path.
+                    if (result == null || result.Status != LaunchResult.EStatus.Success)
                     {
-                        AccessToken = twitchGameToken,
-                        Pid = pid,
-                        Created = _clock.Now(),
-                        Entitlement = entitlement.EntitlementId,
-                        Scopes = launchConfig.Main.AuthScopes
-                    });
-                }
+                        if (result != null && result.Status == LaunchResult.EStatus.NoMonetization)
+                        {
+                            return completeLaunchProduct(productId, ELaunchProductResult.LaunchRestrictedGeoRegion);
+                        }
+                        if (result != null && result.Status == LaunchResult.EStatus.ExitCodeNonZero)                    
+                        {  
+                            _metrics.AddValue(MetricStrings.SOURCE_LaunchGame, MetricStrings.METRIC_LaunchExitCodeNonZero, 1, MetricStrings.PIVOT_ProductId, productId.Id);                        
+                        }
+                        else
+                        {
+                            return completeLaunchProduct(productId, ELaunchProductResult.GameLaunchFailed);
+                        }
+                    }
 
-                // Success                
-                return completeLaunchProduct(productId, ELaunchProductResult.Success);
+                    // pid
+                    int pid = 0;
+                    // Only a non-null result reaches this point. The pid stays 0 when the launcher
+                    // returns no process object, and that 0 is what gets stored in the credential set.
+                    if (result.Process != null)
+                    {
+                        pid = result.Process.Id;
+                    }
+
+                    // record twitch credentials
+                    if (!string.IsNullOrEmpty(launchConfig.Main.ClientId) && !string.IsNullOrEmpty(twitchGameToken))
+                    {
+                        // Credentials are stored under the client id, only when both the client id and
+                        // the token are non-empty. They carry the token, pid, creation time from the
+                        // injected clock, entitlement id and scopes.
+                        _twitchUserStoragePlugin.SetTwitchCredentialSet(launchConfig.Main.ClientId, new TwitchCredentialSet()
+                        {
+                            AccessToken = twitchGameToken,
+                            Pid = pid,
+                            Created = _clock.Now(),
+                            Entitlement = entitlement.EntitlementId,
+                            Scopes = launchConfig.Main.AuthScopes
+                        });
+                    }
+
+                    // Success                
+                    return completeLaunchProduct(productId, ELaunchProductResult.Success);
+                }
+                catch
+                {
+                    // A step that throws frees the launcher for the next request.
+                    IsBusy = false;
+                    throw;
+                }
             }
         }
 
