@@ -7,6 +7,12 @@ namespace Amazon.MCP.Common
     {
         private const string COMPANY = "Twitch";
 
+        /// <summary>Where a crash came from.</summary>
+        public enum CrashTypes
+        {
+            Appdomain
+        }
+
         /// <summary>Per-user data: databases, crash logs.</summary>
         public static readonly string AppDataPathFull = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), COMPANY, "Fuel");

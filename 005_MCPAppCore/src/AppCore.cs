@@ -329,16 +329,16 @@ namespace MCP.AppCore
                 privContainer.Resolve<IInstallUpdateMainWindow>();
             });
                 
-            // Starts at InstallUpdate, so any mode other than Verify keeps InstallUpdate. The
-            // migration modes never reach this point.
-            InstallUpdateController.EMode mode = InstallUpdateController.EMode.InstallUpdate;
+            // Starts at InstallGame, so any mode other than Verify (the client's Modify) opens the
+            // install flow. The migration modes never reach this point.
+            InstallUpdateController.EMode mode = InstallUpdateController.EMode.InstallGame;
             switch(launchArgs.Mode)
             {
                 case LauncherAppArgs.Modes.InstallUpdate:
-                    mode = InstallUpdateController.EMode.InstallUpdate;
+                    mode = InstallUpdateController.EMode.InstallGame;
                     break;
                 case LauncherAppArgs.Modes.Verify:
-                    mode = InstallUpdateController.EMode.Verify;
+                    mode = InstallUpdateController.EMode.UpdateGame;
                     break;
             }
 

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using Amazon.MCP.Common;
 using Amazon.MCP.Common.Contracts;
 using Amazon.MCP.Common.Logging.Events;
-using Amazon.MCP.Common.Utilities.Crypto;
 using Crash;
 using Serilog;
 using Process=System.Diagnostics.Process;
