@@ -1,63 +1,71 @@
+using System;
 using System.CodeDom.Compiler;
 using System.IO;
 using Amazon.MCP.Common.Contracts;
-using Amazon.MCP.Common.Data;
-using Amazon.MCP.Common.Implementations;
-using Amazon.MCP.Plugin.Download;
 using Amazon.MCP.Plugin.Entitlement;
-using Amazon.MCP.Plugin.Entitlement.Services;
 using Amazon.MCP.Plugin.Launcher.Models;
 using Amazon.MCP.Plugin.Library;
-using Amazon.MCP.Plugin.Persistence;
-using Amazon.MCP.Plugin.Persistence.Models;
+using Amazon.MCP.Plugin.Metrics;
 using Amazon.MCP.Plugin.PlatformServices_Windows.Models;
 using Amazon.MCP.Plugin.SecureStorage;
-using Amazon.MCP.Plugin.Uninstall;
+using Amazon.MCP.Plugin.TwitchLogin;
+using Autofac;
+using MCP.Configurations.Configuration;
 using MCP.Plugin.InstalledGames;
 using Microsoft.CSharp;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using Tests.Download;
 using Tests.Platform;
 using Tests.SignIn;
 
 namespace Tests.Launcher
 {
     /// <summary>
-    /// The library and launcher services over the real plug-ins, a signed-in user and the stand-in
-    /// server, with the stores, library and OS folders in a temporary folder.
+    /// The core plug-ins as the containers join them, with a signed-in user and the stand-in
+    /// server; the data folders, library and OS folders lie in a temporary folder.
     /// </summary>
-    public class LauncherFixture : SignInFixture
+    public class LauncherFixture : IDisposable
     {
+        public string Root { get; } = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        public StandIn.Server Server { get; }
+        public TestClock Clock { get; } = new TestClock();
         public TestOSDriver OSDriver { get; }
-        public RegistryStorage Storage { get; } = new RegistryStorage();
-        public EntitlementsDatabase Entitlements { get; }
-        public InstalledGamesPlugin InstalledGames { get; }
-        public LibraryPlugin Library { get; }
-        public LauncherServices Launcher { get; }
+        public IContainer Container { get; }
+        public IMessengerHub Hub => Container.Resolve<IMessengerHub>();
+        public TwitchLoginPlugin Login => (TwitchLoginPlugin)Container.Resolve<ITwitchLoginPlugin>();
+        public ITwitchUserStoragePlugin UserStorage => Container.Resolve<ITwitchUserStoragePlugin>();
+        public EntitlementsDatabase Entitlements => (EntitlementsDatabase)Container.Resolve<IEntitlementsDatabase>();
+        public InstalledGamesPlugin InstalledGames => (InstalledGamesPlugin)Container.Resolve<IInstalledGamesPlugin>();
+        public LibraryPlugin Library => (LibraryPlugin)Container.Resolve<ILibraryPlugin>();
+        public LauncherServices Launcher => (LauncherServices)Container.Resolve<ILauncherServices>();
 
         public LauncherFixture()
         {
-            Login.SetAuthTokens("access-1", "refresh-1");
+            Server = new StandIn.Server(Path.Combine(Root, "server")).Start();
             OSDriver = new TestOSDriver(Root);
-            var persistence = new TestablePersistence(Path.Combine(Root, "db"));
-            var metrics = new RecordedMetrics();
-            var entitlementPlugin = new EntitlementPlugin(new ReloggableAmazonSoftwareDistributionService(Login), Hub, new[] { 0 });
-            Entitlements = new EntitlementsDatabase(new BaseDatabaseInstance<GameProductInfo>(persistence),
-                new ReloggableAmazonEntitlementSerivce(Login, Hub, new[] { 0 }, metrics));
-            var launchConfig = new JsonLaunchConfigProvider();
-            var processLauncher = new WindowsProcessLauncher();
-            InstalledGames = new InstalledGamesPlugin(new BaseDatabaseInstance<GameInstallInfo>(persistence), entitlementPlugin, Entitlements, launchConfig, processLauncher);
             Registry.LocalMachine.CreateSubKey(WindowsRegisterInstallation.UninstallRegistryLocation).Close();
-            var registration = new WindowsRegisterInstallation(OSDriver);
-            var shortcuts = new ShortcutManager(new WindowsShortcutDriver(), OSDriver, launchConfig, InstalledGames);
-            var users = new UserLogDatabase(new BaseDatabaseInstance<UserLog>(persistence), new WindowsServicesDriver(), Clock);
-            var uninstall = new UninstallPlugin(Entitlements, registration, InstalledGames, new WindowsServicesDriver(), OSDriver, Hub, Storage,
-                shortcuts, new TestableAppConfig(), Storage, users, metrics);
-            Library = new LibraryPlugin(Hub, metrics, Entitlements, Storage, launchConfig, processLauncher, InstalledGames, registration);
-            Launcher = new LauncherServices(new TestableAppConfig(), Hub, metrics, entitlementPlugin, Entitlements,
-                new DownloadPlugin(Hub, Storage, metrics, OSDriver, entitlementPlugin), Library, processLauncher, Login, launchConfig, shortcuts,
-                Clock, UserStorage, new WindowsServicesDriver(), uninstall);
+            var builder = new ContainerBuilder();
+            new BaseContext(new Crash.CrashDumper(Path.Combine(Root, "dumps"), "test", false, false), new MetricsPlugin("test", DateTime.UtcNow)).Build(builder);
+            new CoreContext().Build(builder);
+            new WindowsContext().Build(builder);
+            new StorageContext().Build(builder);
+            new ClientsContext().Build(builder, "https://api.example", "client", new[] { 0 });
+            new PersistenceContext().Build(builder);
+            builder.RegisterInstance(new TestableAppConfig()).As<IAppConfigPlugin>();
+            builder.RegisterInstance(OSDriver).As<IOSDriver>();
+            builder.RegisterInstance(Clock).As<IClock>();
+            Container = builder.Build();
+            UserStorage.Remove();
+            Login.SetAuthTokens("access-1", "refresh-1");
+        }
+
+        public virtual void Dispose()
+        {
+            UserStorage.Remove();
+            Container.Dispose();
+            Server.Dispose();
+            if (Directory.Exists(Root))
+                Directory.Delete(Root, true);
         }
 
         /// <summary>
@@ -83,7 +91,7 @@ namespace Tests.Launcher
             var result = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters(new[] { "System.dll" }) { GenerateExecutable = true, OutputAssembly = exe },
                 "class Program { static void Main(string[] args) { " + body + " } }");
             if (result.Errors.HasErrors)
-                throw new System.InvalidOperationException(result.Errors[0].ToString());
+                throw new InvalidOperationException(result.Errors[0].ToString());
         }
 
         public string InstallDirectory(string name) => Path.Combine(OSDriver.GetPrimaryLibraryRoot(), name);
