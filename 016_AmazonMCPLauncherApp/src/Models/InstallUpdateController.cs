@@ -16,7 +16,6 @@ using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Windows.Shell;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 using Serilog;
 using Amazon.MCP.Common;
 using Amazon.MCP.Common.Contracts;
@@ -28,7 +27,7 @@ using Amazon.MCP.LauncherApp.UserInterface;
 using Amazon.MCP.LauncherApp.Util;
 using Amazon.MCP.Plugin.Download.Models;
 using Amazon.MCP.Plugin.Download.Models.Enums;
-using Amazon.MCP.Plugin.Launcher.Contracts;
+using Amazon.MCP.Plugin.Launcher.Messages;
 using Amazon.MCP.Plugin.Launcher.Models;
 using Amazon.MCP.Plugin.Entitlement.Models;
 using MCP.Common.Contracts.Manifest;
@@ -79,7 +78,6 @@ namespace Amazon.MCP.LauncherApp.Models
         private readonly ILauncherServices _launcher;
         private readonly IShortcutManager _shortcutManager;
         private readonly IInstalledGamesPlugin _installedGames;
-        private readonly ILaunchAppArgsLauncher _launchAppArgsLauncher;
         private readonly IMetricsPlugin _metrics;
 
         ///
@@ -98,12 +96,6 @@ namespace Amazon.MCP.LauncherApp.Models
         public Game SelectedGame { get; set; } = null!;
 
         public List<Game> GameList { get; private set; } = new();
-
-        /// <summary>
-        /// Used to track most recent file event that triggered manifest
-        /// verification.
-        /// </summary>
-        private ManifestWatchTrigger _lastManifestWatchTrigger;
 
         /// <summary>
         /// Falls back from the title to the product id text, then to the literal "N/A". It reads
@@ -132,7 +124,6 @@ namespace Amazon.MCP.LauncherApp.Models
             IShortcutManager shortcutManager,
             IInstalledGamesPlugin installedGamesPlugin,
             IEntitlementsDatabase entitlementDb,
-            ILaunchAppArgsLauncher launchAppArgsLauncher,
             IMetricsPlugin metrics)
         {
             _library = library;
@@ -146,7 +137,6 @@ namespace Amazon.MCP.LauncherApp.Models
 
             _installedGames = installedGamesPlugin;
             _entitlementDb = entitlementDb;
-            _launchAppArgsLauncher = launchAppArgsLauncher;
             _metrics = metrics;
         }
 

@@ -4,6 +4,7 @@
  */
 using System;
 using Amazon.MCP.Common.Contracts;
+using Amazon.MCP.LauncherApp.Messages;
 
 namespace Amazon.MCP.LauncherApp.Models
 {

@@ -10,7 +10,6 @@ using System.Windows.Annotations;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using Amazon.MCP.LauncherApp.Util;
 using Amazon.MCP.Common.Contracts;
 

@@ -24,8 +24,8 @@ using Castle.Core.Internal;
 using MediaColor = System.Windows.Media.Color;
 
 using Amazon.MCP.Common.Contracts;
-using Amazon.MCP.Common.NewReleaseState;
 using Amazon.MCP.LauncherApp.Util;
+using Amazon.MCP.LauncherApp.Messages;
 using Amazon.MCP.LauncherApp.Models;
 using Amazon.MCP.Plugin.UiCore.Model;
 using Amazon.MCP.Plugin.Entitlement;

@@ -10,14 +10,13 @@
  */
 using Amazon.MCP.Common.Contracts;
 using Amazon.MCP.Common.Messages;
-using Amazon.MCP.Common.Settings;
 using Amazon.MCP.Common.Utilities;
+using Amazon.MCP.LauncherApp.Messages;
 using Amazon.MCP.LauncherApp.Models;
 using Amazon.MCP.LauncherApp.Util;
 using Amazon.MCP.Plugin.Download.Messages;
 using Amazon.MCP.Plugin.Entitlement.Messages;
 using Amazon.MCP.Plugin.Launcher.Messages;
-using Amazon.MCP.Plugin.UiCore.Common.Extensions;
 using Amazon.MCP.Plugin.UiCore.Model;
 using Serilog;
 using System;

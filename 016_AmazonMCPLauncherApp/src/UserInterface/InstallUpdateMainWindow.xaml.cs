@@ -10,8 +10,11 @@
 using Amazon.MCP.Common;
 using Amazon.MCP.Common.Contracts;
 using Amazon.MCP.Common.Messages;
+using Amazon.MCP.LauncherApp.Messages;
 using Amazon.MCP.LauncherApp.Models;
+using Amazon.MCP.LauncherApp.UserInterface.Dialogs;
 using Amazon.MCP.LauncherApp.Util;
+using Amazon.MCP.Plugin.Launcher.Messages;
 using Amazon.MCP.Plugin.UiCore.Model;
 
 using Equ;

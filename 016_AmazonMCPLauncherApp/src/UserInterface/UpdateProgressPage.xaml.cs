@@ -14,6 +14,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Amazon.MCP.LauncherApp.Util;
 using Amazon.MCP.Common.Contracts;
+using Amazon.MCP.LauncherApp.Messages;
 using Amazon.MCP.LauncherApp.Models;
 using Amazon.MCP.Plugin.Download.Messages;
 using Amazon.MCP.Plugin.Entitlement.Messages;
