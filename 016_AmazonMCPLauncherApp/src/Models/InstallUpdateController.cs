@@ -543,9 +543,12 @@ namespace Amazon.MCP.LauncherApp.Models
             {
                 wrapShutdownHandlers(() =>
                 {
-                    // The return value of TryCreateShortcutsForProduct is not used, so the window
-                    // gets no reply to this request.
-                    _launcher.TryCreateShortcutsForProduct(msg.GameContext.ProductId, msg.IncludeDesktop);
+                    // The launcher tells only of shortcuts it made; when it could not, the window is
+                    // told here, so that the finished install does not wait on them.
+                    if (!_launcher.TryCreateShortcutsForProduct(msg.GameContext.ProductId, msg.IncludeDesktop))
+                    {
+                        _hub.Publish(new MsgShortcutsCreated(this, msg.GameContext.ProductId));
+                    }
                 });
             });
 

@@ -206,8 +206,13 @@ namespace Amazon.MCP.LauncherApp.UserInterface
                         // Make sure it's our game
                         if (SelectedGame != msg.GameContext) return;
 
-                        // Reference comparison: only the exact Game instance fetched in Activate
-                        // is accepted.
+                        // No manifest means the download failed after its retries.
+                        if (msg.ManifestContext == null)
+                        {
+                            OnError?.Invoke(UIStrings.INSTCFG_ManifestErrorTitle, UIStrings.INSTCFG_ManifestErrorMsg, true);
+                            return;
+                        }
+
                         _spaceReq = msg.ManifestContext.ComputeTotalSizeInBytes();
                         DownloadBtnEnabled = true;
                         TestBtnVis = Visibility.Hidden;
