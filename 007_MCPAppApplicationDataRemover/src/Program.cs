@@ -18,6 +18,7 @@ using Amazon.MCP.Plugin.PlatformServices_Windows.Models;
 using Amazon.MCP.Common.CommandLineParser;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using Amazon.MCP.Plugin.Launcher.Models;
+using Amazon.MCP.Plugin.Launcher.CLI;
 using Amazon.MCP.Common.Utilities;
 using MCP.Configurations.Configuration;
 using Amazon.MCP.Common.Messages;
@@ -50,7 +51,7 @@ namespace MCP.App.ApplicationDataRemover
 
             var fuelLogCategory = new LogCategory("FuelAppDataRemover");
             var baseContextServices = new BaseContextServices(EDiagnosticsUploadMode.UploadOk, metrics, fuelLogCategory);
-            var crashDumper = new LoggedCrashDumper(args, "ADR", metrics, printStackTrace: true);
+            var crashDumper = new LoggedCrashDumper(args, "ADR", metrics, true, false, true, "Dumps");
             var builder = new ContainerBuilder();
             // The shared contexts register into the same builder before the explicit registrations
             // below. Autofac makes the last registration for a service its default, so the lines
@@ -136,7 +137,7 @@ namespace MCP.App.ApplicationDataRemover
                 // lookups fall back to the thread's UI culture.
                 UIStrings.Culture = System.Globalization.CultureInfo.CreateSpecificCulture(args_.LanguageCode ?? System.Globalization.CultureInfo.CurrentUICulture.Name);
             }
-            catch (InvalidCliException)
+            catch (InvalidCLIException)
             {
                 // Invalid arguments end the run before any metric is recorded or any uninstall
                 // work starts, with exit code 1.

@@ -103,7 +103,7 @@ namespace MCP.App.ApplicationDataRemover
             bool guiMode = mode != AppDataRemoverArgs.Modes.GameSilent;
 
             Log.Information($"[UNI] UninstallGame({productId})");
-            if (productId == null)
+            if (productId?.Id == null)
             {
                 throw new ArgumentException("No product ID provided");
             }

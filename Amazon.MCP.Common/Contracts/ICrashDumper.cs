@@ -2,10 +2,9 @@ using System;
 
 namespace Amazon.MCP.Common.Contracts
 {
-    /// <summary>Records crashes of the process.</summary>
+    /// <summary>Writes the crash report of an exception that another component caught unhandled.</summary>
     public interface ICrashDumper
     {
-        /// <summary>Handles an exception that another part caught at its own top level, as if unhandled.</summary>
         void InvokeExternalUnhandledException(object sender, Exception exception);
     }
 }

@@ -24,8 +24,8 @@ using Castle.Core.Internal;
 using MediaColor = System.Windows.Media.Color;
 
 using Amazon.MCP.Common.Contracts;
-using Amazon.MCP.Common.NewReleaseState;
 using Amazon.MCP.LauncherApp.Util;
+using Amazon.MCP.LauncherApp.Messages;
 using Amazon.MCP.LauncherApp.Models;
 using Amazon.MCP.Plugin.UiCore.Model;
 using Amazon.MCP.Plugin.Entitlement;
@@ -206,8 +206,13 @@ namespace Amazon.MCP.LauncherApp.UserInterface
                         // Make sure it's our game
                         if (SelectedGame != msg.GameContext) return;
 
-                        // Reference comparison: only the exact Game instance fetched in Activate
-                        // is accepted.
+                        // No manifest means the download failed after its retries.
+                        if (msg.ManifestContext == null)
+                        {
+                            OnError?.Invoke(UIStrings.INSTCFG_ManifestErrorTitle, UIStrings.INSTCFG_ManifestErrorMsg, true);
+                            return;
+                        }
+
                         _spaceReq = msg.ManifestContext.ComputeTotalSizeInBytes();
                         DownloadBtnEnabled = true;
                         TestBtnVis = Visibility.Hidden;
