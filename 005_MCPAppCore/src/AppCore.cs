@@ -16,6 +16,7 @@ using Autofac.Builder;
 using Amazon.MCP.Common.Contracts;
 using MCP.Configurations.Configuration;
 using Amazon.MCP.Plugin.PlatformServices_Windows.Models;
+using Amazon.MCP.Plugin.UiCore;
 using Amazon.MCP.Plugin.UiCore.Model;
 using Amazon.MCP.LauncherApp.UserInterface;
 using Serilog;

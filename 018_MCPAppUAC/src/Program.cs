@@ -36,7 +36,7 @@ namespace MCP.App.UAC
 
             Logger.Init(new LoggerConfig(Amazon.MCP.Common.Constants.DratavoLogDirectory, "Fuel"));
             var logger = new LogCategory("FuelUAC");
-            AppCore appCore = new DangerousAppCore("UAC");
+            MCP.AppCore.AppCore appCore = new DangerousAppCore("UAC");
             // Start reuses the metrics plugin and crash dumper created at the top of Main.
             appCore.Start(crashDumper, metricsPlugin, args, logger);
             return;
