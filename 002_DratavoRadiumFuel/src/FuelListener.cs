@@ -4,8 +4,8 @@
  * FuelTokenManager and library events from FuelGameLibrary to handlers that pass them on to
  * Laguna.Fuel. Token login and refresh both hand the new pair to the login plugin resolved from
  * the Autofac container, and only a login also starts a library refresh; a service disconnect
- * clears the library. Dispose publishes a shutdown message on the hub set by AttachToHub, so
- * AttachToHub must have run first, and then detaches every handler Initialize attached.
+ * clears the library. Dispose publishes a shutdown message on the hub set by AttachToHub, when
+ * there is one, and then detaches every handler Initialize attached.
  */
 using Amazon.MCP.Common.Contracts;
 using Amazon.MCP.Common.Utilities;
@@ -140,10 +140,9 @@ namespace Dratavo.Radium.Fuel
 
       /// <summary>
       /// Passes the tokens in access-then-refresh order, the reverse of this method's parameters.
-      /// If the plugin rejects the refresh token, a renewal is requested and waited on here, but
-      /// the renewed pair does not come back to this method. If the renewal fails, the
-      /// AggregateException from Wait is logged and rethrown, and FuelTokenManager.SetTokens
-      /// unwraps it and logs it.
+      /// If the plugin rejects the refresh token, a renewal is requested. It is not waited on
+      /// here: the renewed pair arrives through the token manager only after this handler has
+      /// returned. A failed renewal is logged.
       /// </summary>
       private void SetToken(string refreshToken, string accessToken)
       {
@@ -154,15 +153,8 @@ namespace Dratavo.Radium.Fuel
           catch (RefreshTokenInvalidTwitchAuthException ex)
           {
               Logger.Error(ex, "Fuel refresh auth failed (bad token?)");
-              try
-              {
-                  FuelTokenManager.Instance.TryRefreshTokenASync().Wait();
-              }
-              catch (Exception ex2)
-              {
-                  Logger.Error(ex2, "Couldn't refresh token");
-                  throw;
-              }
+              FuelTokenManager.Instance.TryRefreshTokenASync().ContinueWith(t => Logger.Error(t.Exception, "Couldn't refresh token"),
+                  System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
           }
       }
 
@@ -235,7 +227,7 @@ namespace Dratavo.Radium.Fuel
 
       public void Dispose()
       {
-          _hub.Publish(new Amazon.MCP.Common.Messages.FuelShutdownMessage(0));
+          _hub?.Publish(new Amazon.MCP.Common.Messages.FuelShutdownMessage(0));
 
           // Mirrors the subscriptions made in Initialize. For FuelTokenManager's field-like
           // events, removing a handler that was never attached does nothing.

@@ -8,11 +8,9 @@
 using System;
 using System.ComponentModel.Composition;
 using System.Linq;
-using Amazon.MCP.Common.Constants;
 using Amazon.MCP.Common.Contracts;
 using Dratavo.Common.Base;
 using Dratavo.Common.Extensions;
-using Dratavo.Radium.Addons;
 using Dratavo.Radium.Desktop.Models.Settings.Laguna;
 using Dratavo.Radium.Fuel;
 using Dratavo.Radium.Fuel.Desktop;
@@ -90,7 +88,7 @@ namespace Dratavo.Radium.Plugins.Fuel
 
 		void FuelOnDoPostInitialization(object sender, EventArgs e)
 		{
-			Laguna.Fuel.DoPostInitialization -= FuelOnDoPostInitialization;
+			Laguna.Fuel.MigrationComplete -= FuelOnDoPostInitialization;
 			FinalizeInitialization();
 			Laguna.Fuel.RaiseFuelInitialize();
 		}

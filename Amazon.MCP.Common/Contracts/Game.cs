@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Amazon.MCP.Common.Messages;
 using Equ;
 
 namespace Amazon.MCP.Common.Contracts
@@ -52,15 +53,6 @@ namespace Amazon.MCP.Common.Contracts
 
         Full = GamesList,
         UpdateAvailabilityChanges = GamesList,
-    }
-
-    /// <summary>A game's install and running state; equal when every field is.</summary>
-    public class GameStateInfo : MemberwiseEquatable<GameStateInfo>
-    {
-        public Game GameRef { get; set; }
-        public EGameInstallState InstallState { get; set; }
-        public EGameRunningState RunningState { get; set; }
-        public bool IsDeveloperMode { get; set; }
     }
 
     /// <summary>The states of the owned games after a refresh, and whether an install state changed.</summary>

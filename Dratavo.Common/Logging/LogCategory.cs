@@ -2,7 +2,7 @@ using System;
 
 namespace Dratavo.Logging
 {
-    /// <summary>A named source of log lines.</summary>
+    /// <summary>A named source of log lines; data, when given, is written after the message.</summary>
     public class LogCategory
     {
         private readonly string _name;
@@ -12,20 +12,25 @@ namespace Dratavo.Logging
             _name = name;
         }
 
-        public void Debug(string message) => Logger.Write("DEBUG", _name, message, null);
+        public void Debug(string message, object data = null) => Write("DEBUG", message, data, null);
 
-        public void Info(string message) => Logger.Write("INFO", _name, message, null);
+        public void Info(string message, object data = null) => Write("INFO", message, data, null);
 
-        public void Warn(string message) => Logger.Write("WARN", _name, message, null);
+        public void Warn(string message, object data = null) => Write("WARN", message, data, null);
 
-        public void Warn(Exception ex, string message = null) => Logger.Write("WARN", _name, message, ex);
+        public void Warn(Exception ex, string message = null) => Write("WARN", message, null, ex);
 
-        public void Error(string message) => Logger.Write("ERROR", _name, message, null);
+        public void Error(string message, object data = null) => Write("ERROR", message, data, null);
 
-        public void Error(Exception ex, string message = null) => Logger.Write("ERROR", _name, message, ex);
+        public void Error(Exception ex, string message = null, object data = null) => Write("ERROR", message, data, ex);
 
-        public void Fatal(string message) => Logger.Write("FATAL", _name, message, null);
+        public void Fatal(string message, object data = null) => Write("FATAL", message, data, null);
 
-        public void Fatal(Exception ex, string message = null) => Logger.Write("FATAL", _name, message, ex);
+        public void Fatal(Exception ex, string message = null, object data = null) => Write("FATAL", message, data, ex);
+
+        private void Write(string level, string message, object data, Exception ex)
+        {
+            Logger.Write(level, _name, data == null ? message : $"{message} {data}", ex);
+        }
     }
 }

@@ -30,6 +30,18 @@ namespace Dratavo.Logging
                 _writer?.Flush();
         }
 
+        private static readonly LogCategory General = new LogCategory("");
+
+        public static void Info(string message, object data = null) => General.Info(message, data);
+
+        public static void Warn(string message, object data = null) => General.Warn(message, data);
+
+        public static void Warn(Exception ex, string message = null) => General.Warn(ex, message);
+
+        public static void Error(string message, object data = null) => General.Error(message, data);
+
+        public static void Error(Exception ex, string message = null, object data = null) => General.Error(ex, message, data);
+
         internal static void Write(string level, string category, string message, Exception ex)
         {
             lock (Sync)

@@ -11,11 +11,8 @@
 using Amazon.MCP.Common;
 using Amazon.MCP.Common.Contracts;
 using Amazon.MCP.Common.Messages;
-using Amazon.MCP.Server.Entitlement.Contracts.Messages;
-using Amazon.MCP.Server.Sync.Contracts.Messages;
 using Dratavo.Logging;
 using Dratavo.Radium.Desktop.Framework;
-using Dratavo.Radium.Desktop.Utility;
 using Dratavo.Radium.Fuel.Desktop.Models;
 using Dratavo.Radium.Fuel.Utilities;
 using System;
@@ -322,10 +319,11 @@ namespace Dratavo.Radium.Fuel.Desktop.Adapters
 
         public void RefreshTokenRenewed(string refreshToken, string accessToken)
         {
-            // Handlers of the renewed event are notified before the waiting task completes, and
-            // each side gets its own args object holding the same tokens.
-            RefreshTokenRenewedEvent?.Invoke(this, new RefreshTokenRenewedEventArgs(refreshToken, accessToken));
+            // The waiting task completes before handlers of the renewed event are notified, so a
+            // handler that asks for another renewal starts a new one; each side gets its own args
+            // object holding the same tokens.
             _refreshTokenTaskManualResetEvent.SetComplete(new RefreshTokenRenewedEventArgs(refreshToken, accessToken));
+            RefreshTokenRenewedEvent?.Invoke(this, new RefreshTokenRenewedEventArgs(refreshToken, accessToken));
         }
 
         /// <summary>

@@ -32,7 +32,6 @@ using Dratavo.Common;
 using Dratavo.Common.Base;
 using Dratavo.Common.Extensions;
 using Dratavo.Logging;
-using Dratavo.Radium.Desktop.Utility;
 using Dratavo.Radium.Overlay;
 using Dratavo.Radium.Overlay.Hooking;
 using MCP.Plugin.InstalledGames;
@@ -484,7 +483,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
                 // and the UI locale on its command line.
                 var appDataRemoverArgs = new AppDataRemoverArgs
                 {
-                    Mode = AppDataRemoverArgs.Modes.DeleteInstalledProduct,
+                    Mode = AppDataRemoverArgs.Modes.GameSilent,
                     ProductId = pid.Id,
                     LanguageCode = Radium.Desktop.StartupSettings.Locale
                 };
