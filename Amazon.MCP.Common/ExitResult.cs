@@ -32,7 +32,8 @@ namespace Amazon.MCP.Common
 
     /// <summary>
     /// A helper program's result: its kind and value travel together in the process exit code,
-    /// kind * 1000 + value, so that the client can read both back.
+    /// kind * 64 + value, so that the client can read both back; it fits the 8 bits an exit code
+    /// keeps on every OS.
     /// </summary>
     public class ExitResult
     {
@@ -46,7 +47,7 @@ namespace Amazon.MCP.Common
             RedistInstallResult = AppResult,
         }
 
-        private const int KIND = 1000;
+        private const int KIND = 64;
         private readonly int _value;
 
         public ExitResult(EAppResult result) : this(EResultType.AppResult, (int)result) { }

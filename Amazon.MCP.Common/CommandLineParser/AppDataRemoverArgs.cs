@@ -27,6 +27,6 @@ namespace Amazon.MCP.Common.CommandLineParser
         public string LanguageCode { get; set; }
 
         public string ArgsString =>
-            $"--mode {Mode}" + (ProductId == null ? "" : $" --productid \"{ProductId}\"") + (LanguageCode == null ? "" : $" --language {LanguageCode}");
+            $"--mode {Mode}" + (ProductId == null ? "" : $" --productid \"{ProductId}\"") + (string.IsNullOrEmpty(LanguageCode) ? "" : $" --language {LanguageCode}");
     }
 }

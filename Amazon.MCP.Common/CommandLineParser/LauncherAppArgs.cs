@@ -58,7 +58,7 @@ namespace Amazon.MCP.Common.CommandLineParser
         {
             var args = new List<string> { "--mode", Mode.ToString() };
             if (ProductId != null) args.AddRange(new[] { "--productid", Quote(ProductId) });
-            if (LanguageCode != null) args.AddRange(new[] { "--language", Quote(LanguageCode) });
+            if (!string.IsNullOrEmpty(LanguageCode)) args.AddRange(new[] { "--language", Quote(LanguageCode) });
             if (user != null) args.AddRange(new[] { "--user", Quote(user) });
             if (ProductArgsIgnoreCfg) args.Add("--ignoreappcfg");
             if (DeveloperInstallDirectory != null) args.AddRange(new[] { "--devdir", Quote(DeveloperInstallDirectory) });
