@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 
 namespace Dratavo.Radium.Desktop
 {
-    public static class Laguna
+    public static partial class Laguna
     {
         private static readonly Dictionary<Type, IDesktopAdapter> Adapters = new Dictionary<Type, IDesktopAdapter>();
 
