@@ -1,7 +1,7 @@
 /*
  * Stand-in for the TinyMessenger library (not served): a type-keyed publish/subscribe hub.
  * Publish delivers synchronously on the caller's thread, to the subscribers of the message's type
- * and of its base types, in subscription order.
+ * and of its base types, in subscription order; a subscriber's exception is dropped.
  */
 using System;
 using System.Collections.Generic;
@@ -80,7 +80,16 @@ namespace TinyMessenger
             lock (_subscriptions)
                 receivers = _subscriptions.Where(s => s.Key.MessageType.IsInstanceOfType(message)).Select(s => s.Value).ToList();
             foreach (var receive in receivers)
-                receive(message);
+            {
+                // A subscriber that fails does not keep the message from the others, nor fail the publisher.
+                try
+                {
+                    receive(message);
+                }
+                catch (Exception)
+                {
+                }
+            }
         }
     }
 }
