@@ -5,7 +5,7 @@ using System.Linq;
 namespace Dratavo.Common
 {
     /// <summary>A process, with the few things the client asks of one.</summary>
-    public class ProcessEx
+    public class ProcessEx : IDisposable
     {
         private string _mainModuleFileName;
 
@@ -53,12 +53,16 @@ namespace Dratavo.Common
 
         public static ProcessEx Start(ProcessStartInfo startInfo) => new ProcessEx(Process.Start(startInfo));
 
+        public static ProcessEx GetCurrentProcess() => new ProcessEx(Process.GetCurrentProcess());
+
         public static ProcessEx[] GetProcessesByName(string processName, string machineName)
         {
             // Process names are given without the program's extension.
             var name = processName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? processName.Substring(0, processName.Length - 4) : processName;
             return Process.GetProcessesByName(name, machineName).Select(p => new ProcessEx(p)).ToArray();
         }
+
+        public void Dispose() => Process.Dispose();
 
         public override string ToString() => $"{Id} {MainModuleFileName}";
     }

@@ -1,0 +1,17 @@
+/*
+ * Stub of the obfuscator's hidden string table that WoWBehavior reads every literal from. It
+ * decodes nothing: each call gives back the index as text, never a recovered string, so
+ * WoWBehavior builds but cannot work (PLAN.md, "Hidden strings").
+ */
+using System.Globalization;
+
+namespace StringTable
+{
+    internal static class rNb3f6TlMuQyAofWTd
+    {
+        internal static string XYYge9hEm(int index)
+        {
+            return index.ToString(CultureInfo.InvariantCulture);
+        }
+    }
+}

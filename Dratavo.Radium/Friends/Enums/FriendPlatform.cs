@@ -1,0 +1,9 @@
+namespace Dratavo.Friends.Enums
+{
+    /// <summary>Where a game identity comes from.</summary>
+    public enum FriendPlatform
+    {
+        None,
+        Standard
+    }
+}
