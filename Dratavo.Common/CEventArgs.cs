@@ -2,16 +2,25 @@ using System;
 
 namespace Dratavo.Common
 {
-    /// <summary>Event data of two values.</summary>
-    public class CEventArgs<T1, T2> : EventArgs
+    /// <summary>Event data of one value.</summary>
+    public class CEventArgs<T> : EventArgs<T>
+    {
+        public CEventArgs(T value)
+            : base(value)
+        {
+        }
+    }
+
+    /// <summary>Event data of two values; the first is also its Value.</summary>
+    public class CEventArgs<T1, T2> : CEventArgs<T1>
     {
         public CEventArgs(T1 value1, T2 value2)
+            : base(value1)
         {
-            Value1 = value1;
             Value2 = value2;
         }
 
-        public T1 Value1 { get; }
+        public T1 Value1 => Value;
         public T2 Value2 { get; }
     }
 }

@@ -53,5 +53,10 @@ namespace Dratavo.Common.Extensions
         {
             Task.Delay(delay).ContinueWith(t => callback(state));
         }
+
+        public static void Delay(int milliseconds, Action<object> callback, object state = null)
+        {
+            Delay(TimeSpan.FromMilliseconds(milliseconds), callback, state);
+        }
     }
 }

@@ -27,7 +27,6 @@ using Dratavo.Logging;
 using Dratavo.Logging.Writers;
 using Dratavo.Radium.Addons.Migration;
 using Dratavo.Radium.Core;
-using Dratavo.Radium.Data;
 using Dratavo.Radium.Desktop;
 using Dratavo.Radium.Desktop.Adapters;
 using Dratavo.Radium.Desktop.Models.Settings.Laguna;

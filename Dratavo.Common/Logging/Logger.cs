@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using Dratavo.Logging.Writers;
 
 namespace Dratavo.Logging
 {
@@ -11,6 +13,7 @@ namespace Dratavo.Logging
     {
         private static readonly object Sync = new object();
         private static StreamWriter _writer;
+        private static readonly List<ILogWriter> _writers = new List<ILogWriter>();
 
         public static void Init(LoggerConfig config)
         {
@@ -30,7 +33,16 @@ namespace Dratavo.Logging
                 _writer?.Flush();
         }
 
+        /// <summary>Also hands every line to writer, from now on.</summary>
+        public static void AddLogWriter(ILogWriter writer)
+        {
+            lock (Sync)
+                _writers.Add(writer);
+        }
+
         private static readonly LogCategory General = new LogCategory("");
+
+        public static void Debug(string message, object data = null) => General.Debug(message, data);
 
         public static void Info(string message, object data = null) => General.Info(message, data);
 
@@ -42,10 +54,14 @@ namespace Dratavo.Logging
 
         public static void Error(Exception ex, string message = null, object data = null) => General.Error(ex, message, data);
 
+        public static void Fatal(Exception ex, string message = null, object data = null) => General.Fatal(ex, message, data);
+
         internal static void Write(string level, string category, string message, Exception ex)
         {
             lock (Sync)
             {
+                foreach (var writer in _writers)
+                    writer.Write(level, category, message, ex);
                 if (_writer == null)
                     return;
                 _writer.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {category}: {message}");

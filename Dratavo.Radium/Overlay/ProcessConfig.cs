@@ -14,5 +14,11 @@ namespace Dratavo.Radium.Overlay
             lock (Runtimes)
                 Runtimes[exeName] = allowOverlay;
         }
+
+        public static bool IsRuntime(string exeName)
+        {
+            lock (Runtimes)
+                return Runtimes.ContainsKey(exeName);
+        }
     }
 }

@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Dratavo.Common;
@@ -45,6 +46,13 @@ namespace Dratavo.Radium.Overlay
         {
             lock (_lock)
                 _watchers.Remove(watcher);
+        }
+
+        /// <summary>Whether a program the client knows as a game (ProcessConfig) is running.</summary>
+        public bool IsAnyGameRunning()
+        {
+            lock (_lock)
+                return _running.Values.Any(p => ProcessConfig.IsRuntime(Path.GetFileName(p.MainModuleFileName)));
         }
 
         private void Scan()

@@ -16,7 +16,6 @@ using System.Windows.Media;
 using Dratavo.Radium.Chat;
 using Dratavo.Radium.Chat.Parsing;
 using Dratavo.Radium.Chat.Processors;
-using Dratavo.Radium.Extensions;
 using Dratavo.Radium.Utilities;
 using Dratavo.Logging;
 

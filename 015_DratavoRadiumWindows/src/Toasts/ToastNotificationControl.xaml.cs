@@ -14,14 +14,11 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.ComponentModel;
 using Dratavo.Common.Base;
-using Dratavo.Common.Collections;
 using Dratavo.Radium.Html;
-using Dratavo.Radium.Windows.Toasts.Effects;
 using Dratavo.Common;
 using Dratavo.Radium.Windows.Controls.NotifyIcon;
 using Dratavo.Radium.Desktop;
 using Dratavo.Radium.Desktop.Models.Toasts;
-using Dratavo.Wpf.Html;
 using Dratavo.Logging;
 using System.Windows.Media.Animation;
 

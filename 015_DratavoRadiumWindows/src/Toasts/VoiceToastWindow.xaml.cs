@@ -20,6 +20,7 @@ using Dratavo.Logging;
 using Dratavo.Radium.Collections;
 using Dratavo.Radium.Core;
 using Dratavo.Radium.Desktop;
+using Dratavo.Radium.Overlay;
 using Dratavo.Radium.Overlay.Hooking;
 using Dratavo.Radium.Settings;
 using Dratavo.Radium.Voice;

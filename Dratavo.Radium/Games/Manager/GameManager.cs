@@ -1,0 +1,1 @@
+namespace Dratavo.Radium.Games.Manager { public class GameManager : Dratavo.Common.Base.BaseSingleton<GameManager> { public void Initialize() { } } } // Placeholder until part 003's game manager lands here.

@@ -1,0 +1,23 @@
+using System;
+using System.Diagnostics;
+using Dratavo.Logging;
+
+namespace Dratavo.Radium.Utilities
+{
+    public static class LinkUtility
+    {
+        private static readonly LogCategory Logger = new LogCategory("LinkUtility");
+
+        /// <summary>Opens a web address in the user's browser; anything but http and https is refused.</summary>
+        public static void LaunchWebsite(string url)
+        {
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+            {
+                Logger.Warn("Not a web address; not opened.", new { url });
+                return;
+            }
+
+            Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Windows.Controls;
+
+namespace Dratavo.Wpf.Controls
+{
+    /// <summary>The client's button.</summary>
+    public class ButtonEx : Button
+    {
+    }
+}
