@@ -161,6 +161,7 @@ namespace Dratavo.Radium.Windows.Helpers
             // Name is "Favorite" and Text is "Add to Favorites", both different from the field
             // name ToggleFavorite, so anything matching commands by Name must look for "Favorite".
             ToggleFavorite = new RoutedUICommand("Add to Favorites", "Favorite", typeof(FriendCommands));
+            Unfavorite = new RoutedUICommand("Remove from Favorites", "Unfavorite", typeof(FriendCommands));
             SendVoiceInvite = new RoutedUICommand("SendVoiceInvite", "SendVoiceInvite", typeof(FriendCommands));
             Chat = new RoutedUICommand("Chat", "Chat", typeof(FriendCommands));
 

@@ -40,6 +40,7 @@ namespace Dratavo.Radium.Windows.Toasts
         public ToastNotificationControl()
         {
             InitializeComponent();
+            NotificationsList.ItemsSource = Laguna.Toasts.CurrentToasts;
             Loaded += AddonUpdateBalloon_Loaded;
         }
 

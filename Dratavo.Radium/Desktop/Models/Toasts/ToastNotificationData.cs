@@ -12,7 +12,7 @@ namespace Dratavo.Radium.Desktop.Models.Toasts
         Tertiary
     }
 
-    /// <summary>A toast the front end asks the client to show; empty button texts leave the button out.</summary>
+    /// <summary>A toast the front end asks the client to show: its text and the labels of its three buttons.</summary>
     public class ToastNotificationData
     {
         public string Id { get; set; }
