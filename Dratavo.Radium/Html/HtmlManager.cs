@@ -31,17 +31,12 @@ namespace Dratavo.Radium.Html
         public ElectronException(int exitCode)
             : base($"The front end exited unexpectedly with code {exitCode}.")
         {
-            ExitCode = exitCode;
         }
 
         public ElectronException(string dumpFile)
             : base($"The front end crashed and left the dump {Path.GetFileName(dumpFile)}.")
         {
-            DumpFile = dumpFile;
         }
-
-        public int ExitCode { get; }
-        public string DumpFile { get; }
     }
 
     public class HtmlManager : BaseSingleton<HtmlManager>
