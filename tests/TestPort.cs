@@ -26,6 +26,9 @@ namespace Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             Environment.SetEnvironmentVariable("STANDIN_SERVER_URL", $"http://127.0.0.1:{port}/");
+            // The plug-ins wait on tasks from pool threads; on a machine of two cores the pool
+            // would start the threads they wait for only slowly.
+            System.Threading.ThreadPool.SetMinThreads(32, 32);
         }
     }
 }

@@ -3,9 +3,12 @@ using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Amazon.MCP.Common.Contracts;
+using Amazon.MCP.Common.Utilities;
 using Amazon.MCP.Plugin.AppConfig;
+using Amazon.MCP.Plugin.Download.Models;
 using Amazon.MCP.Plugin.PlatformServices_Windows.Models;
 using Autofac;
 using Dratavo.Radium.Desktop;
@@ -137,6 +140,10 @@ namespace Tests.Client
         public void Dispose()
         {
             PluginManager.Instance.Dispose();
+            // The core's shutdown stops the download plug-in's process-wide hash verifier, which
+            // ends with the client's process: the tests that follow get a new one.
+            typeof(Singleton<FileHashVerifier>).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, new Lazy<FileHashVerifier>(() => new FileHashVerifier()));
             Core.Resolve<ITwitchUserStoragePlugin>().Remove();
             Server.Dispose();
             new AppConfigPlugin().WipeData();
