@@ -82,6 +82,8 @@ namespace Tests.Companion
             File.WriteAllText(log, "12:00:01 Client started\n12:00:05 Account BattleTag: Player#1234 \n");
             var diablo = Behavior(414);
             Assert.Equal("preferred.png", diablo.GetAvatarUrl("preferred.png"));
+            int changes = 0;
+            diablo.Changed += (s, e) => Interlocked.Increment(ref changes);
 
             var game = StartGame(install, "Diablo III.exe");
             try
@@ -93,16 +95,18 @@ namespace Tests.Companion
                 var client = new DiabloClient("EU");
                 Assert.Equal(client.GetCharacterPage("Player#1234"), diablo.GetCharacterPage("Player#1234", "US"));
 
-                int changes = 0;
-                diablo.Changed += (s, e) => Interlocked.Increment(ref changes);
                 File.AppendAllText(log, "12:01:00 Starting another login for [{0}] <pending>\n" +
                                         "12:01:01 Starting another login for Ladder#5678 <ok>\n12:01:02 Account BattleTag: Player#1234\n");
                 Wait(() => diablo.GetAvatarUrl("preferred.png") != "preferred.png", "avatar once the ladder tag is known");
                 Assert.Equal(client.GetAvatar("Player#1234", "Ladder#5678"), diablo.GetAvatarUrl("preferred.png"));
-                Assert.Equal(1, changes);
 
                 File.AppendAllText(log, "12:30:00 Account BattleTag: Second#42\n");
                 Wait(() => diablo.InGameName == "Second#42", "a later battle tag");
+                // One change each for the name, the ladder tag and the later name, raised once a
+                // batch of lines is read: the unformatted and the repeated tags change nothing.
+                Wait(() => changes == 3, "a change for each new tag");
+                Thread.Sleep(500);
+                Assert.Equal(3, changes);
             }
             finally
             {
