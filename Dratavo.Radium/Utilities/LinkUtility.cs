@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using Dratavo.Logging;
+using Dratavo.Radium.Networking;
 
 namespace Dratavo.Radium.Utilities
 {
@@ -11,13 +12,13 @@ namespace Dratavo.Radium.Utilities
         /// <summary>Opens a web address in the user's browser; anything but http and https is refused.</summary>
         public static void LaunchWebsite(string url)
         {
-            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+            if (!HttpHelper.IsValidUrl(url))
             {
                 Logger.Warn("Not a web address; not opened.", new { url });
                 return;
             }
 
-            Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(new Uri(url).AbsoluteUri) { UseShellExecute = true });
         }
     }
 }

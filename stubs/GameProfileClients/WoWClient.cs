@@ -34,9 +34,6 @@ namespace Dratavo.Radium.GameAPI
 
         public string GetGuildName(JObject profile) => null;
 
-        public string GetCharacterPage(string name, string region)
-        {
-            return ServiceEndpoint.Url($"wow/{Uri.EscapeDataString(_realmListDomain)}/character/{Uri.EscapeDataString(region)}/{Uri.EscapeDataString(name)}").AbsoluteUri;
-        }
+        public string GetCharacterPage(string name, string region) => GetCharacterUri(region, name);
     }
 }
