@@ -4,8 +4,8 @@
  * FuelTokenManager and library events from FuelGameLibrary to handlers that pass them on to
  * Laguna.Fuel. Token login and refresh both hand the new pair to the login plugin resolved from
  * the Autofac container, and only a login also starts a library refresh; a service disconnect
- * clears the library. Dispose publishes a shutdown message on the hub set by AttachToHub, when
- * there is one, and then detaches every handler Initialize attached.
+ * clears the library. Dispose publishes a shutdown message on the hub set by AttachToHub, so
+ * AttachToHub must have run first, and then detaches every handler Initialize attached.
  */
 using Amazon.MCP.Common.Contracts;
 using Amazon.MCP.Common.Utilities;
@@ -227,7 +227,7 @@ namespace Dratavo.Radium.Fuel
 
       public void Dispose()
       {
-          _hub?.Publish(new Amazon.MCP.Common.Messages.FuelShutdownMessage(0));
+          _hub.Publish(new Amazon.MCP.Common.Messages.FuelShutdownMessage(0));
 
           // Mirrors the subscriptions made in Initialize. For FuelTokenManager's field-like
           // events, removing a handler that was never attached does nothing.

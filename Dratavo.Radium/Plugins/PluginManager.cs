@@ -43,11 +43,13 @@ namespace Dratavo.Radium.Plugins
 
         public event EventHandler<PluginsChangedEventArgs> PluginsChanged;
 
+        /// <summary>Made the plug-ins; disposing it disposes them.</summary>
+        private CompositionContainer _container;
+
         public void LoadPlugins(string folder)
         {
-            using (var catalog = new DirectoryCatalog(folder, "Dratavo.Radium.Plugins.*.dll"))
-            using (var container = new CompositionContainer(catalog))
-                container.ComposeParts(this);
+            _container = new CompositionContainer(new DirectoryCatalog(folder, "Dratavo.Radium.Plugins.*.dll"));
+            _container.ComposeParts(this);
             Log.Info($"Plugins found: {string.Join(", ", Plugins.Select(p => p.GetType().Name))}");
             PluginsChanged?.Invoke(this, new PluginsChangedEventArgs(Plugins));
         }
@@ -70,8 +72,7 @@ namespace Dratavo.Radium.Plugins
 
         public void Dispose()
         {
-            foreach (var plugin in Plugins.OfType<IDisposable>())
-                plugin.Dispose();
+            _container?.Dispose();
         }
     }
 }

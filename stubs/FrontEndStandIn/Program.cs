@@ -8,6 +8,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Amazon.MCP.Common;
 using Dratavo.Logging;
 using Dratavo.Radium.Desktop;
@@ -25,7 +26,7 @@ namespace FrontEndStandIn
     {
         private const string Help =
             "Commands: login | logout | games | refresh | invoke <id> | answer <ProductNotInstalled|ProductNeedsUpdate> <id> <yes|no> | " +
-            "launch <id> | uninstall <id> | shortcuts <id> [desktop] | downgrade <id> | quit";
+            "migrate | launch <id> | uninstall <id> | shortcuts <id> [desktop] | downgrade <id> | quit";
 
         public static void Main(string[] args)
         {
@@ -42,7 +43,15 @@ namespace FrontEndStandIn
             fuel.RequestRenewRefreshToken += (s, e) =>
             {
                 Print("RequestRenewRefreshToken", e);
-                fuel.RefreshTokenRenewed(refreshToken, accessToken);
+                // The front end answers from its own loop, after this handler has returned; with
+                // no refresh token to give, it signs out.
+                Task.Run(() =>
+                {
+                    if (string.IsNullOrEmpty(refreshToken))
+                        ServiceProxy.Instance.Disconnect(false, "signed out");
+                    else
+                        fuel.RefreshTokenRenewed(refreshToken, accessToken);
+                });
             };
             fuel.FuelInitialize += (s, e) => Print("FuelInitialize", e);
             fuel.FuelGameInfosChanged += (s, e) => Print("FuelGameInfosChanged", e);
@@ -96,6 +105,9 @@ namespace FrontEndStandIn
                     break;
                 case "answer":
                     fuel.FuelLibraryQueryResponded((FuelLibraryQueryType)Enum.Parse(typeof(FuelLibraryQueryType), words[1]), words[2], words[3] == "yes");
+                    break;
+                case "migrate":
+                    fuel.Migrate();
                     break;
                 case "launch":
                     CommandProcessor.ProcessCommand($"{URICommands.Scheme}://{URICommands.Launch}/{words[1]}");

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Amazon.MCP.Common;
 using Amazon.MCP.Common.Contracts;
 using Amazon.MCP.Common.Implementations;
@@ -190,7 +192,7 @@ namespace Tests.Client
         }
 
         [Fact]
-        public void ShutdownTellsTheCoreAndNeedsNoCore()
+        public void ShutdownTellsTheCore()
         {
             var hub = new MessengerHub();
             var shutdowns = 0;
@@ -199,7 +201,22 @@ namespace Tests.Client
             listener.AttachToHub(hub);
             listener.Dispose();
             Assert.Equal(1, shutdowns);
-            new FuelListener().Dispose();
+        }
+
+        [Fact]
+        public void ARefreshThatEndsBeforeItsCallerAwaitsItGivesItsResult()
+        {
+            // Continuations run at once here, so the refresh's clean-up runs before the await.
+            var refresh = Task.Factory.StartNew(() => FuelGameLibrary.Instance.DoLibaryRefreshAsync(null, ELibraryRefreshType.Quick),
+                CancellationToken.None, TaskCreationOptions.None, new InlineScheduler()).Unwrap();
+            Assert.True(refresh.Result);
+        }
+
+        private class InlineScheduler : TaskScheduler
+        {
+            protected override void QueueTask(Task task) => TryExecuteTask(task);
+            protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) => TryExecuteTask(task);
+            protected override IEnumerable<Task> GetScheduledTasks() => Enumerable.Empty<Task>();
         }
     }
 }

@@ -330,13 +330,14 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
             }
 
             // New requests will result in a new call to fuel
+            Task<bool> startedRefresh;
             lock (_libraryRefreshTaskLock)
             {
                 Logger.Info($"Fuel - Starting library refresh ({refreshType})");
                 // The second argument skips the login-token check for Quick refreshes, so only the
                 // other refresh types can fail early on tokens. LibraryRefreshStarted is raised
                 // inside the callback, after that check passes.
-                _libraryRefreshTask = FuelCallAsync(async () =>
+                startedRefresh = _libraryRefreshTask = FuelCallAsync(async () =>
                 {
                     // This assumes the refresh will go forward, let the UI know
                     LibraryRefreshStarted?.Invoke(this, refreshType);
@@ -366,7 +367,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
             }
             // Exceptions are handled inside FuelCallAsync, so a failed refresh usually ends as
             // false rather than as a throw.
-            return await _libraryRefreshTask;
+            return await startedRefresh;
         }
 
         /// <summary>
