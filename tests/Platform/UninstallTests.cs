@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using Amazon.MCP.Common;
 using Amazon.MCP.Common.Messages;
@@ -67,10 +68,22 @@ namespace Tests.Platform
         public void RemoverIsPlacedWhereTheUninstallEntryPointsAndDataIsWiped()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(OSDriver.AppRemoverLocation));
-            File.WriteAllText(OSDriver.AppRemoverLocation, "remover");
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(UninstallTests).Assembly.Location), "TwitchGameRemover.exe"), OSDriver.AppRemoverLocation);
             var info = Install("a", "1.0");
             Assert.True(_uninstall.TryEnsureUninstallerExeInLibraryDir(OSDriver.GetPrimaryLibraryRoot()));
             Assert.True(File.Exists(Constants.GetUninstallerExePathFromGamePath(info.InstallDirectory)));
+
+            // The copy runs alone by the entry's command, from another folder, up to its dialog.
+            Registration.RegisterUninstaller(info.ProductId, Entitlements.Get(info.ProductId), info, 1, "game");
+            var command = (string)Registry.LocalMachine.OpenSubKey(WindowsRegisterInstallation.UninstallRegistryLocation + "\\a").GetValue("UninstallString");
+            // With a registry of its own, so that what it removes there stays out of this process's.
+            var start = new ProcessStartInfo("mono", command) { UseShellExecute = false, WorkingDirectory = Root };
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
+            using (var remover = Process.Start(start))
+            {
+                Assert.False(remover.WaitForExit(10000));
+                remover.Kill();
+            }
 
             _storage.Put("MCP.Plugin.Library", "key", "value");
             _uninstall.DeleteDBDataFromDisk();
