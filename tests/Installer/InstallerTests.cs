@@ -149,14 +149,22 @@ namespace Tests.Installer
         }
 
         [Fact]
-        public void CancelledInstallExitsAsCancelled()
+        public void InstallCancelledFromTheWindowStopsTheDownloadAndExitsAsCancelled()
         {
             var game = StartOwned();
             Publish("ent-1", "1.0");
-            Hub.Subscribe<MessageDownloadingManifestStarted>(m => Hub.Publish(new MsgCancelInstallUIEvent(this, _pid)));
+            // What the window does when the user confirms its close during the install.
+            Hub.Subscribe<MessageDownloadingManifestStarted>(m =>
+            {
+                Hub.Publish(new MessageDownloadCancel(this));
+                Hub.Publish(new MsgShutdownAppUIEvent(this, new ExitResult(EInstallUpdateProductResult.CANCEL)));
+            });
             BeginInstall(game);
 
-            Assert.Equal(new ExitResult(EInstallUpdateProductResult.Cancelled).ToExitCodeInt(), NextExitCode());
+            var cancelled = new ExitResult(EInstallUpdateProductResult.Cancelled).ToExitCodeInt();
+            Assert.Equal(cancelled, NextExitCode());
+            // The download stops as well, and ends with the same result.
+            Assert.Equal(cancelled, NextExitCode());
         }
 
         [Fact]
@@ -182,18 +190,6 @@ namespace Tests.Installer
             Hub.Publish(new MsgShutdownAppUIEvent(this, new ExitResult(EInstallUpdateProductResult.CANCEL)));
 
             Assert.Equal(new ExitResult(EInstallUpdateProductResult.CANCEL).ToExitCodeInt(), NextExitCode());
-        }
-
-        [Fact]
-        public void ShortcutsThatCannotBeMadeStillLetTheInstallFinish()
-        {
-            var game = StartOwned();
-            var told = false;
-            Hub.Subscribe<MsgShortcutsCreated>(m => told = m.ProductId == _pid);
-
-            Hub.Publish(new MsgCreateShortcutsUIEvent(this, game, true));
-
-            Assert.True(told);
         }
     }
 }

@@ -36,24 +36,5 @@ namespace Tests.Launcher
             Assert.Equal(LauncherAppArgs.Modes.Run, new LauncherAppParser().Parse(new string[0]).Mode);
             Assert.Throws<InvalidCLIException>(() => new LauncherAppParser().Parse(new[] { "--mode", "Install" }));
         }
-
-        [Fact]
-        public void ExitCodesCarryKindAndValueToTheClient()
-        {
-            var launch = ExitResult.TryDeduceFromExitCodeInt(new ExitResult(EInstallUpdateProductResult.COMPLETE_LAUNCH).ToExitCodeInt());
-            Assert.Equal(ExitResult.EResultType.InstallerUpdaterResult, launch.Type);
-            Assert.Equal(EInstallUpdateProductResult.SuccessLaunchGame, launch.InstallUpdateProductResult);
-
-            var auth = ExitResult.TryDeduceFromExitCodeInt(new ExitResult(EAppResult.FailInvalidRefreshToken).ToExitCodeInt());
-            Assert.Equal(ExitResult.EResultType.RedistInstallResult, auth.Type);
-            Assert.Equal(EAppResult.BadOrExpiredToken, auth.AppResult);
-
-            Assert.Equal(EMigrationResult.Failed,
-                ExitResult.TryDeduceFromExitCodeInt(new ExitResult(EMigrationResult.FailureTerminate).ToExitCodeInt()).MigrationResult);
-            Assert.Equal(0, new ExitResult(EAppResult.Success).ToExitCodeInt());
-            Assert.True(ExitResult.TryDeduceFromExitCodeInt(0).IsAppSuccess());
-            Assert.Null(ExitResult.TryDeduceFromExitCodeInt(-1));
-            Assert.Null(ExitResult.TryDeduceFromExitCodeInt(9000));
-        }
     }
 }

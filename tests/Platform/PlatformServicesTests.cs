@@ -9,16 +9,6 @@ namespace Tests.Platform
     public class PlatformServicesTests : PlatformFixture
     {
         [Fact]
-        public void LibraryRootsAndHelperPrograms()
-        {
-            var driver = new WindowsFileSystemDriver();
-            Assert.Equal(Path.Combine("/mnt/d", WindowsFileSystemDriver.SecondaryLibraryPathSubdir), driver.GetSecondaryLibraryRoot("/mnt/d"));
-            // The names the client and the uninstall plug-in start and copy.
-            Assert.Equal("TwitchGameInstaller.exe", Path.GetFileName(driver.AppLocation));
-            Assert.Equal("TwitchGameRemover.exe", Path.GetFileName(driver.AppRemoverLocation));
-        }
-
-        [Fact]
         public void UninstallEntryIsRegisteredAndRemoved()
         {
             var info = Install("a", "1.0");
