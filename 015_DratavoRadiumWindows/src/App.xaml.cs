@@ -142,7 +142,7 @@ namespace Dratavo.Radium.Windows
 			{
 				ServicePointManager.Expect100Continue = false;
 				ServicePointManager.DefaultConnectionLimit = 64;
-				ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+				ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 				ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) =>
 				{
 					if (sslPolicyErrors == SslPolicyErrors.None)
@@ -679,6 +679,7 @@ namespace Dratavo.Radium.Windows
 				Logger.Error(ex, "Unable to initialize timer!");
 				System.Windows.MessageBox.Show("An unrecoverable error has occurred while starting the " + RadiumApp.ApplicationTitle + " timer engine. If you continue to receieve this message, please re-install " + RadiumApp.ApplicationTitle + " to repair any files that may be corrupt.", RadiumApp.ApplicationTitle, MessageBoxButton.OK);
 				DoShutdown(app);
+				return;
 			}
 
 			try

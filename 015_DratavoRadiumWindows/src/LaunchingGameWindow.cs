@@ -126,7 +126,8 @@ namespace Dratavo.Radium.Windows
 			else if (!show && _isOpen)
 			{
 				// Example: a hide 500 ms after showing gives num 500, so Hide runs after a further
-				// 1500 ms. At 2000 ms or more it hides at once.
+				// 1500 ms, unless the window was shown again meanwhile. At 2000 ms or more it hides
+				// at once.
 				double num = (DateTime.UtcNow - _showTime).TotalMilliseconds;
 				if (num >= 2000.0)
 				{
@@ -138,7 +139,10 @@ namespace Dratavo.Radium.Windows
 					{
 						AppHelper.BeginInvoke(delegate
 						{
-							Hide();
+							if (!_isOpen)
+							{
+								Hide();
+							}
 						});
 					}, null);
 				}

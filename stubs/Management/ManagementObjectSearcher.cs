@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private static readonly Regex PARENT_QUERY =
             new Regex(@"^SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = (\d+)$", RegexOptions.IgnoreCase);
@@ -32,9 +32,11 @@ namespace System.Management
             var fields = text.Substring(text.LastIndexOf(')') + 2).Split(' ');
             return new ManagementObjectCollection(new ManagementBaseObject(UInt32.Parse(fields[1])));
         }
+
+        public void Dispose() { }
     }
 
-    public class ManagementObjectCollection
+    public class ManagementObjectCollection : IDisposable
     {
         private readonly ManagementBaseObject _row;
 
@@ -42,7 +44,9 @@ namespace System.Management
 
         public ManagementObjectEnumerator GetEnumerator() => new ManagementObjectEnumerator(_row);
 
-        public class ManagementObjectEnumerator
+        public void Dispose() { }
+
+        public class ManagementObjectEnumerator : IDisposable
         {
             private ManagementBaseObject _row;
 
@@ -56,6 +60,8 @@ namespace System.Management
                 _row = null;
                 return Current != null;
             }
+
+            public void Dispose() { }
         }
     }
 

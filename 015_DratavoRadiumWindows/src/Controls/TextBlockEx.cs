@@ -192,7 +192,7 @@ namespace Dratavo.Radium.Windows.Controls
         #endregion
 
         /// <summary>
-        /// Shared change handler for the selection properties and SelectionOpacity. It recomputes
+        /// Shared change handler for the selection properties. It recomputes
         /// Selection from scratch and logs any exception instead of throwing.
         /// </summary>
         private static void SelectionChangedCallback(object sender, DependencyPropertyChangedEventArgs e)
@@ -225,7 +225,7 @@ namespace Dratavo.Radium.Windows.Controls
 
             // Start moves backward and end moves forward, so a drag from the middle of one word to
             // the middle of another covers both words in full.
-            if (IsSelectingWords && start != end)
+            if (IsSelectingWords && start.CompareTo(end) != 0)
             {
                 start = start.GetNextWordBoundary(LogicalDirection.Backward);
                 end = end.GetNextWordBoundary(LogicalDirection.Forward);
@@ -320,10 +320,15 @@ namespace Dratavo.Radium.Windows.Controls
         );
 
         /// <summary>
-        /// Filled only by SelectionBrushChangedCallback. This is the brush actually painted, and it
-        /// carries SelectionOpacity.
+        /// Filled only by SelectionBrushChangedCallback, which the constructor runs once for the
+        /// default brush. This is the brush actually painted, and it carries SelectionOpacity.
         /// </summary>
         private Brush _selectionBrush;
+
+        public TextBlockEx()
+        {
+            SelectionBrushChangedCallback(this, new DependencyPropertyChangedEventArgs());
+        }
 
         /// <summary>
         /// Frozen so the single instance stored as the property default can be shared by every
@@ -344,12 +349,13 @@ namespace Dratavo.Radium.Windows.Controls
         }
 
         /// <summary>
-        /// The default is 0.4, which becomes the Opacity of the cloned selection brush.
+        /// The default is 0.4, which becomes the Opacity of the cloned selection brush. A change
+        /// rebuilds that brush.
         /// </summary>
         public static readonly DependencyProperty SelectionOpacityProperty = DependencyProperty.Register(
             "SelectionOpacity",
             typeof(double),
-            typeof(TextBlockEx), new FrameworkPropertyMetadata(0.4,SelectionChangedCallback)
+            typeof(TextBlockEx), new FrameworkPropertyMetadata(0.4,SelectionBrushChangedCallback)
         );
         #endregion
 

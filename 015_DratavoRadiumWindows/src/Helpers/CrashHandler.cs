@@ -242,9 +242,10 @@ namespace Dratavo.Radium.Windows.Helpers
             fatalException = fatalException ?? new Exception("Unknown unhandled Exception was occurred!");
 
             // An ignored exception returns before any report, window, shutdown or exit, so the
-            // process keeps running.
+            // process keeps running, and the next crash is handled again.
             if (IgnoredExceptionManager.ProcessIgnoredExceptions(fatalException))
             {
+                _isHandlingCrash = false;
                 return;
             }
 
@@ -260,9 +261,10 @@ namespace Dratavo.Radium.Windows.Helpers
                 Logger.Error(exception, "Failed to submit crash report!");
             }
 
-            var crashWindow = new CrashReportingWindow();
+            CrashReportingWindow crashWindow = null;
             try
             {
+                crashWindow = new CrashReportingWindow();
                 // The handlers copy the text on every change so the typed values are available
                 // after the window is gone.
                 crashWindow.EmailTextbox.TextChanged += EmailTextbox_TextChanged;
@@ -278,9 +280,9 @@ namespace Dratavo.Radium.Windows.Helpers
             }
             finally
             {
-                // Everything in finally runs even if the window throws, so shutdown and exit are
-                // never skipped.
-                crashWindow.HideSafely();
+                // Everything in finally runs even if the window throws or cannot be made on this
+                // thread, so shutdown and exit are never skipped.
+                crashWindow?.HideSafely();
 
                 // Cleanup the UI before we shut down because there are cases, likely related to Electron, that intentionally or unintentionally
                 // close the UI and we need to close it cleanly otherwise we can orphan or crash whatever UI is left behind waiting after

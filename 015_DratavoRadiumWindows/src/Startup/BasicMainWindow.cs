@@ -516,7 +516,14 @@ namespace Dratavo.Radium.Windows.Startup
                     {
                         return;
                     }
-                    _icon.Icon = new System.Drawing.Icon(fileResource.Stream);
+                    // The icon copies the image, so the stream is closed and the replaced icon
+                    // freed.
+                    using (var stream = fileResource.Stream)
+                    {
+                        var previous = _icon.Icon;
+                        _icon.Icon = new System.Drawing.Icon(stream);
+                        previous?.Dispose();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -542,8 +549,8 @@ namespace Dratavo.Radium.Windows.Startup
                     }
                     _isDisposed = true;
 
-                    // Every subscription the constructor made on menu items and the icon is
-                    // removed before the references are cleared.
+                    // Every subscription the constructor made on menu items, the icon and the voice
+                    // manager is removed before the references are cleared.
                     _openMenuItem.Click -= OpenMenuItem_Click;
                     _exitMenuItem.Click -= ExitMenuItem_Click;
                     _endCallItem.Click -= EndCallItem_Click;
@@ -555,6 +562,12 @@ namespace Dratavo.Radium.Windows.Startup
                     _icon.TrayMouseClick -= Icon_TrayMouseClick;
                     _icon.TrayMouseDoubleClick -= Icon_TrayMouseDoubleClick;
                     _icon.BalloonClosed -= Icon_BalloonClosed;
+
+                    VoiceManager.Instance.OnMuteSpeaker -= VoiceManager_OnMuteSpeaker;
+                    VoiceManager.Instance.OnMuteUser -= VoiceManager_OnMuteUser;
+                    VoiceManager.Instance.IsTransmittingChanged -= VoiceManager_IsTransmittingChanged;
+                    VoiceManager.Instance.Connected -= VoiceManager_Connected;
+                    VoiceManager.Instance.Disconnected -= VoiceManager_Disconnected;
 
                     _openMenuItem = null;
                     _exitMenuItem = null;

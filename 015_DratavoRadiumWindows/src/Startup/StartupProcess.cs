@@ -300,11 +300,13 @@ namespace Dratavo.Radium.Windows.Startup
 
         /// <summary>
         /// The retry count is passed through so the manager knows which attempt this is; the first
-        /// call uses 0.
+        /// call uses 0. A running countdown is stopped, so it cannot start a second run.
         /// </summary>
         private void Startup( int retryCount )
         {
             Log( string.Concat( "Startup - retryCount: ", retryCount ) );
+
+            _timer.Enabled = false;
 
             CStartupManager.Start( retryCount );
         }
@@ -547,8 +549,8 @@ namespace Dratavo.Radium.Windows.Startup
         #region IDisposable
 
         /// <summary>
-        /// Safe to call more than once. It stops the timer and removes every handler added in the
-        /// constructor, so this instance is no longer called back.
+        /// Safe to call more than once. It stops and frees the timer and removes every handler added
+        /// in the constructor, so this instance is no longer called back.
         /// </summary>
         public void Dispose()
         {
@@ -559,6 +561,7 @@ namespace Dratavo.Radium.Windows.Startup
 
             _timer.Enabled = false;
             _timer.Elapsed -= RetryTimer_Elapsed;
+            _timer.Dispose();
 
             CStartupManager.Started                     -= OnStartupManagerStarted;
             Laguna.Session.LagunaRequestedConnect       -= OnLagunaRequestedConnect;

@@ -11,8 +11,10 @@ namespace System
         public static String ToHashString(this String content)
         {
             byte[] contentBytes = Encoding.Default.GetBytes(content);
-            MD5Cng md5 = new MD5Cng();
-            contentBytes = md5.ComputeHash(contentBytes);
+            using (MD5Cng md5 = new MD5Cng())
+            {
+                contentBytes = md5.ComputeHash(contentBytes);
+            }
 
             StringBuilder sb = new StringBuilder(contentBytes.Length * 2);
             foreach (byte b in contentBytes)

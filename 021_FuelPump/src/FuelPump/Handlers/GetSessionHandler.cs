@@ -54,17 +54,19 @@ namespace FuelPump.Handlers
                 // started it.
                 var current = Process.GetCurrentProcess().Id;
                 String query = string.Format("SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = {0}", current);
-                ManagementObjectSearcher search = new ManagementObjectSearcher("root\\CIMV2", query);
-                var enumerator = search.Get().GetEnumerator();
+                using (ManagementObjectSearcher search = new ManagementObjectSearcher("root\\CIMV2", query))
+                using (var results = search.Get())
+                using (var enumerator = results.GetEnumerator())
+                {
+                    // If no row is found, the property returns 0 and the cache stays empty.
+                    if (enumerator == null || !enumerator.MoveNext())
+                        return 0;
 
-                // If no row is found, the property returns 0 and the cache stays empty.
-                if (enumerator == null || !enumerator.MoveNext())
-                    return 0;
+                    var mgmtObject = enumerator.Current;
+                    parent = (UInt32)mgmtObject["ParentProcessId"];
 
-                var mgmtObject = enumerator.Current;
-                parent = (UInt32)mgmtObject["ParentProcessId"];
-
-                return parent;
+                    return parent;
+                }
             }
         }
 

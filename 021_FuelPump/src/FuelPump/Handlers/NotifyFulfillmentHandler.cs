@@ -62,12 +62,13 @@ namespace FuelPump.Handlers
                 var _orderServiceClient = new OrderServiceClient(CredentialsProvider, configHandler);
                 var receiptUpdate = new ReceiptUpdate();
                 receiptUpdate.receiptId = message.ReceiptId;
-                // This call sits outside the try block, so the ArgumentOutOfRangeException it
-                // throws for an unmapped result is not turned into a response status.
-                receiptUpdate.status = GetFulfillmentStatus(message);
 
                 try
                 {
+                    // The ArgumentOutOfRangeException thrown for an unmapped result is reported
+                    // as Failed by the last catch block.
+                    receiptUpdate.status = GetFulfillmentStatus(message);
+
                     // The request must yield one credential. Credential exceptions from here or
                     // from the service call are handled by the catch blocks below.
                     var credentials = HandlerCredentialsHelper.ExtractSingleCredentials(message.Credentials);

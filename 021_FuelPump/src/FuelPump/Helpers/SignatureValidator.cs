@@ -196,7 +196,7 @@ namespace FuelPump.Helpers
             /// No user interface is shown during verification.
             /// </summary>
             uint dwUIChoice = (uint)VerificationOptions.WTD_UI_NONE;
-            uint fdwRevocationChecks;
+            uint fdwRevocationChecks = (uint)RevocationOptions.WTD_REVOKE_WHOLECHAIN;
             uint dwUnionChoice = (uint)UnionOptions.WTD_CHOICE_FILE;
             IntPtr pFile;
             /// <summary>
@@ -210,7 +210,7 @@ namespace FuelPump.Helpers
             /// </summary>
             public IntPtr hWVTStateData = IntPtr.Zero;
             IntPtr pwszURLReference = IntPtr.Zero;
-            uint dwProvFlags = (uint)ReturnFlags.WTD_REVOCATION_CHECK_NONE;
+            uint dwProvFlags = (uint)ReturnFlags.WTD_REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT;
             uint dwUIContext;
 
             public WinTrustData(string file)
@@ -225,8 +225,9 @@ namespace FuelPump.Helpers
 
             ~WinTrustData()
             {
-                // The block is freed only when the object is finalized, so the object must stay
-                // reachable until the close call has run.
+                // The block and its copy of the path are freed only when the object is finalized,
+                // so the object must stay reachable until the close call has run.
+                Marshal.DestroyStructure(this.pFile, typeof(WinTrustFileInfo));
                 Marshal.FreeCoTaskMem(this.pFile);
             }
         }

@@ -14,6 +14,11 @@ namespace FuelPump.Helpers
         WTD_CHOICE_FILE = 1,
     }
 
+    enum RevocationOptions : uint
+    {
+        WTD_REVOKE_WHOLECHAIN = 1,
+    }
+
     enum ActionOptions : uint
     {
         WTD_STATEACTION_VERIFY = 1,
@@ -22,6 +27,6 @@ namespace FuelPump.Helpers
 
     enum ReturnFlags : uint
     {
-        WTD_REVOCATION_CHECK_NONE = 0x10,
+        WTD_REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT = 0x80,
     }
 }

@@ -90,9 +90,9 @@ namespace FuelPump.Logging
 
             foreach (var f in upload)
             {
-                // The queue does not remove duplicates, so a file still among the top five is
-                // queued again on every call.
-                Add(f);
+                // A file that is still waiting in the queue is not queued a second time.
+                if (!_uploads.Contains(f))
+                    Add(f);
             }
 
         }

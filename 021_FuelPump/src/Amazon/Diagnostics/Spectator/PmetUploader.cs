@@ -46,12 +46,12 @@ namespace Amazon.Diagnostics.Spectator
 
             try
             {
-                using (var logFile = File.Open(filePath, FileMode.Open))
+                using (var logFile = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     var metadata =
                         string.Format(
                             "[Metadata]{0}LogType: Metrics{0}DeviceTypeId: {1}{0}{0}[Software Versions]{0}{2}: {3}{0}{0}[States]{0}Region: {4}{0}Domain: {5}{0}{0}[Events]{0}",
-                            UnixNewLine, _appInfo.SpectatorName, _appInfo.DeviceTypeId, systemVersion, region, domain);
+                            UnixNewLine, _appInfo.DeviceTypeId, _appInfo.SpectatorName, systemVersion, region, domain);
                     var metadataBytes = Encoding.UTF8.GetBytes(metadata);
                     var logLength = 0L;
                     if (logFile != null && metadataBytes != null)

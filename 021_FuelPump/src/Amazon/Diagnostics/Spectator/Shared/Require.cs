@@ -36,16 +36,11 @@ namespace Amazon.Diagnostics.Spectator.Shared {
             [CallerMemberName] string memberName = "", [CallerLineNumber] int lineNumber = 0, [CallerFilePath] string filePath = "")
         {
             message = message ?? $"{paramName} is not of type {type.Name}";
-            // Passes when type equals or derives from target's runtime type, or from that type's
-            // base class. Example: a string target with type object fails the first test, but
-            // string's base is object, so it passes. A null target throws NullReferenceException
-            // at GetType.
-            if (!target.GetType().IsAssignableFrom(type))
+            // Passes when target's runtime type equals, derives from or implements type. A null
+            // target throws NullReferenceException at GetType.
+            if (!type.IsAssignableFrom(target.GetType()))
             {
-                if (target.GetType().BaseType?.IsAssignableFrom(type) != true)
-                {
-                    throw new ArgumentException(message, paramName);
-                }
+                throw new ArgumentException(message, paramName);
             }
         }
 
