@@ -3,7 +3,7 @@
  * current user's hive, with one subkey per context. Put encrypts the UTF-8 bytes with CurrentUser
  * scope and writes them, and Get reads and reverses that. Remove deletes one value or a whole
  * context subkey, and Wipe deletes the entire tree. All calls share the ROOT_KEY handle opened at
- * construction.
+ * construction, or at the first Get or Put after a Wipe.
  */
 using Amazon.MCP.Common.Contracts;
 using Microsoft.Win32;
@@ -17,9 +17,10 @@ namespace Amazon.MCP.Plugin.SecureStorage
     {
         /// <summary>
         /// CreateSubKey opens each level for writing and creates it when missing, so constructing
-        /// the class already leaves the key in place.
+        /// the class already leaves the key in place. After a Wipe it is null until the next Get or
+        /// Put opens it again the same way.
         /// </summary>
-        public readonly RegistryKey ROOT_KEY = Registry.CurrentUser
+        public RegistryKey ROOT_KEY = Registry.CurrentUser
             .CreateSubKey("SOFTWARE").CreateSubKey("Twitch");
         private const string KEY_SOFTWARE = "SOFTWARE";
         private const string KEY_COMPANY = "Twitch";
@@ -30,6 +31,7 @@ namespace Amazon.MCP.Plugin.SecureStorage
         /// </summary>
         private RegistryKey RegistryKey(string context)
         {
+            ROOT_KEY = ROOT_KEY ?? Registry.CurrentUser.CreateSubKey(KEY_SOFTWARE).CreateSubKey(KEY_COMPANY);
             return ROOT_KEY.CreateSubKey(context);
         }
 
@@ -45,7 +47,11 @@ namespace Amazon.MCP.Plugin.SecureStorage
             }
             // The as cast makes a missing value and a value of any non-binary kind both yield
             // null.
-            byte[] data = RegistryKey(context).GetValue(key) as byte[];
+            byte[] data;
+            using (var contextKey = RegistryKey(context))
+            {
+                data = contextKey.GetValue(key) as byte[];
+            }
             if (data == null)
             {
                 return null;
@@ -62,12 +68,18 @@ namespace Amazon.MCP.Plugin.SecureStorage
             {
                 // DeleteSubKeyTree throws ArgumentException when the tree is already gone, which
                 // the catch turns into a no-op.
-                Registry.CurrentUser.CreateSubKey(KEY_SOFTWARE).DeleteSubKeyTree(KEY_COMPANY);
+                using (var software = Registry.CurrentUser.CreateSubKey(KEY_SOFTWARE))
+                {
+                    software.DeleteSubKeyTree(KEY_COMPANY);
+                }
             }
             catch (ArgumentException)
             {
                 // Ignored.
             }
+            // The old handle names the deleted key, so later calls open a fresh one.
+            ROOT_KEY?.Dispose();
+            ROOT_KEY = null;
         }
 
         public void Put(string context, string key, string value)
@@ -87,7 +99,10 @@ namespace Amazon.MCP.Plugin.SecureStorage
                 return;
             }
             byte[] encrypted = ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser);
-            RegistryKey(context).SetValue(key, encrypted, RegistryValueKind.Binary);
+            using (var contextKey = RegistryKey(context))
+            {
+                contextKey.SetValue(key, encrypted, RegistryValueKind.Binary);
+            }
         }
 
         public bool Remove(string context, string key = null)
@@ -100,11 +115,14 @@ namespace Amazon.MCP.Plugin.SecureStorage
             {
                 // With no key the whole context subkey goes, and false suppresses the error when
                 // it does not exist.
-                ROOT_KEY.DeleteSubKey(context, false);
+                ROOT_KEY?.DeleteSubKey(context, false);
             }
             else
             {
-                RegistryKey(context).DeleteValue(key, false);
+                using (var contextKey = RegistryKey(context))
+                {
+                    contextKey.DeleteValue(key, false);
+                }
             }
             // True is returned whether or not anything existed to delete.
             return true;

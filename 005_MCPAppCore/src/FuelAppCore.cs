@@ -145,8 +145,9 @@ namespace MCP.AppCore
         }
 
         /// <summary>
-        /// A listener already attached only produces a warning. A new listener is recorded first
-        /// and then attached to the container's IMessengerHub.
+        /// A listener already attached only produces a warning. A new listener is attached to the
+        /// container's IMessengerHub and then recorded, so one whose attach threw can be added
+        /// again.
         /// </summary>
         public void AddHubListener(IMessageHubListener hubListener)
         {
@@ -156,8 +157,8 @@ namespace MCP.AppCore
                 return;
             }
 
-            _hubListeners.Add(hubListener);
             hubListener.AttachToHub(Container.Resolve<IMessengerHub>());
+            _hubListeners.Add(hubListener);
         }
     }
 }

@@ -216,6 +216,7 @@ namespace MCP.AppCore
 							// Only top-level subfolders are moved, one by one, so a failed move
 							// records Failure for that folder and the rest still move.
 							var subGamePaths = Directory.GetDirectories(directory, "*", SearchOption.TopDirectoryOnly);
+							var allMoved = true;
 							foreach(var path in subGamePaths)
 							{
 								var pathNewLocation = Path.Combine(newLocation, new DirectoryInfo(path).Name);
@@ -239,6 +240,7 @@ namespace MCP.AppCore
 								}
 								catch(Exception e)
 								{
+									allMoved = false;
 									recordError(ref result, Amazon.MCP.Common.Contracts.EMigrationResult.Failure, $"Couldn't move game path from '{path}' to '{newLocation}'", e, metrics, MetricStrings.METRICS_GameMigrationFailure);
 								}
 							}
@@ -263,7 +265,8 @@ namespace MCP.AppCore
 							{
 								Log.Information(sanitize($"Remove old library path '{directory}'"));
 
-								if(!previewMode)
+								// A folder that failed to move keeps its old library path.
+								if(!previewMode && allMoved)
 								{
 									var removePath = directory;
 									// Off the primary drive, the parent of the library folder is
@@ -457,6 +460,7 @@ namespace MCP.AppCore
 											}
 										}
 									}
+									subkey.Dispose();
 								}
 								catch(Exception e)
 								{

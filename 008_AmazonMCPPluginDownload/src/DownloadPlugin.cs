@@ -83,12 +83,13 @@ namespace Amazon.MCP.Plugin.Download
                 return reportMetric(ret, productId);
             }
             
-            var job = await _jobManager.CreateDownloadJob(entitlementId, productId, folder, previousManifest, cancellationToken);
+            DownloadJob job = null;
             try
             {
-                // Any exception but NotEntitledSdsException escaping the retry loop becomes
-                // Failed; the job's manifest is still copied below, holding whatever the job last
-                // fetched.
+                // Any exception but NotEntitledSdsException from creating the job or escaping the
+                // retry loop becomes Failed; the job's manifest, if there is a job, is still copied
+                // below, holding whatever the job last fetched.
+                job = await _jobManager.CreateDownloadJob(entitlementId, productId, folder, previousManifest, cancellationToken);
                 ret.Result = await _jobManager.DownloadJobWithRetryAsync(job, retryWaitSec);
             }
             catch (Exception ex) when (!(ex is NotEntitledSdsException))
@@ -97,7 +98,7 @@ namespace Amazon.MCP.Plugin.Download
                 ret.Result = EDownloadJobResult.Failed;
             }
 
-            ret.ManifestWithVersion = job.ManifestWithVersion;
+            ret.ManifestWithVersion = job?.ManifestWithVersion;
             return reportMetric(ret, productId);
         }
 

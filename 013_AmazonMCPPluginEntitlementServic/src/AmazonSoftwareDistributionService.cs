@@ -128,10 +128,13 @@ namespace Amazon.MCP.Plugin.Entitlement.Services
                     throw new NotEntitledSdsException(entitlementId);
                 }
 
-                // Unlike the manifest call, this parses the body without checking the result code,
-                // and only versionId is returned.
-                dynamic sdsResult = JsonConvert.DeserializeObject(operationResponse.ResponseData);
-                strResult = sdsResult.versionId;
+                // As in the manifest call, only a success body is parsed, and only versionId is
+                // returned.
+                if (operationResponse.Result == OperationResponse.EResult.Success)
+                {
+                    dynamic sdsResult = JsonConvert.DeserializeObject(operationResponse.ResponseData);
+                    strResult = sdsResult.versionId;
+                }
             }
 
             CustomHeaders.Clear(); // clear customer headers, like the Twitch auth token

@@ -144,8 +144,11 @@ namespace Tests.Download
             result.AddResult(job, null, new DownloadFileResult { Result = EDownloadResult.FileWriteError });
             result.UpdateResult();
             Assert.Equal(EDownloadJobResult.DiskIOError, result.Result);
-            result.AddResult(job, null, new DownloadFileResult { Result = EDownloadResult.OutOfSpace });
-            Assert.True(result.RanOutOfDiskSpace());
+            var full = new DownloadJobResult();
+            full.AddResult(job, null, new DownloadFileResult { Result = EDownloadResult.OutOfSpace });
+            full.UpdateResult();
+            Assert.Equal(EDownloadJobResult.DiskIOError, full.Result);
+            Assert.True(full.RanOutOfDiskSpace());
         }
 
         public void Dispose()

@@ -24,6 +24,10 @@ namespace Tests.Storage
 
             storage.Wipe();
             Assert.Null(new RegistryStorage().Get(_context, "other"));
+            // The same instance keeps working after a wipe.
+            storage.Put(_context, "token", "again");
+            Assert.Equal("again", new RegistryStorage().Get(_context, "token"));
+            storage.Remove(_context);
         }
 
         [Fact]

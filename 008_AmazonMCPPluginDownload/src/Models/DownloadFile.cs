@@ -367,6 +367,7 @@ namespace Amazon.MCP.Plugin.Download.Models
                 bool isPartialDownload = segmentIdx > 0;
                 using (FileStream outStream = new FileStream(Dest, isPartialDownload ? FileMode.Open : FileMode.Create, FileAccess.Write))
                 {
+                    long passBytes = 0;
                     for (; segmentIdx < DownloadFileSegments.Count; segmentIdx++)
                     {
                         if (IsCancelled)
@@ -377,8 +378,10 @@ namespace Amazon.MCP.Plugin.Download.Models
 
                         var segment = DownloadFileSegments[segmentIdx];
                         // Each segment's result replaces ret, so after the loop ret holds the last
-                        // segment's code.
+                        // segment's code, with the bytes of this whole pass.
                         ret = downloadSegment(outStream, folder, segment, DownloadFileSegments.Count);
+                        passBytes += ret.BytesDownloaded;
+                        ret.BytesDownloaded = passBytes;
 
                         // A failed segment stops the pass, and later segments are not requested.
                         if (!ret.IsSuccess) { break; }
@@ -445,6 +448,16 @@ namespace Amazon.MCP.Plugin.Download.Models
                 return ret;
             }
 
+            // A server that ignores the range answers with the file from its start, which belongs
+            // only at offset 0.
+            if (response is HttpWebResponse http && http.StatusCode != HttpStatusCode.PartialContent && segment.Offset > 0)
+            {
+                Log.Error($"[DWN] Range ignored by '{Url}' ({http.StatusCode})");
+                response.Close();
+                ret.Result = EDownloadResult.FailureSizeMisMatch;
+                return ret;
+            }
+
             /* Download response and write to disk */
             if (response != null) { tryReadResponse(outStream, response, segment, segment.Offset, segment.Size, ref ret); }
 
@@ -463,9 +476,9 @@ namespace Amazon.MCP.Plugin.Download.Models
             long streamLength = 0;
             try
             {
-                // ContentLength is the size of this range's body; it feeds the progress totals and
-                // is added to BytesDownloaded on success, and it is -1 when the server sends no
-                // length.
+                // ContentLength is the size of this range's body; it feeds the progress totals, and
+                // it is -1 when the server sends no length. The bytes written are added to
+                // BytesDownloaded on success.
                 streamLength = response.ContentLength;
 
                 Stopwatch stopwatch = new Stopwatch();
@@ -485,11 +498,12 @@ namespace Amazon.MCP.Plugin.Download.Models
                 else if (success)
                 {
                     result.Result = EDownloadResult.Success;
-                    result.BytesDownloaded += streamLength;
+                    result.BytesDownloaded += segment.DownloadProgress;
                 }
                 else
                 {
                     Log.Warning($"[DWN] Download failure for file '{Url}'");
+                    result.Result = EDownloadResult.FailureDisconnect;
                 }
                 return success;
             }
@@ -649,6 +663,7 @@ namespace Amazon.MCP.Plugin.Download.Models
                     result.Result = EDownloadResult.SocketError;
                 }
                 Log.Warning(ex, $"[DWN] WebException '{ex.GetType()}' during download from '{Url}'");
+                ex.Response?.Close();
             }
             catch (InvalidOperationException ex)
             {

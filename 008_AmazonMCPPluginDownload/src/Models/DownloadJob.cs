@@ -213,7 +213,8 @@ namespace Amazon.MCP.Plugin.Download.Models
 				}
 				
 				// The path is checked again against the install folder, because
-				// ManifestFilesPending may have been reordered or changed since the scan.
+				// ManifestFilesPending may have been reordered or changed since the scan. A file
+				// without a location of the job's source uses its other one, as the scan did.
 				string installationPath = resolveInstallationPath(Folder, manifestFile.extractInstallationFilePath());
 				if (installationPath == null)
 				{
@@ -221,7 +222,7 @@ namespace Amazon.MCP.Plugin.Download.Models
 					continue;
 				}
 				
-				DownloadFile downloadFile = new DownloadFile(JobManager.Msg, Folder, installationPath, StartDownloadSource == EDownloadSource.Primary ? manifestFile.extractPrimaryDownloadLocation() : manifestFile.extractSecondaryDownloadLocation(), maxAttempts, count, ManifestFilesPending.Count, manifestFile.Content.Length, manifestFile.Verification, CancelToken);
+				DownloadFile downloadFile = new DownloadFile(JobManager.Msg, Folder, installationPath, StartDownloadSource == EDownloadSource.Primary ? manifestFile.extractPrimaryDownloadLocation() ?? manifestFile.extractSecondaryDownloadLocation() : manifestFile.extractSecondaryDownloadLocation() ?? manifestFile.extractPrimaryDownloadLocation(), maxAttempts, count, ManifestFilesPending.Count, manifestFile.Content.Length, manifestFile.Verification, CancelToken);
 				DownloadFiles.Add(downloadFile);
 				// The callback captures this file and the shared jobResult, and it runs when the
 				// transfer ends rather than when the task is awaited.

@@ -63,9 +63,9 @@ namespace Amazon.MCP.Plugin.Download.Models
 		}
 
 		/// <summary>
-		/// Checks outcomes in priority order: cancelled, then disk full or write error (both
-		/// reported as FreeMoreSpace), then any other failure, and otherwise success. For example,
-		/// counts of Success 40 and FailureHashMismatch 1 give Failure.
+		/// Checks outcomes in priority order: cancelled, then disk full, not enough space or write
+		/// error (all reported as FreeMoreSpace), then any other failure, and otherwise success.
+		/// For example, counts of Success 40 and FailureHashMismatch 1 give Failure.
 		/// </summary>
 		public void UpdateResult()
 		{
@@ -76,7 +76,7 @@ namespace Amazon.MCP.Plugin.Download.Models
 				Result = EDownloadJobResult.Cancelled;
 				return;
 			}
-			if (DownloadResultCounts.GetValueOrDefault(EDownloadResult.FailureDiskFull) > 0)
+			if (DownloadResultCounts.GetValueOrDefault(EDownloadResult.FailureDiskFull) > 0 || RanOutOfDiskSpace())
 			{
 				Result = EDownloadJobResult.FreeMoreSpace;
 				return;

@@ -85,7 +85,7 @@ namespace Amazon.MCP.Plugin.PlatformServices_Windows.Models
             DirectorySecurity security = Directory.GetAccessControl(installRootDirectory);
             FileSystemAccessRule requiredRule = new FileSystemAccessRule(
                                                             new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
-                                                            FileSystemRights.FullControl,
+                                                            FileSystemRights.Modify,
                                                             InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                                                             PropagationFlags.None,
                                                             AccessControlType.Allow);

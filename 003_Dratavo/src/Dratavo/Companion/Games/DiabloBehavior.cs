@@ -104,13 +104,15 @@ namespace Dratavo.Companion.Games
             {
                 // The registry is tried first; the config file is read only when the key or value
                 // is absent or reading throws.
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Classes\diablo3");
-                if (key != null)
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Classes\diablo3"))
                 {
-                    string region = (string)key.GetValue(@"URL Protocol");
-                    if (region != null)
+                    if (key != null)
                     {
-                        return region;
+                        string region = (string)key.GetValue(@"URL Protocol");
+                        if (region != null)
+                        {
+                            return region;
+                        }
                     }
                 }
             }

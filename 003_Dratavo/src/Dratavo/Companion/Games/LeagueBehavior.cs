@@ -331,10 +331,15 @@ namespace Dratavo.Companion.Games
 
         /// <summary>
         /// Region is lowercased and both parts escaped: "OCE" and "My Name" give
-        /// ".../oce/My%20Name.png"; null when HttpHelper rejects the URL.
+        /// ".../oce/My%20Name.png"; null when the region is unknown or HttpHelper rejects the URL.
         /// </summary>
         static string CacheAvatarUrl(string region, string name)
         {
+            if (region == null)
+            {
+                return null;
+            }
+
             region = Uri.EscapeDataString(region.ToLowerInvariant());
             name = Uri.EscapeDataString(name);
             string url = string.Format(@"http://avatar.lolking.net/{0}/{1}.png", region, name);

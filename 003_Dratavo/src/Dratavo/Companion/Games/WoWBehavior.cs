@@ -161,14 +161,16 @@ namespace Dratavo.Companion.Games
 			try
 			{
 				// A missing key or value falls through to the launcher config.
-				RegistryKey key = Registry.CurrentUser.OpenSubKey(StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(1674));
-				if (key != null)
+				using (RegistryKey key = Registry.CurrentUser.OpenSubKey(StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(1674)))
 				{
-					string relistRealm = (string)key.GetValue(StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(150));
-					if (relistRealm != null)
+					if (key != null)
 					{
-						// Upper-casing gives both sources the same casing.
-						return relistRealm.ToUpperInvariant();
+						string relistRealm = (string)key.GetValue(StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(150));
+						if (relistRealm != null)
+						{
+							// Upper-casing gives both sources the same casing.
+							return relistRealm.ToUpperInvariant();
+						}
 					}
 				}
 			}
@@ -235,8 +237,8 @@ namespace Dratavo.Companion.Games
 			// batch.
 			string realmListDomain = GetWoWRealmListDomain(installPath);
 
-			string mostRecentAccount = null;
 			string mostRecentRealm = null;
+			string mostRecentCharacter = null;
 			DateTime mostRecentDate = default(DateTime);
 
 			// A base ending in a separator makes MakeRelativeUri resolve against the folder
@@ -267,8 +269,8 @@ namespace Dratavo.Companion.Games
 				// ">=" lets a later file with an equal write time win.
 				if (fileTime >= mostRecentDate)
 				{
-					mostRecentRealm = charName;
-					mostRecentAccount = realm;
+					mostRecentCharacter = charName;
+					mostRecentRealm = realm;
 					mostRecentDate = fileTime;
 				}
 
@@ -304,7 +306,7 @@ namespace Dratavo.Companion.Games
 			}
 
 			// Runs once after the loop; if no file matched, both arguments are null.
-			Change(mostRecentRealm, mostRecentAccount);
+			Change(mostRecentCharacter, mostRecentRealm);
 		}
 
 		private JObject GetCharacterProfile(string realm, string characterName, DateTime cacheTime)
