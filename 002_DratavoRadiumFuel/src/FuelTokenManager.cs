@@ -193,8 +193,13 @@ namespace Dratavo.Radium.Fuel
                 _firstRefreshPending = true;
 
                 // The returned task is not awaited, so the catch below sees only exceptions raised
-                // before its first await, such as one thrown by an OnTokenInvalidated handler.
-                TryRefreshTokenASync();
+                // before its first await, such as one thrown by an OnTokenInvalidated handler. A
+                // renewal that fails later is handled the same way when the task faults.
+                TryRefreshTokenASync().ContinueWith(t =>
+                {
+                    Logger.Error(t.Exception);
+                    InvalidateToken();
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {

@@ -26,6 +26,7 @@ namespace Tests.FuelGauge
             Assert.Equal("angular.element(document).injector().get('cefglueService').setLocale('de-DE');", JSHelper.setLocale("de-DE"));
             Assert.StartsWith("return ", JSHelper.getLocale());
             Assert.EndsWith(".translateOnce('Play', 'fr');", JSHelper.translate("Play", "fr"));
+            Assert.EndsWith(".translateOnce('Don\\'t stop', 'en');", JSHelper.translate("Don't stop", "en"));
         }
     }
 }

@@ -82,6 +82,7 @@ namespace Dratavo.Radium.Fuel.Utilities
                     Laguna.Fuel.RaiseMigrationComplete(Dratavo.Radium.Desktop.Models.Settings.Laguna.FuelMigrationStatus.Failed_Timeout, null);
                     Logger.Error("Migration timeout.");
                 }
+                proc.Dispose();
             }
             catch (Exception ex) when (IsUACDenial(ex))
             {

@@ -63,7 +63,7 @@ namespace Amazon.MCP.Plugin.Launcher.CLI
     {
         public string Message { get; }
 
-        public InvalidCLIException(string message)
+        public InvalidCLIException(string message) : base(message)
         {
             Message = message;
         }

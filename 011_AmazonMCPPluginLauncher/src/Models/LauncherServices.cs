@@ -35,10 +35,11 @@ namespace Amazon.MCP.Plugin.Launcher.Models
         /// <summary>
         /// Shared guard for both long-running operations: set after the busy check in
         /// InstallOrUpdateProduct and LaunchProduct, and cleared by the completion helpers unless
-        /// they are told not to, or when a step throws. The check and the set are two separate
-        /// steps, not one atomic step.
+        /// they are told not to, or when a step throws. The check and the set are one step under
+        /// _busyLock, so of two requests at once only one goes on.
         /// </summary>
         public bool IsBusy { get; set; }
+        private readonly object _busyLock = new object();
 
         private readonly ILibraryPlugin _library;
         private readonly IAppConfigPlugin _appConfig;
@@ -146,7 +147,7 @@ namespace Amazon.MCP.Plugin.Launcher.Models
                 var game = _library.GetGame(productId);
                 if (game == null)
                 {
-                    Log.Error($"[LCH] Game not entitled '{{productId}}'");
+                    Log.Error($"[LCH] Game not entitled '{productId}'");
                     return EInstallUpdateProductResult.InvalidEntitlement;
                 }
 
@@ -493,14 +494,19 @@ namespace Amazon.MCP.Plugin.Launcher.Models
                 // the id must match this product, ignoring case.
                 cancelHandler.OnTestShouldCancelByProductId += testProductId => { return testProductId == null || productId.Id.Equals(testProductId, StringComparison.InvariantCultureIgnoreCase); };
 
-                // The check comes before the flag is set. From this point on, every return goes
+                // The check and the set are one step. From this point on, every return goes
                 // through completeInstallUpdateProduct with the reset on, so IsBusy is cleared on
                 // each exit.
-                if (IsBusy)
+                bool wasBusy;
+                lock (_busyLock)
+                {
+                    wasBusy = IsBusy;
+                    IsBusy = true;
+                }
+                if (wasBusy)
                 {
                     return completeInstallUpdateProduct(productId, EInstallUpdateProductResult.Busy, false);
                 }
-                IsBusy = true;
                 try
                 {
                     // --- Stage 1: Validate entitlement
@@ -619,11 +625,16 @@ namespace Amazon.MCP.Plugin.Launcher.Models
 
                 // Busy is returned without clearing the flag; every later exit resets it through
                 // completeLaunchProduct.
-                if (IsBusy)
+                bool wasBusy;
+                lock (_busyLock)
+                {
+                    wasBusy = IsBusy;
+                    IsBusy = true;
+                }
+                if (wasBusy)
                 {
                     return completeLaunchProduct(productId, ELaunchProductResult.Busy, false);
                 }
-                IsBusy = true;
                 try
                 {
                     // --- Stage 1: Validate entitlement

@@ -218,8 +218,12 @@ namespace Amazon.MCP.LauncherApp.UserInterface
                         TestBtnVis = Visibility.Hidden;
 
                         // Stops the dot loop before writing the real size; otherwise the loop
-                        // would overwrite it within 200 ms.
-                        _spaceFreeCheckTaskCancel.Cancel();
+                        // would overwrite it within 200 ms. The lock waits out a write already
+                        // under way.
+                        lock (_spaceFreeCheckTaskCancel)
+                        {
+                            _spaceFreeCheckTaskCancel.Cancel();
+                        }
                         // Decimal megabytes with integer division, e.g. 2,500,000,000 bytes gives
                         // 2500 and 999,999 bytes gives 0.
                         SpaceReqMB = String.Format(UIStrings.INSTCFG_DiskSpaceRequiredText, String.Format(UIStrings.INSTCFG_SpaceAvailMB, _spaceReq/1000000));
@@ -242,7 +246,11 @@ namespace Amazon.MCP.LauncherApp.UserInterface
                 int dots = 0;
                 while (!_spaceFreeCheckTaskCancel.Token.IsCancellationRequested)
                 {
-                    SpaceReqMB = String.Format(UIStrings.INSTCFG_DiskSpaceRequiredText, String.Format(UIStrings.INSTCFG_RetrievingDiskSpace, new String('.', dots)));
+                    lock (_spaceFreeCheckTaskCancel)
+                    {
+                        if (!_spaceFreeCheckTaskCancel.IsCancellationRequested)
+                            SpaceReqMB = String.Format(UIStrings.INSTCFG_DiskSpaceRequiredText, String.Format(UIStrings.INSTCFG_RetrievingDiskSpace, new String('.', dots)));
+                    }
                     // Cycles 0, 1, 2, 3, 0 dots, one step every 200 ms, so the text repeats every
                     // 800 ms.
                     dots = (dots+1)%4;

@@ -263,8 +263,9 @@ namespace Amazon.MCP.LauncherApp.UserInterface
                     Log.Error($"[APP] Couldn't download manifest after {_maxRetryAttempts} attempts, cancelling");
                     msg.Token.Cancel();
                 }
-                else
+                else if (IsActive && msg.EntitlementId == SelectedGame.EntitlementId)
                 {
+                    // Only this page's game, while the page is shown, gets the countdown text.
                     // Rounding up to whole seconds means 1500 ms gives 2 and the plural text, and
                     // 800 ms gives 1 and the singular text.
                     var secondsUntilAttempt = (int)Math.Ceiling(msg.DelayForMS / 1000f);

@@ -550,20 +550,19 @@ namespace Amazon.MCP.LauncherApp.UserInterface
         }
 
         /// <summary>
-        /// The new state is worked out from the current one rather than from paused, which only
-        /// goes to the log. Normal becomes Paused, Paused becomes Normal, and None or Indeterminate
-        /// stay as they are.
+        /// Pausing turns Normal into Paused, resuming turns Paused into Normal, and None or
+        /// Indeterminate stay as they are.
         /// </summary>
         public void SetDownloadProgressPaused(bool paused)
         {
             Serilog.Log.Information("{0} SetDownloadProgressPaused({1})", LOG_ID, paused);
 
             ensureTaskbarItemInfo();
-            if (TaskbarItemInfo.ProgressState == System.Windows.Shell.TaskbarItemProgressState.Normal)
+            if (paused && TaskbarItemInfo.ProgressState == System.Windows.Shell.TaskbarItemProgressState.Normal)
             {
                 TaskbarItemInfo.ProgressState = System.Windows.Shell.TaskbarItemProgressState.Paused;
             }
-            else if (TaskbarItemInfo.ProgressState == System.Windows.Shell.TaskbarItemProgressState.Paused)
+            else if (!paused && TaskbarItemInfo.ProgressState == System.Windows.Shell.TaskbarItemProgressState.Paused)
             {
                 TaskbarItemInfo.ProgressState = System.Windows.Shell.TaskbarItemProgressState.Normal;
             }

@@ -178,7 +178,7 @@ namespace Amazon.MCP.LauncherApp.UserInterface
 		public void Activate(ProductId productId, bool launchOnComplete=true)
 		{
 			Log.Information(LOG_ID + " UpdateProgressPage.Activate()");
-			if (!CheckActivate(() => Activate(productId, true)))
+			if (!CheckActivate(() => Activate(productId, launchOnComplete)))
 				return;
 
 			// refreshInstallPct compares the timer's sample count against this value before it

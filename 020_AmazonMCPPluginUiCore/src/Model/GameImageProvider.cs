@@ -43,9 +43,13 @@ namespace Amazon.MCP.Plugin.UiCore.Model
                 desiredUri = uri;
             }
 
-            // A malformed or relative address makes this constructor throw, and nothing here
-            // catches it.
-            var convertedUri = new Uri(desiredUri);
+            // A malformed or relative address gives no image either, and afterLoad still fires.
+            Uri convertedUri;
+            if (!Uri.TryCreate(desiredUri, UriKind.Absolute, out convertedUri))
+            {
+                afterLoad();
+                return null;
+            }
             return _uriImageDownloader.TryGetImageFromUri(convertedUri, afterLoad);
         }
 

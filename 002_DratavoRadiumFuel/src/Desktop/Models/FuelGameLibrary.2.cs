@@ -353,14 +353,15 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
                     HandleRefreshResponse(response);
                     return true;
                 }, refreshType != ELibraryRefreshType.Quick);
-                // Clears the shared field under the lock once the refresh ends, so the next call
-                // starts a fresh refresh; joining callers also stop polling when they see this
-                // change.
+                // Clears the shared field under the lock once the refresh ends, unless a later
+                // refresh has taken it, so the next call starts a fresh refresh; joining callers
+                // also stop polling when they see this change.
                 _libraryRefreshTask.ContinueWith(t =>
                 {
                     lock (_libraryRefreshTaskLock)
                     {
-                        _libraryRefreshTask = null;
+                        if (_libraryRefreshTask == startedRefresh)
+                            _libraryRefreshTask = null;
                     }
                     return t.Result;
                 });
@@ -844,8 +845,9 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
                 DoLibaryRefreshAsync().Wait();
                 return false;
             }
-            // A second request while one is running is rejected with Busy rather than queued.
-            if (_installationInProgressForId != null)
+            // A second request while one is running is rejected with Busy rather than queued. The
+            // check takes the slot in the same step, so of two requests at once only one passes.
+            if (Interlocked.CompareExchange(ref _installationInProgressForId, pid.Id, null) != null)
             {
                 // A dirty flag or some other mechanic may be cleaner. This should only happen when users are rapidly
                 // updating or installing or left the app sitting waiting for a message box. Simply prevent an operation 
@@ -1343,7 +1345,8 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
 
         /// <summary>
         /// For every library root holding a folder named after the product, moves that folder into
-        /// _deleteMe under the first root as id_0, id_1 or id_2, whichever name is free first. Each
+        /// _deleteMe under the same root, as a move cannot cross drives, as id_0, id_1 or id_2,
+        /// whichever name is free first. Each
         /// root has its own try block, so a failed move is logged and the other roots are still
         /// handled. Deletion of _deleteMe then starts in the background.
         /// </summary>
@@ -1360,12 +1363,12 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
                     {
                         Logger.Info($"Moving partial install of {pid.Id} from {root} to {DeleteMePath}");
                         // No-op when the folder already exists.
-                        Directory.CreateDirectory(Path.Combine(roots[0], DeleteMePath));
+                        Directory.CreateDirectory(Path.Combine(root, DeleteMePath));
                         for (int i = 0; i < MaxDeleteRenameRetries; ++i)
                         {
-                            if (!Directory.Exists(Path.Combine(roots[0], DeleteMePath, $"{pid.Id}_{i}")))
+                            if (!Directory.Exists(Path.Combine(root, DeleteMePath, $"{pid.Id}_{i}")))
                             {
-                                Directory.Move(itemRoot, Path.Combine(roots[0], DeleteMePath, $"{pid.Id}_{i}"));
+                                Directory.Move(itemRoot, Path.Combine(root, DeleteMePath, $"{pid.Id}_{i}"));
                                 wasMoved = true;
                                 break;
                             }

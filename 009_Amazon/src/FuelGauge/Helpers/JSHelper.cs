@@ -1,7 +1,10 @@
 /*
  * Builds JavaScript snippets that get the page's cefglueService through the Angular injector.
  * getLocale and translate start with return so the host can read their result; setLocale does not.
+ * The text to translate is written as an escaped script string, so it may hold quotes.
  */
+using Newtonsoft.Json;
+
 namespace FuelGauge.Helpers
 {
     public static class JSHelper
@@ -16,7 +19,7 @@ namespace FuelGauge.Helpers
         }
         public static string translate(string text, string locale)
         {
-            return $@"return angular.element(document).injector().get('cefglueService').translateOnce('{text}', '{locale}');";
+            return $@"return angular.element(document).injector().get('cefglueService').translateOnce({JsonConvert.ToString(text, '\'')}, '{locale}');";
         }
     }
 }
