@@ -153,7 +153,9 @@ namespace Tests.Companion
                 // A log the game writes now makes its account the current one.
                 File.WriteAllText(Path.Combine(logs, "New%20One.log"), "log\n");
                 Wait(() => league.InGameName == "New One", "account of the new log");
-                Assert.Equal(true, league.Identities.Single(i => i.Id == "New One").IsCurrent);
+                // Each watcher event for the file rescans, listing the account before marking it
+                // current, so the mark is awaited.
+                Wait(() => league.Identities.Single(i => i.Id == "New One").IsCurrent == true, "new account marked current");
                 File.WriteAllText(Path.Combine(logs, "lol_launcher_0002.log"), "log\n");
                 Thread.Sleep(1000);
                 Assert.Equal("New One", league.InGameName);
