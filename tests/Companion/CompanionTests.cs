@@ -159,6 +159,15 @@ namespace Tests.Companion
                 File.WriteAllText(Path.Combine(logs, "lol_launcher_0002.log"), "log\n");
                 Thread.Sleep(1000);
                 Assert.Equal("New One", league.InGameName);
+
+                // With the settings file unreadable the region is unknown, and the accounts are
+                // still reported.
+                using (new FileStream(Path.Combine(install, "lcu.identities.settings"), FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    File.WriteAllText(Path.Combine(logs, "Locked%20Out.log"), "log\n");
+                    Wait(() => league.InGameName == "Locked Out", "account logged while the settings are locked");
+                }
+                Assert.Null(league.InGameRegion);
             }
             finally
             {
