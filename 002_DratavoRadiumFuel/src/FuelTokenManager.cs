@@ -192,9 +192,9 @@ namespace Dratavo.Radium.Fuel
 
                 _firstRefreshPending = true;
 
-                // The returned task is not awaited, so the catch below sees only exceptions raised
-                // before its first await, such as one thrown by an OnTokenInvalidated handler. A
-                // renewal that fails later is handled the same way when the task faults.
+                // The returned task is not awaited. An async method puts every exception it
+                // throws, such as one from an OnTokenInvalidated handler or a failed renewal, on
+                // that task, so a faulted task is handled as the catch below handles the rest.
                 TryRefreshTokenASync().ContinueWith(t =>
                 {
                     Logger.Error(t.Exception);
