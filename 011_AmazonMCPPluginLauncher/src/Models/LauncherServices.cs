@@ -41,6 +41,18 @@ namespace Amazon.MCP.Plugin.Launcher.Models
         public bool IsBusy { get; set; }
         private readonly object _busyLock = new object();
 
+        /// <summary>Sets IsBusy and returns true, or returns false when it was already set.</summary>
+        private bool TryTakeBusy()
+        {
+            lock (_busyLock)
+            {
+                if (IsBusy)
+                    return false;
+                IsBusy = true;
+                return true;
+            }
+        }
+
         private readonly ILibraryPlugin _library;
         private readonly IAppConfigPlugin _appConfig;
         private readonly IMessengerHub _msg;
@@ -497,13 +509,7 @@ namespace Amazon.MCP.Plugin.Launcher.Models
                 // The check and the set are one step. From this point on, every return goes
                 // through completeInstallUpdateProduct with the reset on, so IsBusy is cleared on
                 // each exit.
-                bool wasBusy;
-                lock (_busyLock)
-                {
-                    wasBusy = IsBusy;
-                    IsBusy = true;
-                }
-                if (wasBusy)
+                if (!TryTakeBusy())
                 {
                     return completeInstallUpdateProduct(productId, EInstallUpdateProductResult.Busy, false);
                 }
@@ -625,13 +631,7 @@ namespace Amazon.MCP.Plugin.Launcher.Models
 
                 // Busy is returned without clearing the flag; every later exit resets it through
                 // completeLaunchProduct.
-                bool wasBusy;
-                lock (_busyLock)
-                {
-                    wasBusy = IsBusy;
-                    IsBusy = true;
-                }
-                if (wasBusy)
+                if (!TryTakeBusy())
                 {
                     return completeLaunchProduct(productId, ELaunchProductResult.Busy, false);
                 }
