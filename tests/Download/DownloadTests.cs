@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -74,6 +75,18 @@ namespace Tests.Download
             File.WriteAllText(Path.Combine(_folder, relative), content);
         }
 
+        /// <summary>
+        /// Makes a file that File.Delete refuses: its folder is read-only, and for root, who may
+        /// delete there anyway, the file is immutable.
+        /// </summary>
+        private static void Undeletable(string file, bool on)
+        {
+            if (!File.Exists(file))
+                return;
+            Process.Start(new ProcessStartInfo("chattr", $"{(on ? "+i" : "-i")} \"{file}\"") { UseShellExecute = false, RedirectStandardError = true }).WaitForExit();
+            File.SetAttributes(Path.GetDirectoryName(file), on ? FileAttributes.Directory | FileAttributes.ReadOnly : FileAttributes.Directory);
+        }
+
         private int Requests(string request) => _server.Requests.Count(r => r == request);
 
         [Fact]
@@ -86,8 +99,11 @@ namespace Tests.Download
             Place(Path.Combine("data", "corrupt.pak"), "corrupt");
             Place("old.dll", "stale");
             Place(Path.Combine("saves", "slot1"), "kept");
+            Place(Path.Combine("locked", "old.pak"), "stale");
+            Undeletable(Path.Combine(_folder, "locked", "old.pak"), true);
             var previous = new Manifest();
             previous.Files.Add(new ManifestFile { Path = "old.dll" });
+            previous.Files.Add(new ManifestFile { Path = Path.Combine("locked", "old.pak") });
             long totalNeeded = 0;
             var finished = new List<string>();
             _hub.Subscribe<MessageTotalBytesNeededForDownload>(m => totalNeeded = m.Bytes);
@@ -104,6 +120,8 @@ namespace Tests.Download
             Assert.Equal(0, Requests("GET /files/ent-1/1.0/data/present.pak"));
             Assert.False(File.Exists(Path.Combine(_folder, "old.dll")));
             Assert.True(File.Exists(Path.Combine(_folder, "saves", "slot1")));
+            // A stale file that cannot be deleted is left, and the others are still removed.
+            Assert.True(File.Exists(Path.Combine(_folder, "locked", "old.pak")));
             // Every job starts on the primary links.
             Assert.Contains(Amazon.MCP.Common.Resources.MetricStrings.METRIC_DownloadSourcePrimary, _metrics.Counters);
         }
@@ -154,6 +172,7 @@ namespace Tests.Download
         public void Dispose()
         {
             _server.Dispose();
+            Undeletable(Path.Combine(_folder, "locked", "old.pak"), false);
             new RegistryStorage().Remove("MCP.Common.Utilities.HashCache");
             if (Directory.Exists(_root))
                 Directory.Delete(_root, true);

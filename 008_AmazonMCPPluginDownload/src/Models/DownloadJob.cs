@@ -517,9 +517,9 @@ namespace Amazon.MCP.Plugin.Download.Models
 							File.Delete(file);
 							count++;
 						}
-						catch (IOException ex)
+						catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
 						{
-							// Only IOException is caught; a locked or in-use file is logged and
+							// A locked, in-use, read-only or access-denied file is logged and
 							// left in place.
 							Log.Warning($"[DWN] Could not remove file: '{file}', exception: '{ex.Message}'");
 						}
