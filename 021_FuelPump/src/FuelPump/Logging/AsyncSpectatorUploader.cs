@@ -2,8 +2,9 @@
  * Keeps a queue of log file paths and uploads them one at a time through PmetUploader from a timer
  * callback. On construction, and whenever EnqueuePrevious is called, it lists the files in the
  * base directory that match the pattern, keeps the five that sort last by path, deletes the others
- * and queues those of the five not already waiting. The timer fires once, one second after construction. Each Flush uploads one
- * queued file, if any, and re-arms the timer for another second, whether the upload worked or not.
+ * and queues those of the five not already waiting. The timer fires once, one second after
+ * construction. Each Flush uploads one queued file, if any, and re-arms the timer for another
+ * second, whether the upload worked or not.
  * HardcodedDomainProvider gives the uploader fixed domain, marketplace and region values.
  */
 using Amazon.Diagnostics.Spectator;
