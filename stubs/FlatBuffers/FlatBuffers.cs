@@ -1,6 +1,6 @@
 /*
  * Stand-in for the old class-based FlatBuffers runtime API (namespace FlatBuffers) that the
- * generated tables of 021 were written against, on top of the Google.FlatBuffers package: a Table
+ * generated tables of FuelPump were written against, on top of the Google.FlatBuffers package: a Table
  * base class, Offset<T> of a class, StartObject/EndObject. Only what the generated files call.
  */
 namespace FlatBuffers

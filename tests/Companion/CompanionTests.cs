@@ -36,7 +36,7 @@ namespace Tests.Companion
     }
 
     /// <summary>
-    /// J46 and J47: a game installed in a folder the test makes starts (its program is a copy of
+    /// Diablo III and League: a game installed in a folder the test makes starts (its program is a copy of
     /// sleep), the process manager sees it, and the game manager drives the game's behavior.
     /// </summary>
     [Collection("Companion")]

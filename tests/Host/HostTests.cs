@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests.Host
 {
-    /// <summary>The rules of the desktop client host (015) that run without WPF.</summary>
+    /// <summary>The rules of the desktop client host (Twitch.exe) that run without WPF.</summary>
     public class HostTests
     {
         private static Exception Thrown(Action action)
