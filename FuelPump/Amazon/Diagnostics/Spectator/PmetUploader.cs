@@ -71,16 +71,16 @@ namespace Amazon.Diagnostics.Spectator
                     var logData = new byte[logFile.Length];
                     // The file is read with one ReadAsync call; a short read is only logged, and
                     // the body then carries just the bytes actually read.
-                    var numBytesToRead = await logFile.ReadAsync(logData, 0, (int)logFile.Length);
-                    if (numBytesToRead != logFile.Length)
+                    var bytesRead = await logFile.ReadAsync(logData, 0, (int)logFile.Length);
+                    if (bytesRead != logFile.Length)
                     {
                         LogLog.Debug(declaredType, "Did not read entire log file while uploading Pmet");
                     }
 
                     // Final body order: header, metadata, log data.
-                    var buffer = new byte[requestHeader.Length + numBytesToRead];
+                    var buffer = new byte[requestHeader.Length + bytesRead];
                     Buffer.BlockCopy(requestHeader, 0, buffer, 0, requestHeader.Length);
-                    Buffer.BlockCopy(logData, 0, buffer, requestHeader.Length, numBytesToRead);
+                    Buffer.BlockCopy(logData, 0, buffer, requestHeader.Length, bytesRead);
 
                     var msg = new HttpRequestMessage(HttpMethod.Post, HttpHelpers.GetUri(key, BaseAddress))
                     {
