@@ -33,7 +33,6 @@ namespace Amazon.Diagnostics.Spectator
             // target URI.
             var key = Path.GetFileName(filePath);
             var systemVersion = _appInfo.Version;
-            HttpRequestMessage requestFailed;
             var domain = DomainProvider.GetDomain();
             var region = DomainProvider.GetAmazonOfficalRegion();
 
@@ -101,12 +100,11 @@ namespace Amazon.Diagnostics.Spectator
             {
                 // FileNotFoundException is an IOException too, so a file removed between calls
                 // also yields null here.
-                requestFailed = null;
                 LogLog.Error(declaredType, string.Format("Error while trying to upload {0} to Pmet metrics", filePath),
                     ex);
             }
 
-            return requestFailed;
+            return null;
         }
     }
 }
