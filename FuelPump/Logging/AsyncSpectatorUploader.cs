@@ -100,8 +100,8 @@ namespace FuelPump.Logging
 
         private void Flush()
         {
-            string complete = null;
-            if (!_uploads.TryDequeue(out complete))
+            string completedLog = null;
+            if (!_uploads.TryDequeue(out completedLog))
             {
                 _timer.Change(1000, -1);
                 return;
@@ -109,12 +109,12 @@ namespace FuelPump.Logging
             try
             {
                 // The call blocks the timer thread until the upload task finishes.
-                var res = _uploader.UploadLogToDet(complete, true).Result;
+                var uploaded = _uploader.UploadLogToDet(completedLog, true).Result;
                 if (Program.Metrics != null)
                 {
                     // Metrics are optional; the result is counted only when Program.Metrics
                     // exists.
-                    Program.Metrics.AddCounter(res ? "LogUploadSucceeded" : "LogUploadFailed");
+                    Program.Metrics.AddCounter(uploaded ? "LogUploadSucceeded" : "LogUploadFailed");
                 }
             }
             catch (Exception e)
