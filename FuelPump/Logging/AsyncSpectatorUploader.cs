@@ -60,7 +60,7 @@ namespace FuelPump.Logging
             EnqueuePrevious();
             // A period of -1 makes the timer one-shot, so repeated uploads depend on Flush calling
             // Change.
-            _timer = new Timer(_ => Flush(), null, 1000, -1);
+            _timer = new Timer(_ => Flush(), null, 1000, Timeout.Infinite);
             
         }
 
@@ -103,7 +103,7 @@ namespace FuelPump.Logging
             string completedLog = null;
             if (!_uploads.TryDequeue(out completedLog))
             {
-                _timer.Change(1000, -1);
+                _timer.Change(1000, Timeout.Infinite);
                 return;
             }
             try
@@ -128,7 +128,7 @@ namespace FuelPump.Logging
             }
             finally
             {
-                _timer.Change(1000, -1);
+                _timer.Change(1000, Timeout.Infinite);
             }
         }
 
