@@ -66,7 +66,6 @@ namespace FuelPump.Providers.Credentials
                 // lookup is timed as well.
                 using (scope.MetricEvent.StartTimer("CredentialsLookup"))
                 {
-                    var allCreds = new Dictionary<string, BearerCredentials>();
                     try
                     {
                         LOG.Info($"getting all credentials; identifer name: [{identifyingCredentials.Type}]");
