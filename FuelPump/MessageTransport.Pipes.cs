@@ -38,7 +38,7 @@ namespace FuelPump
         /// Writes the header and the body's length; the caller writes size bytes of body through the
         /// writer and disposes it.
         /// </summary>
-        public IMessageTransportWriter WriteUntypedMessge(Byte[] header, UInt32 size)
+        public IMessageTransportWriter WriteUntypedMessage(Byte[] header, UInt32 size)
         {
             Monitor.Enter(m_writeLock);
             Message.WritePart(m_write, header);

@@ -21,7 +21,7 @@ namespace FuelPump
     public interface IMessageTransport : IDisposable
     {
         void WriteMessage(Message message);
-        IMessageTransportWriter WriteUntypedMessge(Byte[] header, UInt32 size);
+        IMessageTransportWriter WriteUntypedMessage(Byte[] header, UInt32 size);
         Task<Message> ReadMessage(CancellationToken cancellationToken);
         bool IsDisposed();
     }

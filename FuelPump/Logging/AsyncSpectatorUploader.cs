@@ -33,7 +33,7 @@ namespace FuelPump.Logging
             return "twitch";
         }
 
-        public string GetAmazonOfficalRegion()
+        public string GetAmazonOfficialRegion()
         {
             return "usa";
         }

@@ -9,6 +9,6 @@ namespace Amazon.Diagnostics.Spectator
     {
         String GetDomain();
         String GetMarketplaceId();
-        String GetAmazonOfficalRegion();
+        String GetAmazonOfficialRegion();
     }
 }

@@ -34,7 +34,7 @@ namespace Amazon.Diagnostics.Spectator
             var key = Path.GetFileName(filePath);
             var systemVersion = _appInfo.Version;
             var domain = DomainProvider.GetDomain();
-            var region = DomainProvider.GetAmazonOfficalRegion();
+            var region = DomainProvider.GetAmazonOfficialRegion();
 
             if (!string.IsNullOrWhiteSpace(domain))
             {
