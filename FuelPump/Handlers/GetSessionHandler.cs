@@ -33,7 +33,7 @@ namespace FuelPump.Handlers
 
         /// <summary>
         /// How long an access token counts as fresh. With Created at 10:00, a GetSession at or
-        /// after 13:50 renews it, and refresh waits the same span between its runs.
+        /// after 13:50 renews it, and Refresh waits the same span between its runs.
         /// </summary>
         private static readonly TimeSpan ACCESS_TOKEN_LIFESPAN = TimeSpan.FromMinutes(230);
 
@@ -41,14 +41,14 @@ namespace FuelPump.Handlers
         /// Cached parent PID. The value 0 means it has not been found yet, so a lookup that finds
         /// nothing is tried again on the next read.
         /// </summary>
-        private UInt32 parent;
+        private UInt32 parentPid;
 
         private UInt32 ParentProcessId
         {
             get
             {
-                if (parent != 0)
-                    return parent;
+                if (parentPid != 0)
+                    return parentPid;
 
                 // Asks WMI for the Win32_Process row of this process to learn which process
                 // started it.
@@ -63,9 +63,9 @@ namespace FuelPump.Handlers
                         return 0;
 
                     var mgmtObject = enumerator.Current;
-                    parent = (UInt32)mgmtObject["ParentProcessId"];
+                    parentPid = (UInt32)mgmtObject["ParentProcessId"];
 
-                    return parent;
+                    return parentPid;
                 }
             }
         }
@@ -184,7 +184,7 @@ namespace FuelPump.Handlers
             );
         }
 
-        private async void refresh()
+        private async void Refresh()
         {
             var refreshToken = _twitchUserStorage.User?.RefreshToken;
             if (refreshToken == null)
@@ -198,11 +198,11 @@ namespace FuelPump.Handlers
                 nextRefresh = now.Add(ACCESS_TOKEN_LIFESPAN);
 
                 var refreshResult = await _twitchIdentityClient.Refresh(refreshToken);
-                setAuthTokens(refreshResult.access_token, refreshResult.refresh_token);
+                SetAuthTokens(refreshResult.access_token, refreshResult.refresh_token);
             }
         }
 
-        private void setAuthTokens(String access_token, String refresh_token)
+        private void SetAuthTokens(String access_token, String refresh_token)
         {
             // The edited user is assigned back to User, so storage receives the change through its
             // setter.
