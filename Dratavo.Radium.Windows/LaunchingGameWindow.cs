@@ -53,10 +53,10 @@ namespace Dratavo.Radium.Windows
 		/// </summary>
 		public static void Initialize()
 		{
-			FuelHelper.FuelLaunchStatusChanged += new EventHandler<FuelLaunchStatusChangedEventArgs>(FuelLaunchHelper_FuelLaunchStatusChanged);
+			FuelHelper.FuelLaunchStatusChanged += new EventHandler<FuelLaunchStatusChangedEventArgs>(FuelHelper_FuelLaunchStatusChanged);
 		}
 
-		private static void FuelLaunchHelper_FuelLaunchStatusChanged(object sender, FuelLaunchStatusChangedEventArgs e)
+		private static void FuelHelper_FuelLaunchStatusChanged(object sender, FuelLaunchStatusChangedEventArgs e)
 		{
 			switch (e.LaunchStatus)
 			{
@@ -105,10 +105,10 @@ namespace Dratavo.Radium.Windows
 			// Null arguments, as passed by a mouse click, reset the state to None with no title.
 			FuelLaunchStatus fuelLaunchStatus = ((e != null) ? e.LaunchStatus : FuelLaunchStatus.None);
 			string gameTitle = ((e != null) ? e.GameTitle : null);
-			bool flag = _launchStatus != fuelLaunchStatus || _gameTitle != gameTitle;
+			bool changed = _launchStatus != fuelLaunchStatus || _gameTitle != gameTitle;
 			_launchStatus = fuelLaunchStatus;
 			_gameTitle = gameTitle;
-			if (flag)
+			if (changed)
 			{
 				OnPropertyChanged("Status");
 			}
@@ -125,17 +125,17 @@ namespace Dratavo.Radium.Windows
 			}
 			else if (!show && _isOpen)
 			{
-				// Example: a hide 500 ms after showing gives num 500, so Hide runs after a further
+				// Example: a hide 500 ms after showing gives shownMilliseconds 500, so Hide runs after a further
 				// 1500 ms, unless the window was shown again meanwhile. At 2000 ms or more it hides
 				// at once.
-				double num = (DateTime.UtcNow - _showTime).TotalMilliseconds;
-				if (num >= 2000.0)
+				double shownMilliseconds = (DateTime.UtcNow - _showTime).TotalMilliseconds;
+				if (shownMilliseconds >= 2000.0)
 				{
 					Hide();
 				}
 				else
 				{
-					TaskEx.Delay((int)(2000.0 - num), delegate
+					TaskEx.Delay((int)(2000.0 - shownMilliseconds), delegate
 					{
 						AppHelper.BeginInvoke(delegate
 						{
