@@ -41,7 +41,7 @@ namespace Dratavo.Radium.Windows.Toasts
         {
             InitializeComponent();
             NotificationsList.ItemsSource = Laguna.Toasts.CurrentToasts;
-            Loaded += AddonUpdateBalloon_Loaded;
+            Loaded += ToastNotificationControl_Loaded;
         }
 
         #region INotifyPropertyChanged
@@ -76,7 +76,7 @@ namespace Dratavo.Radium.Windows.Toasts
 
         #endregion
 
-        private void AddonUpdateBalloon_Loaded( object sender, RoutedEventArgs e )
+        private void ToastNotificationControl_Loaded( object sender, RoutedEventArgs e )
         {
         }
 
