@@ -107,8 +107,6 @@ namespace Dratavo.Radium.Windows
 		{
 			try
 			{
-				var assembly = GetType().Assembly;
-
 				if (Thread.CurrentThread.GetApartmentState() != ApartmentState.STA)
 				{
 					Thread.CurrentThread.SetApartmentState(ApartmentState.STA);
@@ -193,7 +191,7 @@ namespace Dratavo.Radium.Windows
 			// http://stackoverflow.com/questions/106921/msvcr80-dll-error-in-my-managed-c-sharp-dll
 			try
 			{
-				int result = _controlfp(_CW_DEFAULT, /*this constant has to be there*/0xfffff);
+				_controlfp(_CW_DEFAULT, /*this constant has to be there*/0xfffff);
 			}
 			catch (Exception ex)
 			{

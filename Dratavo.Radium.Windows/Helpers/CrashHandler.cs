@@ -229,7 +229,7 @@ namespace Dratavo.Radium.Windows.Helpers
 
                 // Any failure is logged and swallowed so that the fatal log and the crash window
                 // still happen.
-                File.WriteAllText(logDirectory + logFileName, json.ToString());
+                File.WriteAllText(logDirectory + logFileName, json);
             }
             catch (Exception crashEx)
             {

@@ -434,7 +434,7 @@ namespace Dratavo.Radium.Windows.Startup
 
             /// <summary>
             /// Acts only when the muted user is the current user and PlaybackMuted is false. The
-            /// args are cast to CEventArgs&lt;VoiceUser&gt; to read the user from Value; the bool
+            /// user is read from Value; the bool
             /// value is not read. If IsMuted is false at this point, the microphone-mute icon is
             /// set; otherwise the icon falls back to transmit or connection state.
             /// </summary>
@@ -442,7 +442,7 @@ namespace Dratavo.Radium.Windows.Startup
             {
                 try
                 {
-                    if (((CEventArgs<VoiceUser>)e).Value.IsCurrentUser && !VoiceManager.Instance.PlaybackMuted)
+                    if (e.Value.IsCurrentUser && !VoiceManager.Instance.PlaybackMuted)
                     {
                         if (!VoiceManager.Instance.IsMuted)
                         {

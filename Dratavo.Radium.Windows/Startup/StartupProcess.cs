@@ -327,8 +327,7 @@ namespace Dratavo.Radium.Windows.Startup
             {
                 AppHelper.Invoke( () =>
                 {
-                    bool ret = ShowProcessIncompatibilityMessage( RadiumApp.ApplicationTitle + " has detected running application(s) which may prevent it from starting: ", EWarningFrequency.Immediate );
-                    if( ret == false )
+                    if( ShowProcessIncompatibilityMessage( RadiumApp.ApplicationTitle + " has detected running application(s) which may prevent it from starting: ", EWarningFrequency.Immediate ) == false )
                     {
                         StartRetryTimerCountdown();
                     }
