@@ -67,7 +67,7 @@ namespace Dratavo.Radium.Windows
 		private const int _EM_UNDERFLOW  = 0x00000002;
 		private const int _EM_INEXACT    = 0x00000001;
 		private const int _EM_DENORMAL = 0x00080000;
-		private const int _CW_DEFAULT    =589855;
+		private const int _CW_DEFAULT    = _RC_NEAR + _PC_53 + _EM_INVALID + _EM_ZERODIVIDE + _EM_OVERFLOW + _EM_UNDERFLOW + _EM_INEXACT + _EM_DENORMAL;
 		[DllImport("msvcrt.dll", EntryPoint = "_controlfp", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int _controlfp(int newControl, int mask);
 		
