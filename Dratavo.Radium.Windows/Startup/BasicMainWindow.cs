@@ -950,7 +950,7 @@ namespace Dratavo.Radium.Windows.Startup
         /// text returns silently, and text that does not parse is logged as a warning. The startup
         /// argument is not read here. Enum.TryParse as called here is case-sensitive.
         /// </summary>
-        private void SetUpdatePerference(string command, bool startup)
+        private void SetUpdatePreference(string command, bool startup)
         {
             try
             {
@@ -1313,7 +1313,7 @@ namespace Dratavo.Radium.Windows.Startup
                 CommandProcessor.ProcessQueuedCommands();
                 // The cast picks the Action<string, bool> form for the method group. False is
                 // passed as the third argument to Register.
-                CommandProcessor.Register("switch-branch", (Action<string, bool>)SetUpdatePerference, false);
+                CommandProcessor.Register("switch-branch", (Action<string, bool>)SetUpdatePreference, false);
             }
             catch (Exception ex)
             {
