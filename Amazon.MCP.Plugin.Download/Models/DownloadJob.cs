@@ -378,16 +378,16 @@ namespace Amazon.MCP.Plugin.Download.Models
 		/// </summary>
 		public int CalculateTransferKbPerSec()
 		{
-			long bitsTransferred = 0, millisecondsElapsed = 0;
+			long bytesTransferred = 0, millisecondsElapsed = 0;
 			foreach (var file in DownloadFiles)
 			{
-				bitsTransferred += (long)file.DownloadTotalBytes;
+				bytesTransferred += (long)file.DownloadTotalBytes;
 				millisecondsElapsed += (long)file.DownloadTotalTimeMs;
 			}
 			// Avoid divide by zero exceptions
 			if (millisecondsElapsed != 0)
 			{
-				int KbPerSec = (int)Math.Round(bitsTransferred / 1024.0 / (millisecondsElapsed / 1000.0));
+				int KbPerSec = (int)Math.Round(bytesTransferred / 1024.0 / (millisecondsElapsed / 1000.0));
 				return KbPerSec;
 			}
 
