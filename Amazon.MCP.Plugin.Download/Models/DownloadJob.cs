@@ -381,8 +381,8 @@ namespace Amazon.MCP.Plugin.Download.Models
 			long bytesTransferred = 0, millisecondsElapsed = 0;
 			foreach (var file in DownloadFiles)
 			{
-				bytesTransferred += (long)file.DownloadTotalBytes;
-				millisecondsElapsed += (long)file.DownloadTotalTimeMs;
+				bytesTransferred += file.DownloadTotalBytes;
+				millisecondsElapsed += file.DownloadTotalTimeMs;
 			}
 			// Avoid divide by zero exceptions
 			if (millisecondsElapsed != 0)
