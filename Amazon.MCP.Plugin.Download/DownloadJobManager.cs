@@ -61,8 +61,7 @@ namespace Amazon.MCP.Plugin.Download
             Log.Information($"[DWN] DownloadPlugin.CreateDownloadJob({productId}, {folder}, {cancellationToken})");
             // Every job starts from EDownloadSource.FromEntitlementService; RotateDownloadSource
             // may move it to another source during retries.
-            var downloadJob = new DownloadJob(this, productId, entitlementId, folder, EDownloadSource.FromEntitlementService, previousManifest, cancellationToken);
-            return downloadJob;
+            return new DownloadJob(this, productId, entitlementId, folder, EDownloadSource.FromEntitlementService, previousManifest, cancellationToken);
         }
 
         /// <summary>
@@ -223,8 +222,7 @@ namespace Amazon.MCP.Plugin.Download
                 return jobResult;
             }
 
-            var t = await job.StartJobAsync();
-            jobResult = t;
+            jobResult = await job.StartJobAsync();
             {
                 // Order matters: running out of disk space wins over cancellation, and unknown
                 // files are removed only after a fully successful job, so a partial download is

@@ -625,11 +625,9 @@ namespace Amazon.MCP.Plugin.Download.Models
         /// </summary>
         private WebResponse tryGetResponseAndHandleErrors(HttpWebRequest webRequest, string folder, ref DownloadFileResult result)
         {
-            WebResponse serverResponse = null;
             try
             {
-                serverResponse = webRequest.GetResponse();
-                return serverResponse;
+                return webRequest.GetResponse();
             }
             catch (ProtocolViolationException ex)
             {

@@ -387,8 +387,7 @@ namespace Amazon.MCP.Plugin.Download.Models
 			// Avoid divide by zero exceptions
 			if (millisecondsElapsed != 0)
 			{
-				int KbPerSec = (int)Math.Round(bytesTransferred / 1024.0 / (millisecondsElapsed / 1000.0));
-				return KbPerSec;
+				return (int)Math.Round(bytesTransferred / 1024.0 / (millisecondsElapsed / 1000.0));
 			}
 
 			return 0;
