@@ -11,14 +11,14 @@ namespace Amazon.MCP.Plugin.Download.Messages
             , string folder
             , string file
             , string url
-            , long bytesDetla
+            , long bytesDelta
             , long bytesReceived
             , long bytesTotal
             , string operation) : base(sender, folder, file, url)
         {
             // Each value is stored as given; nothing checks that received stays within total or
             // that the delta agrees.
-            BytesDelta = bytesDetla;
+            BytesDelta = bytesDelta;
             BytesReceived = bytesReceived;
             BytesTotal = bytesTotal;
             Operation = operation;
