@@ -118,7 +118,7 @@ namespace Amazon.MCP.Plugin.Download
                         // below; WantRefreshManifest stays true, so the next attempt tries the
                         // refresh again.
                         session.LastResult = EDownloadJobResult.EntitlementDeclined;
-                        return false; ;
+                        return false;
                     }
                     session.WantRefreshManifest = false;
                 }

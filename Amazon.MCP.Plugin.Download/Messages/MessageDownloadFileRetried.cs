@@ -8,7 +8,7 @@ namespace Amazon.MCP.Plugin.Download.Messages
 {
     public class MessageDownloadFileRetried : DownloadMessage
     {
-        public MessageDownloadFileRetried(object sender, string folder, string @file, string url)
+        public MessageDownloadFileRetried(object sender, string folder, string file, string url)
             : base(sender, folder, file, url){}
     }
 }
