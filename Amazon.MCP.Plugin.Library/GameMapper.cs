@@ -10,8 +10,7 @@ namespace Amazon.MCP.Plugin.Library
     {
         public Game Convert(GameProductInfo gpi)
         {
-            var g = new Game(gpi.ProductTitle, gpi.ProductId, gpi.ProductSku, gpi.Id, gpi.ProductDetails.ProductIconUrl, gpi.IsDeveloper);
-            return g;
+            return new Game(gpi.ProductTitle, gpi.ProductId, gpi.ProductSku, gpi.Id, gpi.ProductDetails.ProductIconUrl, gpi.IsDeveloper);
         }
 
     }
