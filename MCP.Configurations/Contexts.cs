@@ -96,7 +96,7 @@ namespace MCP.Configurations.Configuration
             builder.Register(c => new KrakenClient(twitchApiUrl, privateKey)).SingleInstance();
             builder.Register(c => new IdentityClient(twitchApiUrl, privateKey)).SingleInstance();
             builder.RegisterType<ReloggableAmazonSoftwareDistributionService>().As<ISdsService>().SingleInstance();
-            builder.RegisterType<ReloggableAmazonEntitlementSerivce>().As<IEntitlementService>()
+            builder.RegisterType<ReloggableAmazonEntitlementService>().As<IEntitlementService>()
                 .WithParameter("manifestRetrySeconds", heartBeatSequencer).SingleInstance();
             builder.RegisterType<EntitlementPlugin>().As<IEntitlementPlugin>()
                 .WithParameter("manifestRetrySeconds", heartBeatSequencer).SingleInstance();

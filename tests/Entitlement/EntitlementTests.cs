@@ -26,7 +26,7 @@ namespace Tests.Entitlement
         {
             Login.SetAuthTokens("access-1", "refresh-1");
             _entitlements = new EntitlementsDatabase(new BaseDatabaseInstance<GameProductInfo>(new TestablePersistence(Path.Combine(Root, "db"))),
-                new ReloggableAmazonEntitlementSerivce(Login, Hub, new[] { 0 }, new RecordedMetrics()));
+                new ReloggableAmazonEntitlementService(Login, Hub, new[] { 0 }, new RecordedMetrics()));
             _plugin = new EntitlementPlugin(new ReloggableAmazonSoftwareDistributionService(Login), Hub, new[] { 0 });
         }
 

@@ -10,9 +10,9 @@ using Serilog;
 
 namespace Amazon.MCP.Plugin.Entitlement.Services
 {
-    public class ReloggableAmazonEntitlementSerivce : AmazonEntitlementService
+    public class ReloggableAmazonEntitlementService : AmazonEntitlementService
     {
-        public ReloggableAmazonEntitlementSerivce(ITwitchLoginPlugin twitchLoginPlugin, IMessengerHub hub,
+        public ReloggableAmazonEntitlementService(ITwitchLoginPlugin twitchLoginPlugin, IMessengerHub hub,
             int[] manifestRetrySeconds, IMetricsPlugin metrics): 
                 base(twitchLoginPlugin, hub, manifestRetrySeconds, metrics)
         {
