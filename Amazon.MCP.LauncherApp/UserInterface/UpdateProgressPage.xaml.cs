@@ -213,11 +213,11 @@ namespace Amazon.MCP.LauncherApp.UserInterface
 
 			ProgressIsIndeterminate = false;
 
-			const int MIN_SAMPLES = 120;
-			const float DL_SAMPLE_FREQ = 2f;
-			const int RATE_AVG_LENGTH = 120;
+			const int SAMPLE_RATE_MS = 120;
+			const float SECONDS_FOR_AVG = 2f;
+			const int MAX_SAMPLES = 120;
 			// The page passes itself as the ITransferedBytes argument.
-			DownloadsTimer = new TransferTimer(this, MIN_SAMPLES, DL_SAMPLE_FREQ, RATE_AVG_LENGTH, true);
+			DownloadsTimer = new TransferTimer(this, SAMPLE_RATE_MS, SECONDS_FOR_AVG, MAX_SAMPLES, true);
 			// The timer starts disabled. It is enabled only when MessageDownloadingManifestStarted
 			// arrives for this game's entitlement.
 			DownloadsTimer.IsEnabled = false;
