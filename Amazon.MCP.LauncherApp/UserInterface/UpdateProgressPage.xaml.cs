@@ -365,9 +365,9 @@ namespace Amazon.MCP.LauncherApp.UserInterface
 		// refresh install display and raise event
 		void refreshInstallPct()
 		{
-			// Despite its name, this holds the remaining megabytes. For example, a 300 MiB total
+			// This holds the remaining megabytes. For example, a 300 MiB total
 			// with 100 MiB received gives 200.0.
-			var totalReceivedMB = (BytesTotal - BytesReceived) / 1024.0 / 1024.0;
+			var mbRemaining = (BytesTotal - BytesReceived) / 1024.0 / 1024.0;
 
 			// This branch also covers a BytesTotal of zero, because DownloadProgressPct returns 0
 			// then.
@@ -389,7 +389,7 @@ namespace Amazon.MCP.LauncherApp.UserInterface
 				{
 					// For example, an estimate of 125.3 rounds up to 126, which splits into 2
 					// minutes and 6 seconds.
-					int sec = (int)Math.Ceiling(DownloadsTimer.EstimateSecLeft(totalReceivedMB));
+					int sec = (int)Math.Ceiling(DownloadsTimer.EstimateSecLeft(mbRemaining));
 
 					// break into min:sec
 					int min = sec / 60;
