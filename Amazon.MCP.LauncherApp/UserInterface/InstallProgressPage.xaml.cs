@@ -364,9 +364,9 @@ namespace Amazon.MCP.LauncherApp.UserInterface
         /// The message supplies a delta, so bytes add up. For example, deltas of 10 MiB and 5 MiB
         /// against a 100 MiB total give 15%, and each addition recomputes through the setter.
         /// </summary>
-        private void applyOperationProgress(long totalBytesRead, long totalBytes, string action)
+        private void applyOperationProgress(long bytesDelta, long totalBytes, string action)
         {
-            BytesReceived += totalBytesRead;
+            BytesReceived += bytesDelta;
         }
 
         public string StatusStr

@@ -352,14 +352,14 @@ namespace Amazon.MCP.LauncherApp.UserInterface
 		/// <summary>
 		/// apply patch progress
 		/// </summary>
-		/// <param name="totalBytesRead">bytes</param>
+		/// <param name="bytesDelta">bytes</param>
 		/// <param name="totalBytes">bytes</param>
 		/// <param name="action">action</param>
-		private void applyOperationProgress(long totalBytesRead, long totalBytes, string action)
+		private void applyOperationProgress(long bytesDelta, long totalBytes, string action)
 		{
 			// Only the first argument is used; the setter of BytesReceived triggers the display
 			// refresh.
-			BytesReceived += totalBytesRead;
+			BytesReceived += bytesDelta;
 		}
 
 		// refresh install display and raise event
