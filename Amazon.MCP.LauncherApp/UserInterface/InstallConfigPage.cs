@@ -424,13 +424,13 @@ namespace Amazon.MCP.LauncherApp.UserInterface
         /// <summary>
         /// Starts hidden, is shown by Activate and hidden again once the manifest arrives.
         /// </summary>
-        private Visibility _testBtnEnabled = Visibility.Hidden;
+        private Visibility _testBtnVis = Visibility.Hidden;
         public Visibility TestBtnVis
         {
-            get { return _testBtnEnabled; }
+            get { return _testBtnVis; }
             set
             {
-                _testBtnEnabled = value;
+                _testBtnVis = value;
                 NotifyProp();
             }
         }
