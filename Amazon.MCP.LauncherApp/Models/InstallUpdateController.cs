@@ -630,9 +630,9 @@ namespace Amazon.MCP.LauncherApp.Models
         public ProductId ProductId { get; private set; }
         public bool IsRunning { get; private set; }
 
-        public MsgGameRunStateUpdated(object sender, ProductId productIdId, bool isRunning) : base(sender)
+        public MsgGameRunStateUpdated(object sender, ProductId productId, bool isRunning) : base(sender)
         {
-            ProductId = productIdId;
+            ProductId = productId;
             IsRunning = isRunning;
         }
     }

@@ -164,21 +164,21 @@ namespace Amazon.MCP.LauncherApp.UserInterface
         /// Wiring shared by every page. A left-button press anywhere on the page drags the window,
         /// and any error the page reports is logged, sets FAILED and closes without asking.
         /// </summary>
-        private T configurePage<T>(T ret) where T : PageCustom
+        private T configurePage<T>(T page) where T : PageCustom
         {
-            ret.MouseDown += (s, e) =>
+            page.MouseDown += (s, e) =>
             {
                 if (e.ChangedButton == MouseButton.Left)
                     this.DragMove();
             };
 
-            ret.OnError += (title, msg, fatal) =>
+            page.OnError += (title, msg, fatal) =>
             {
                 Serilog.Log.Error("Fatal error: {0}/{1}", title, msg);
                 _exitCode = new ExitResult(EInstallUpdateProductResult.FAILED);
                 CloseWithoutConfirmation();
             };
-            return ret;
+            return page;
         }
 
         /// <summary>
@@ -522,11 +522,11 @@ namespace Amazon.MCP.LauncherApp.UserInterface
         /// so 0.25 shows a quarter. Each call also forces the state back to Normal, so a Paused
         /// indicator becomes Normal on the next progress update.
         /// </summary>
-        public void SetTaskbarProgressPct(float _pctDownloaded)
+        public void SetTaskbarProgressPct(float pctDownloaded)
         {
             ensureTaskbarItemInfo();
             TaskbarItemInfo.ProgressState = System.Windows.Shell.TaskbarItemProgressState.Normal;
-            TaskbarItemInfo.ProgressValue = _pctDownloaded;
+            TaskbarItemInfo.ProgressValue = pctDownloaded;
         }
 
         public void SetTaskbarProgressCancel()
