@@ -140,8 +140,7 @@ namespace MCP.AppCore
         /// </summary>
         public async Task<GameInstallInstancesRefreshed> RefreshGamesListAsync()
         {
-            GameInstallInstancesRefreshed localUpdateCheck = await Container.Resolve<ILibraryPlugin>().TryRefreshGamesListAsync(ELibraryRefreshType.UpdateAvailabilityChanges);
-            return localUpdateCheck;
+            return await Container.Resolve<ILibraryPlugin>().TryRefreshGamesListAsync(ELibraryRefreshType.UpdateAvailabilityChanges);
         }
 
         /// <summary>
