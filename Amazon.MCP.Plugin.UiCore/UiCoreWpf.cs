@@ -20,7 +20,7 @@ namespace Amazon.MCP.Plugin.UiCore
     {
         #region Properties
         
-        private IMessengerHub msg;
+        private IMessengerHub _hub;
         public Thread WpfThread { get; private set; }
         public Dispatcher GlobalDispatcher { get; private set; }
         private readonly IAppConfigPlugin _config;
@@ -28,9 +28,9 @@ namespace Amazon.MCP.Plugin.UiCore
 
         #endregion Properties
 
-        public UiCoreWpf(IMessengerHub msg, IAppConfigPlugin config, ICrashDumper crashDumper)
+        public UiCoreWpf(IMessengerHub hub, IAppConfigPlugin config, ICrashDumper crashDumper)
         {
-            this.msg = msg;
+            _hub = hub;
             _config = config;
             _crashDumper = crashDumper;
         }
@@ -56,7 +56,7 @@ namespace Amazon.MCP.Plugin.UiCore
             {
                 Log.Information("UiCoreWpf.LaunchWpfThreadIfNotRunning() THREAD START");
                 // Listen for a shutdown event and close things down.
-                msg.Subscribe<FuelShutdownMessage>((FuelShutdownMessage sender) =>
+                _hub.Subscribe<FuelShutdownMessage>((FuelShutdownMessage sender) =>
                 {
                     Log.Information($"WPF shutdown from '{sender}'");
                     Environment.ExitCode = sender.ExitCode;
