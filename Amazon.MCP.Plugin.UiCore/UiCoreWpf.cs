@@ -56,10 +56,10 @@ namespace Amazon.MCP.Plugin.UiCore
             {
                 Log.Information("UiCoreWpf.LaunchWpfThreadIfNotRunning() THREAD START");
                 // Listen for a shutdown event and close things down.
-                _hub.Subscribe<FuelShutdownMessage>((FuelShutdownMessage sender) =>
+                _hub.Subscribe<FuelShutdownMessage>((FuelShutdownMessage message) =>
                 {
-                    Log.Information($"WPF shutdown from '{sender}'");
-                    Environment.ExitCode = sender.ExitCode;
+                    Log.Information($"WPF shutdown from '{message}'");
+                    Environment.ExitCode = message.ExitCode;
                     // Shutting down the dispatcher makes Dispatcher.Run return, which lets the UI
                     // thread finish.
                     Dispose();
