@@ -118,7 +118,7 @@ namespace Amazon.MCP.LauncherApp.Models
             IEntitlementPlugin entitlement,
             ITwitchLoginPlugin login,
             IUiCore uiCore,
-            IMessengerHub message,
+            IMessengerHub hub,
             IInstallUpdateMainWindow mainWindow,
             ILauncherServices launcher,
             IShortcutManager shortcutManager,
@@ -129,7 +129,7 @@ namespace Amazon.MCP.LauncherApp.Models
             _library = library;
             _entitlement = entitlement;
             _twitchLogin = login;
-            _hub = message;
+            _hub = hub;
             _uiCore = uiCore;
             _mainWindow = mainWindow;
             _launcher = launcher;
