@@ -197,8 +197,7 @@ namespace Amazon.MCP.Plugin.Persistence
                 }
                 // Only missing-directory failures become null below; any other exception reaches
                 // the caller.
-                var indexSearcher = new DisposableSearcher(DirectoryReader.Open(_luceneDirectory));
-                return indexSearcher;
+                return new DisposableSearcher(DirectoryReader.Open(_luceneDirectory));
             }
             catch (System.IO.DirectoryNotFoundException ex)
             {
