@@ -64,7 +64,7 @@ namespace Dratavo.Companion.Games
 		static WoWBehavior()
 		{
 			Bootstrapper.Initialize();
-			_log = new LogCategory(StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(2032));
+			_log = new LogCategory(StringTable.HiddenStrings.Get(2032));
 			_characterCacheExpiration = TimeSpan.FromDays(1);
 		}
 
@@ -95,7 +95,7 @@ namespace Dratavo.Companion.Games
 			{
 				InitializeClient(installPath);
 
-				string accountRoot = Path.Combine(installPath, StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(1624), StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(1634));
+				string accountRoot = Path.Combine(installPath, StringTable.HiddenStrings.Get(1624), StringTable.HiddenStrings.Get(1634));
 				if (!Directory.Exists(accountRoot))
 				{
 					return;
@@ -103,7 +103,7 @@ namespace Dratavo.Companion.Games
 
 				// Each match is passed with onlyCacheDate false, so its own write time becomes its
 				// cache time.
-				string[] characterDBs = Directory.GetFiles(accountRoot, StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(1652), SearchOption.AllDirectories);
+				string[] characterDBs = Directory.GetFiles(accountRoot, StringTable.HiddenStrings.Get(1652), SearchOption.AllDirectories);
 				IdentifyCharactersFromFiles(installPath, false, characterDBs);
 			}
 			catch (Exception ex)
@@ -161,11 +161,11 @@ namespace Dratavo.Companion.Games
 			try
 			{
 				// A missing key or value falls through to the launcher config.
-				using (RegistryKey key = Registry.CurrentUser.OpenSubKey(StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(1674)))
+				using (RegistryKey key = Registry.CurrentUser.OpenSubKey(StringTable.HiddenStrings.Get(1674)))
 				{
 					if (key != null)
 					{
-						string relistRealm = (string)key.GetValue(StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(150));
+						string relistRealm = (string)key.GetValue(StringTable.HiddenStrings.Get(150));
 						if (relistRealm != null)
 						{
 							// Upper-casing gives both sources the same casing.
@@ -176,13 +176,13 @@ namespace Dratavo.Companion.Games
 			}
 			catch (Exception ex)
 			{
-				_log.Warn(ex, StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(166));
+				_log.Warn(ex, StringTable.HiddenStrings.Get(166));
 			}
 
 			// otherwise, use the Launcher's config
 			try
 			{
-				string launcherConfig = Path.Combine(installPath, StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(246));
+				string launcherConfig = Path.Combine(installPath, StringTable.HiddenStrings.Get(246));
 				if (File.Exists(launcherConfig))
 				{
 					string text = FileEx.ReadAllText(launcherConfig);
@@ -190,13 +190,13 @@ namespace Dratavo.Companion.Games
 
 					// If either key is missing, indexing a null token throws; the catch logs a
 					// warning and null is returned.
-					JToken launcherSettings = parsedConfig[StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(268)];
-					return launcherSettings[StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(284)].ToString().ToUpperInvariant();
+					JToken launcherSettings = parsedConfig[StringTable.HiddenStrings.Get(268)];
+					return launcherSettings[StringTable.HiddenStrings.Get(284)].ToString().ToUpperInvariant();
 				}
 			}
 			catch (Exception ex)
 			{
-				_log.Warn(ex, StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(300));
+				_log.Warn(ex, StringTable.HiddenStrings.Get(300));
 			}
 
 			return null;
@@ -211,13 +211,13 @@ namespace Dratavo.Companion.Games
 
 			var info = new FileInfo(e.FullPath);
 			// Case-insensitive match on the file name alone; any other change is ignored.
-			if (!info.Name.Equals(StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(1652), StringComparison.OrdinalIgnoreCase))
+			if (!info.Name.Equals(StringTable.HiddenStrings.Get(1652), StringComparison.OrdinalIgnoreCase))
 			{
 				return;	// Not a file we are looking for
 			}
 
 			// Find our parent folder
-			var parent = info.Directory.GetParentOf(StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(1624));
+			var parent = info.Directory.GetParentOf(StringTable.HiddenStrings.Get(1624));
 			if (parent == null)
 				return;
 
@@ -248,7 +248,7 @@ namespace Dratavo.Companion.Games
 			{
 				var curFile = new Uri(path);
 				string relativePath = wtfBase.MakeRelativeUri(curFile).OriginalString;
-				if (!relativePath.StartsWith(StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(1800), StringComparison.OrdinalIgnoreCase))
+				if (!relativePath.StartsWith(StringTable.HiddenStrings.Get(1800), StringComparison.OrdinalIgnoreCase))
 				{
 					continue;
 				}
@@ -296,9 +296,9 @@ namespace Dratavo.Companion.Games
 						string guildName = _wowClient.GetGuildName(o);
 						if (guildName != null)
 						{
-							description = String.Format(StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(1828), description, guildName);
+							description = String.Format(StringTable.HiddenStrings.Get(1828), description, guildName);
 						}
-						faction = o.Value<int>(StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(1850));
+						faction = o.Value<int>(StringTable.HiddenStrings.Get(1850));
 					}
 				}
 
@@ -320,19 +320,19 @@ namespace Dratavo.Companion.Games
 			if (_profileCache.TryGetValue(fullPath, out profile) &&
 			    (cacheTime <= profile.CachedAt || DateTime.UtcNow - profile.CachedAt <= _characterCacheExpiration))
 			{
-				_log.Debug(StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(1868) + fullPath);
+				_log.Debug(StringTable.HiddenStrings.Get(1868) + fullPath);
 				return profile.Profile;
 			}
 
 			// Don't look up offline characters
 			if (cacheTime < _lastInstall)
 			{
-				_log.Debug(StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(1916) + fullPath);
+				_log.Debug(StringTable.HiddenStrings.Get(1916) + fullPath);
 				return null;
 			}
 
 			// Look up character
-			JObject o = _wowClient.GetCharacterProfile(fullPath, new string[] { StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(1976) });
+			JObject o = _wowClient.GetCharacterProfile(fullPath, new string[] { StringTable.HiddenStrings.Get(1976) });
 			// The result is stored as returned, stamped now, replacing any older entry.
 			_profileCache[fullPath] = new CachedProfile() {Profile = o, CachedAt = DateTime.UtcNow};
 			return o;
@@ -344,8 +344,8 @@ namespace Dratavo.Companion.Games
 		/// </summary>
 		private static bool HasCharacterData(string accountRoot)
 		{
-			string datafiles = Path.Combine(accountRoot, StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(1990));
-			string mppq = Path.Combine(accountRoot, StringTable.rNb3f6TlMuQyAofWTd.XYYge9hEm(2008));
+			string datafiles = Path.Combine(accountRoot, StringTable.HiddenStrings.Get(1990));
+			string mppq = Path.Combine(accountRoot, StringTable.HiddenStrings.Get(2008));
 			return File.Exists(datafiles) || File.Exists(mppq);
 		}
 

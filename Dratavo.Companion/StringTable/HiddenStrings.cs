@@ -7,9 +7,9 @@ using System.Globalization;
 
 namespace StringTable
 {
-    internal static class rNb3f6TlMuQyAofWTd
+    internal static class HiddenStrings
     {
-        internal static string XYYge9hEm(int index)
+        internal static string Get(int index)
         {
             return index.ToString(CultureInfo.InvariantCulture);
         }
