@@ -26,14 +26,14 @@ namespace DelegateBinding
         internal static void BindDelegates(int typeToken)
         {
             // 0x2000000 is the TypeDef table prefix, so typeToken is a row number.
-            Type typeFromHandle = module.ResolveType(0x2000000 + typeToken);
-            foreach (FieldInfo info in typeFromHandle.GetFields())
+            Type type = module.ResolveType(0x2000000 + typeToken);
+            foreach (FieldInfo info in type.GetFields())
             {
                 MethodInfo method =
                     (MethodInfo) module.ResolveMethod(info.MetadataToken + 0x6000000);
                 info.SetValue(
                     null,
-                    Delegate.CreateDelegate(typeFromHandle, method));
+                    Delegate.CreateDelegate(type, method));
             }
         }
 

@@ -81,16 +81,16 @@ namespace Dratavo.Companion.Games
 
             // Null means neither source gave a value; the field stays null, so the next Update
             // tries again.
-            string battleNet = DetermineInstalledRegion(installPath);
-            if (battleNet == null)
+            string region = DetermineInstalledRegion(installPath);
+            if (region == null)
                 return;//Not fully installed diablo install
 
             try
             {
                 // If the constructor throws, the field stays null and InGameRegion is left
                 // unchanged, so the next Update retries.
-                this.m_diabloClient = new DiabloClient(battleNet);
-                this.InGameRegion = battleNet;
+                this.m_diabloClient = new DiabloClient(region);
+                this.InGameRegion = region;
             }
             catch (Exception ex)
             {
@@ -141,7 +141,7 @@ namespace Dratavo.Companion.Games
             return null;
         }
 
-        void OnLogFileEvent(string s, List<string> lines)
+        void OnLogFileEvent(string path, List<string> lines)
         {
             // Changes are gathered over the whole batch so OnChanged fires at most once per call.
             bool flagChanged = false;

@@ -165,7 +165,7 @@ namespace Dratavo.Companion.Games
             this.UpdateIdentities(parent.FullName, e.FullPath, true);
         }
 
-        void UpdateIdentities(string binPath, string s, bool fromFileEvent)
+        void UpdateIdentities(string binPath, string changedFile, bool fromFileEvent)
         {
             if (binPath == null)
             {
@@ -219,7 +219,7 @@ namespace Dratavo.Companion.Games
 
             // Null when no file was passed, as from Update, or when the file isn't an identity
             // log.
-            string currentId = IdentityFrom(s);
+            string currentId = IdentityFrom(changedFile);
             if (currentId == null)
             {
                 if (accounts.Length != 0)

@@ -165,11 +165,11 @@ namespace Dratavo.Companion.Games
 				{
 					if (key != null)
 					{
-						string relistRealm = (string)key.GetValue(StringTable.HiddenStrings.Get(150));
-						if (relistRealm != null)
+						string realmList = (string)key.GetValue(StringTable.HiddenStrings.Get(150));
+						if (realmList != null)
 						{
 							// Upper-casing gives both sources the same casing.
-							return relistRealm.ToUpperInvariant();
+							return realmList.ToUpperInvariant();
 						}
 					}
 				}
