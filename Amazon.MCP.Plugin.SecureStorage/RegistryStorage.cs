@@ -21,7 +21,7 @@ namespace Amazon.MCP.Plugin.SecureStorage
         /// Put opens it again the same way.
         /// </summary>
         public RegistryKey ROOT_KEY = Registry.CurrentUser
-            .CreateSubKey("SOFTWARE").CreateSubKey("Twitch");
+            .CreateSubKey(KEY_SOFTWARE).CreateSubKey(KEY_COMPANY);
         private const string KEY_SOFTWARE = "SOFTWARE";
         private const string KEY_COMPANY = "Twitch";
 
