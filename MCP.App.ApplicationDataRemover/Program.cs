@@ -126,16 +126,16 @@ namespace MCP.App.ApplicationDataRemover
                 metrics.FlushQueue();
             };
 
-            // args_ is declared outside the try so the culture handler can log the requested code.
-            // Parse has already succeeded by then, so args_ is set.
-            AppDataRemoverArgs args_ = null;
+            // parsedArgs is declared outside the try so the culture handler can log the requested code.
+            // Parse has already succeeded by then, so parsedArgs is set.
+            AppDataRemoverArgs parsedArgs = null;
             try
             {
-                args_ = new AppDataRemoverParser().Parse(args);
+                parsedArgs = new AppDataRemoverParser().Parse(args);
                 // With no language code, the current UI culture name is used. An unknown code
                 // throws CultureNotFoundException and leaves UIStrings.Culture null, so resource
                 // lookups fall back to the thread's UI culture.
-                UIStrings.Culture = System.Globalization.CultureInfo.CreateSpecificCulture(args_.LanguageCode ?? System.Globalization.CultureInfo.CurrentUICulture.Name);
+                UIStrings.Culture = System.Globalization.CultureInfo.CreateSpecificCulture(parsedArgs.LanguageCode ?? System.Globalization.CultureInfo.CurrentUICulture.Name);
             }
             catch (InvalidCLIException)
             {
@@ -145,16 +145,16 @@ namespace MCP.App.ApplicationDataRemover
             }
             catch (System.Globalization.CultureNotFoundException)
             {
-                Log.Information($"Invalid language code: {args_.LanguageCode}, defaulting to local machine UI culture");
+                Log.Information($"Invalid language code: {parsedArgs.LanguageCode}, defaulting to local machine UI culture");
             }
 
             // For example, GameSilent mode records the value "Uninstall:GameSilent" under the
             // source-mode counter.
-            metrics.AddCounter(MetricStrings.SOURCE_Mode, $"Uninstall:{args_.Mode}");
+            metrics.AddCounter(MetricStrings.SOURCE_Mode, $"Uninstall:{parsedArgs.Mode}");
 
             var uninstallController = container.Resolve<UninstallController>();
             // A ProductId is always wrapped, but only the single-game modes use it.
-            uninstallController.Start(args_.Mode, new ProductId(args_.ProductId));
+            uninstallController.Start(parsedArgs.Mode, new ProductId(parsedArgs.ProductId));
 
             return 0;
         }
