@@ -156,7 +156,7 @@ namespace MCP.App.ApplicationDataRemover
             // A ProductId is always wrapped, but only the single-game modes use it.
             uninstallController.Start(parsedArgs.Mode, new ProductId(parsedArgs.ProductId));
 
-            return 0;
+            return (int)ExitCode.Success;
         }
     }
 }
