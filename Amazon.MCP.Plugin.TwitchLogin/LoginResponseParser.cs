@@ -10,8 +10,7 @@ namespace Amazon.MCP.Plugin.TwitchLogin
     {
         public LoginResponse Parse(string strResponse)
         {
-            LoginResponse loginResponse = JsonConvert.DeserializeObject<LoginResponse>(strResponse);
-            return loginResponse;
+            return JsonConvert.DeserializeObject<LoginResponse>(strResponse);
         }
     }
 }
