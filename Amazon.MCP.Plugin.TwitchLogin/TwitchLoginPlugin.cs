@@ -104,8 +104,8 @@ namespace Amazon.MCP.Plugin.TwitchLogin
                 // The user with the new tokens is stored before the Kraken call, which receives
                 // this plugin as its token source.
                 _twitchUserStorage.User = user;
-                KrakenUser u = _krakenClient.GetUserForOauth(this).Result;
-                if (u == null)
+                KrakenUser krakenUser = _krakenClient.GetUserForOauth(this).Result;
+                if (krakenUser == null)
                 {
                     // We were not able to get information from Kraken.
                     Log.Error("[TLG] Couldn't get login info from Kraken (will have null info)");
@@ -113,10 +113,10 @@ namespace Amazon.MCP.Plugin.TwitchLogin
                 // Re-reads the stored user instead of keeping the local one; if Kraken returned
                 // null, all four profile fields become null.
                 user = _twitchUserStorage.User;
-                user.Tuid = u != null ? u._id : null;
-                user.Username = u != null ? u.name : null;
-                user.DisplayName = u != null ? u.display_name : null;
-                user.Logo = u != null ? u.logo : null;
+                user.Tuid = krakenUser != null ? krakenUser._id : null;
+                user.Username = krakenUser != null ? krakenUser.name : null;
+                user.DisplayName = krakenUser != null ? krakenUser.display_name : null;
+                user.Logo = krakenUser != null ? krakenUser.logo : null;
             }
             _twitchUserStorage.User = user;
         }
