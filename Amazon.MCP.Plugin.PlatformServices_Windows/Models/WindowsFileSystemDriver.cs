@@ -37,12 +37,12 @@ namespace Amazon.MCP.Plugin.PlatformServices_Windows.Models
         public string[] GetAllLibraryRoots()
         {
             var paths = new List<string>();
-            var primazyPath = GetPrimaryLibraryRoot();
+            var primaryPath = GetPrimaryLibraryRoot();
             // Primary location is always returned
-            paths.Add(primazyPath);
+            paths.Add(primaryPath);
 
             // Get logical drives
-            var primaryDrive = new DriveInfo(Path.GetPathRoot(primazyPath));
+            var primaryDrive = new DriveInfo(Path.GetPathRoot(primaryPath));
             DriveInfo[] allDrives = DriveInfo.GetDrives();
             foreach (DriveInfo d in allDrives)
             {
