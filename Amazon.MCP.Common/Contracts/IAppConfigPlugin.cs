@@ -5,7 +5,7 @@ namespace Amazon.MCP.Common.Contracts
     public interface IAppConfigPlugin
     {
         string GetUserDataDirectory();
-        string GetUserDataDirectory(string v);
+        string GetUserDataDirectory(string subPath);
         string GetSystemDataDirectory();
         LogEventLevel GetMinLogLevel();
         void WipeData();

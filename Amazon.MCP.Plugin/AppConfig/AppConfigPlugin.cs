@@ -19,11 +19,11 @@ namespace Amazon.MCP.Plugin.AppConfig
         }
 
         /// <summary>
-        /// Path.Combine returns v unchanged when v is a rooted path.
+        /// Path.Combine returns subPath unchanged when subPath is a rooted path.
         /// </summary>
-        public string GetUserDataDirectory(string v)
+        public string GetUserDataDirectory(string subPath)
         {
-            return Path.Combine(Common.Constants.AppDataPathFull, v);
+            return Path.Combine(Common.Constants.AppDataPathFull, subPath);
         }
 
         public LogEventLevel GetMinLogLevel()

@@ -37,9 +37,9 @@ namespace Amazon.MCP.Plugin.SecureStorage
             return LogEventLevel.Debug;
         }
 
-        public string GetUserDataDirectory(string v)
+        public string GetUserDataDirectory(string subPath)
         {
-            return Path.Combine(GetUserDataDirectory(), v);
+            return Path.Combine(GetUserDataDirectory(), subPath);
         }
 
         public void WipeData()
