@@ -74,15 +74,15 @@ namespace MCP.Plugin.InstalledGames {
         /// non-empty current version, so the product reports as out of date.
         /// </summary>
         public void ClearInstalledVersion(ProductId pid) {
-            var d = Get(pid);
-            if(d == null) {
+            var info = Get(pid);
+            if(info == null) {
                 Log.Error($"Couldn't find install info for pid {pid}");
                 return;
             }
             
             Log.Information($"Cleared installed version: {pid}");
-            d.InstallVersion = "";
-            Save(d);
+            info.InstallVersion = "";
+            Save(info);
         }
 
         /// <summary>
