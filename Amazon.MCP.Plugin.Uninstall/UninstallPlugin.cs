@@ -83,10 +83,10 @@ namespace Amazon.MCP.Plugin.Uninstall
         public bool TryUninstallAll()
         {
             // Passes 1000 to All; only the games it returns are deleted.
-            const int MAX_GAMES_NOT_PAGINGATED = 1000;
+            const int MAX_GAMES_NOT_PAGINATED = 1000;
             try
             {
-                foreach (var gameInstallInfo in _installedGames.All(MAX_GAMES_NOT_PAGINGATED))
+                foreach (var gameInstallInfo in _installedGames.All(MAX_GAMES_NOT_PAGINATED))
                 {
                     DeleteGame(gameInstallInfo.ProductId);
                 }
