@@ -60,7 +60,7 @@ namespace Dratavo.Radium.Plugins.Fuel
 			Laguna.Initialize();
 
 			Laguna.Fuel.SetFuelListener(FuelListener);
-			Laguna.Fuel.MigrationComplete += FuelOnDoPostInitialization;
+			Laguna.Fuel.MigrationComplete += FuelOnMigrationComplete;
 
 			try
 			{
@@ -86,9 +86,9 @@ namespace Dratavo.Radium.Plugins.Fuel
 			}
 		}
 
-		void FuelOnDoPostInitialization(object sender, EventArgs e)
+		void FuelOnMigrationComplete(object sender, EventArgs e)
 		{
-			Laguna.Fuel.MigrationComplete -= FuelOnDoPostInitialization;
+			Laguna.Fuel.MigrationComplete -= FuelOnMigrationComplete;
 			FinalizeInitialization();
 			Laguna.Fuel.RaiseFuelInitialize();
 		}
