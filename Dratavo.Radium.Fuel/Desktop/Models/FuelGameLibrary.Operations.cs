@@ -585,7 +585,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
             // install state is acted on only when it matches what the library finds. A mismatch
             // forces a refresh and, except in the installed-and-current case, asks the user
             // through a query.
-            var t = TaskEx.TryRun(() =>
+            TaskEx.TryRun(() =>
             {
                 var prodId = new ProductId(pid);
                 // Blocks the pool thread on the cached entitlement check; a product that is not
