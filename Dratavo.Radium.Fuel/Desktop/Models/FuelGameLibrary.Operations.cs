@@ -1207,7 +1207,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
         private async Task<bool> TryLaunchProduct(ProductId pid, GameInstallInfo installedGame)
         {
             // Radium overlay events will toggle running state and state context
-            string gameTitle = Dratavo.Radium.Fuel.Desktop.Models.FuelGameLibrary.Instance.GetGameInfos().FirstOrDefault((g) => g.ID == pid.Id)?.Title ?? "";
+            string gameTitle = Instance.GetGameInfos().FirstOrDefault((g) => g.ID == pid.Id)?.Title ?? "";
 
             // Refuses a launch while this product is installing or updating; a null pid also
             // matches when no install is running.
