@@ -121,7 +121,7 @@ namespace Dratavo.Radium.Fuel
 
           // The delegate blocks on .Result instead of awaiting, so the work handed to
           // TaskEx.TryRun ends only when the refresh itself ends.
-          TaskEx.TryRun(() => FuelGameLibrary.Instance.DoLibaryRefreshAsync().Result);
+          TaskEx.TryRun(() => FuelGameLibrary.Instance.DoLibraryRefreshAsync().Result);
       }
 
       private void OnTokenRefreshed(string refreshToken, string accessToken)
@@ -153,7 +153,7 @@ namespace Dratavo.Radium.Fuel
           catch (RefreshTokenInvalidTwitchAuthException ex)
           {
               Logger.Error(ex, "Fuel refresh auth failed (bad token?)");
-              FuelTokenManager.Instance.TryRefreshTokenASync().ContinueWith(t => Logger.Error(t.Exception, "Couldn't refresh token"),
+              FuelTokenManager.Instance.TryRefreshTokenAsync().ContinueWith(t => Logger.Error(t.Exception, "Couldn't refresh token"),
                   System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
           }
       }

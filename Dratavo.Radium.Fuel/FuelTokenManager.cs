@@ -83,7 +83,7 @@ namespace Dratavo.Radium.Fuel
         /// IsLoggedIn stays false until SetTokens receives the new pair. The method always returns
         /// true; a failed renewal shows up as a faulted task instead.
         /// </summary>
-        public async Task<bool> TryRefreshTokenASync()
+        public async Task<bool> TryRefreshTokenAsync()
         {
             Logger.Info("Renewing Fuel refresh token");
 
@@ -195,7 +195,7 @@ namespace Dratavo.Radium.Fuel
                 // The returned task is not awaited. An async method puts every exception it
                 // throws, such as one from an OnTokenInvalidated handler or a failed renewal, on
                 // that task, so a faulted task is handled as the catch below handles the rest.
-                TryRefreshTokenASync().ContinueWith(t =>
+                TryRefreshTokenAsync().ContinueWith(t =>
                 {
                     Logger.Error(t.Exception);
                     InvalidateToken();

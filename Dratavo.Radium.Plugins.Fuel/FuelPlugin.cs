@@ -149,7 +149,7 @@ namespace Dratavo.Radium.Plugins.Fuel
 				var pid = new ProductId(gameID);
 				// Only this product is refreshed, so its state is current before its title is read
 				// and it is launched.
-				await BaseSingleton<FuelGameLibrary>.Instance.DoLibaryRefreshAsync(new[] {pid}, ELibraryRefreshType.Partial, false);
+				await BaseSingleton<FuelGameLibrary>.Instance.DoLibraryRefreshAsync(new[] {pid}, ELibraryRefreshType.Partial, false);
 
 				// An ID that is not in the library gives an empty title.
 				string gameName = BaseSingleton<FuelGameLibrary>.Instance.GetGameInfos().FirstOrDefault(g => g.ID == gameID)?.Title ?? @"";
@@ -208,7 +208,7 @@ namespace Dratavo.Radium.Plugins.Fuel
 		{
 			// Each of these blocks on its task inside a background task, so the link command
 			// callback returns at once.
-			TaskEx.TryRun(() => BaseSingleton<FuelGameLibrary>.Instance.TryInstallProductASync(pid).Result);
+			TaskEx.TryRun(() => BaseSingleton<FuelGameLibrary>.Instance.TryInstallProductAsync(pid).Result);
 		}
 
 		public void UninstallProduct(ProductId pid)
@@ -261,7 +261,7 @@ namespace Dratavo.Radium.Plugins.Fuel
 				{
 					// Cleared before queuing, so one raised flag gives one full refresh.
 					_wantRefreshLibrary = false;
-					TaskEx.TryRun(() => BaseSingleton<FuelGameLibrary>.Instance.DoLibaryRefreshAsync().Result);
+					TaskEx.TryRun(() => BaseSingleton<FuelGameLibrary>.Instance.DoLibraryRefreshAsync().Result);
 				}
 			}
 			catch (Exception ex)

@@ -207,7 +207,7 @@ namespace Tests.Client
         public void ARefreshThatEndsBeforeItsCallerAwaitsItGivesItsResult()
         {
             // Continuations run at once here, so the refresh's clean-up runs before the await.
-            var refresh = Task.Factory.StartNew(() => FuelGameLibrary.Instance.DoLibaryRefreshAsync(null, ELibraryRefreshType.Quick),
+            var refresh = Task.Factory.StartNew(() => FuelGameLibrary.Instance.DoLibraryRefreshAsync(null, ELibraryRefreshType.Quick),
                 CancellationToken.None, TaskCreationOptions.None, new InlineScheduler()).Unwrap();
             Assert.True(refresh.Result);
         }

@@ -147,7 +147,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Adapters
                 // Short-circuits to false without touching the library if no listener is set or it
                 // has not finished initializing; otherwise it waits on a full refresh and passes
                 // the throttle flag through unchanged.
-                return _listener != null && _listener.IsInitialized && BaseSingleton<FuelGameLibrary>.Instance.DoLibaryRefreshAsync(refreshType: ELibraryRefreshType.Full, throttleFullRefreshByTimeInterval: throttleFullRefreshByTimeInterval).Result;
+                return _listener != null && _listener.IsInitialized && BaseSingleton<FuelGameLibrary>.Instance.DoLibraryRefreshAsync(refreshType: ELibraryRefreshType.Full, throttleFullRefreshByTimeInterval: throttleFullRefreshByTimeInterval).Result;
             });
         }
 

@@ -2,7 +2,7 @@
  * Keeps an in-memory map of owned games in step with the library service, and drives install,
  * update, uninstall and launch through two external helper executables whose exit codes are
  * decoded into UI events. Most work runs through FuelCallAsync, which checks login tokens first
- * and routes known exceptions to HandleFuelException. Refreshes go through DoLibaryRefreshAsync,
+ * and routes known exceptions to HandleFuelException. Refreshes go through DoLibraryRefreshAsync,
  * so concurrent callers share one in-flight task. Each refresh swaps _allGames, diffs old against
  * new, and attaches or drops process watchers whose start and stop callbacks trigger further quick
  * refreshes. Only one install or update runs at a time, and a cancelled first install is moved
@@ -276,7 +276,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
         ///  This call runs incrementally, subsequent calls may result in no-ops and returns
         ///  True if the refresh was scheduled/accepted, false if denied.
         /// </summary>
-        public async Task<bool> DoLibaryRefreshAsync(ProductId[] optionalFilterId = null, 
+        public async Task<bool> DoLibraryRefreshAsync(ProductId[] optionalFilterId = null, 
             ELibraryRefreshType refreshType = ELibraryRefreshType.Full,
             bool throttleFullRefreshByTimeInterval = false)
         {
@@ -432,7 +432,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
         /// </summary>
         /// <param name="pid"></param>
         /// <returns></returns>
-        public async Task<bool> TryInstallProductASync(ProductId pid)
+        public async Task<bool> TryInstallProductAsync(ProductId pid)
         {
             Logger.Info($"Installing product '{pid}'");
             var installedGame = tryRetrieveInstallInfo(pid);
@@ -509,7 +509,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
                     }
                     // The quick refresh runs even after a non-success exit, so the UI reflects
                     // whatever the helper left on disk.
-                    await DoLibaryRefreshAsync(new[] { pid }, ELibraryRefreshType.Quick);
+                    await DoLibraryRefreshAsync(new[] { pid }, ELibraryRefreshType.Quick);
                 }
                 catch (Exception e)
                 {
@@ -609,7 +609,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
                             if (expectedViewInstallContext != FuelGameInfo.GameInstallState.Installed)
                             {
                                 // The view expected another state than up to date, force a full refresh
-                                DoLibaryRefreshAsync();
+                                DoLibraryRefreshAsync();
                                 return Task.FromResult(false);
                             }
 
@@ -626,7 +626,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
                             }
 
                             // Didn't expect an update, but we do need one, force full refresh
-                            DoLibaryRefreshAsync();
+                            DoLibraryRefreshAsync();
                         }
                         // More information required, prompt user
                         RaiseLibraryQuery(FuelLibraryQueryType.ProductNeedsUpdate, prodId);
@@ -647,7 +647,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
                     // Game not installed when expected to be and we were expecting not an installation request
                     // More information required, prompt user
                     // quick refresh the library in this odd case, as we may have been wrongly wrong on the current state
-                    DoLibaryRefreshAsync(new[] { prodId }, ELibraryRefreshType.Quick);
+                    DoLibraryRefreshAsync(new[] { prodId }, ELibraryRefreshType.Quick);
                     // If the user answers yes, HandleLibraryQueryResponse starts a fresh install.
                     RaiseLibraryQuery(FuelLibraryQueryType.ProductNotInstalled, prodId);
                 }
@@ -772,14 +772,14 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
             {
                 var entitlementEx = (DbEntitlementInvalidException)ex;
                 Logger.Warn(ex, $"DB Entitlement is invalid '{entitlementEx.ProdId}', '{entitlementEx.ProdInfo.ProductTitle}', resyncing with server");
-                TaskEx.TryRun(() => this.DoLibaryRefreshAsync().Result);
+                TaskEx.TryRun(() => this.DoLibraryRefreshAsync().Result);
                 RaiseInstallError(FuelLibraryInstallErrorType.NotEntitled, entitlementEx.ProdId);
             }
             else if (ex is NotEntitledSdsException)
             {
                 var sdsEx = (NotEntitledSdsException)ex;
                 Logger.Warn(ex, $"SDS Entitlement is invalid '{sdsEx.EntitlementId}', resyncing with server");
-                TaskEx.TryRun(() => DoLibaryRefreshAsync().Result);
+                TaskEx.TryRun(() => DoLibraryRefreshAsync().Result);
                 // This exception carries no product id, so the install error goes out with an
                 // empty product context.
                 RaiseInstallError(FuelLibraryInstallErrorType.NotEntitled, null);
@@ -842,7 +842,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
                 Logger.Error("Encountered a null/empty product id when installing", new { pid, isUpdate });
                 RaiseInstallError(FuelLibraryInstallErrorType.Failed, pid);
                 // Blocks until a full refresh completes before returning false.
-                DoLibaryRefreshAsync().Wait();
+                DoLibraryRefreshAsync().Wait();
                 return false;
             }
             // A second request while one is running is rejected with Busy rather than queued. The
@@ -868,7 +868,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
                     // Something bad happened, launching an attempted invalid product, game is not present
                     RaiseInstallError(FuelLibraryInstallErrorType.NotEntitled, pid);
                     // Update library state in the background
-                    TaskEx.TryRun(() => DoLibaryRefreshAsync().Result);
+                    TaskEx.TryRun(() => DoLibraryRefreshAsync().Result);
                     return false;
                 }
                 // Falls back to a search of the installable games only when the stored state is
@@ -974,7 +974,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
                 SetLibraryState(FuelLibraryState.Idle, "");
 
                 // Assume state change, quick refresh
-                await DoLibaryRefreshAsync(new[] { pid }, ELibraryRefreshType.Quick);
+                await DoLibraryRefreshAsync(new[] { pid }, ELibraryRefreshType.Quick);
 
                 // Set only for SuccessLaunchGame; the public launch path reports its own result,
                 // and success here is not changed by it.
@@ -1022,7 +1022,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
             {
                 // Makes one refresh attempt when the login plugin reports logged out; its result
                 // is not checked here because the login state is re-read below.
-                await FuelTokenManager.Instance.TryRefreshTokenASync();
+                await FuelTokenManager.Instance.TryRefreshTokenAsync();
             }
             // Quick sanity
             if (_loginPlugin.IsLoggedIn() && _loginPlugin.IsAccessTokenExpired())
@@ -1093,7 +1093,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
                         case EAppResult.BadOrExpiredToken:
                             // Short-circuits, so the token check runs only when the refresh
                             // returned true.
-                            if (await FuelTokenManager.Instance.TryRefreshTokenASync() && await TryEnsureValidFuelTokensAsync())
+                            if (await FuelTokenManager.Instance.TryRefreshTokenAsync() && await TryEnsureValidFuelTokensAsync())
                             {
                                 RaiseInstallError(FuelLibraryInstallErrorType.TokenRecoverableFailure, pid);
                             }
@@ -1318,7 +1318,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
                 _pidToProcessWatchers[pid].IsRunning = true;
                 TaskEx.TryRun(() =>
                 {
-                    return DoLibaryRefreshAsync(new[] { pid }, ELibraryRefreshType.Quick).Result;
+                    return DoLibraryRefreshAsync(new[] { pid }, ELibraryRefreshType.Quick).Result;
                 });
             };
             newWatcher.Stopped += (peArgs) =>
@@ -1326,7 +1326,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
                 _pidToProcessWatchers[pid].IsRunning = false;
                 TaskEx.TryRun(() =>
                 {
-                    return DoLibaryRefreshAsync(new[] { pid }, ELibraryRefreshType.Quick).Result;
+                    return DoLibraryRefreshAsync(new[] { pid }, ELibraryRefreshType.Quick).Result;
                 });
             };
             // Added to the map before the process manager starts watching, so the callbacks find

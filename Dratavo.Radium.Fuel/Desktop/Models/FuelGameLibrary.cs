@@ -196,7 +196,7 @@ namespace Dratavo.Radium.Fuel.Desktop.Models
                 case ELaunchProductResult.NotInstalled:
                 case ELaunchProductResult.ProductOutOfDate:
                     RaiseLibraryLaunchError(FuelLibraryLaunchErrorType.NotInstalledOrUpToDate, pid);
-                    await DoLibaryRefreshAsync(new ProductId[] { pid }, ELibraryRefreshType.Quick);
+                    await DoLibraryRefreshAsync(new ProductId[] { pid }, ELibraryRefreshType.Quick);
                     break;
                 case ELaunchProductResult.FailedToDownloadManifest:
                     RaiseLibraryLaunchError(FuelLibraryLaunchErrorType.VersionManifestDownloadFailed, pid);
